@@ -380,7 +380,7 @@ namespace Torrara
                         Rot  = Quaternion.LookRotation(forward, up),
                         Size = w
                     };
-                    how = pts.Count + " vertices, " + (r.isReadable ? "read" : "read from the GPU")
+                    how = pts.Count + " vertices, " + (mesh.isReadable ? "read" : "read from the GPU")
                         + ", " + w.ToString("0.###") + " wide and " + (b2 - b1).ToString("0.###") + " long in the bone's space";
                     return true;
                 }

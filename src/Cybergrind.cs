@@ -225,6 +225,7 @@ namespace Torrara
     }
 
     // Numbers above the enemies, one for each hit.
+    [HarmonyPatch]
     internal static class DamageNumbers
     {
         private sealed class Number

@@ -208,7 +208,7 @@ internal static class EnemySync
         return t;
     }
 
-    private static uint Fnv(string s)
+    internal static uint Fnv(string s)
     {
         // This is 32-bit FNV-1a over the UTF-8 bytes. Every screen builds the same scene-and-path
         // string, so every screen gets the same id.

@@ -45,7 +45,7 @@ internal static class LevelEvents
         Patch(harmony, typeof(StainVoxelManager), "TryIgniteAt", null, "IgniteAfter", new[] { typeof(Vector3), typeof(int) });
         Patch(harmony, typeof(CutsceneSkip), "Start", null, "SkipShown");
         Patch(harmony, typeof(CutsceneSkip), "OnEnable", null, "SkipShown");
-        Patch(harmony, typeof(CutsceneSkip), "LateUpdate", "SkipLate");
+        Patch(harmony, typeof(CutsceneSkip), "LateUpdate", "SkipLate", null);
         Patch(harmony, typeof(CutsceneSkip), "OnDisable", null, "SkipOff");
         Patch(harmony, typeof(ObjectActivator), "Activate", "ActivateBefore", "ActivateAfter", new[] { typeof(bool) });
         Patch(harmony, typeof(Punch), "ParryProjectile", null, "ParryAfter");

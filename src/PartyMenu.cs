@@ -511,7 +511,7 @@ namespace Torrara
 
         static void Build()
         {
-            canvas = Ui.Canvas("Torrara party menu", 60, overlayMax: false);
+            canvas = Ui.Canvas("Torrara party menu", 60, keep: false);
             var root = canvas.transform;
 
             rows.Clear();
@@ -541,7 +541,7 @@ namespace Torrara
             swatch = Ui.Image(voice[3].transform, Ui.SmallFill, Color.white, 494f, 20f, 50f, 28f);
 
             back = Ui.Button(common, "BACK", 32f, Close, 30f, 984f, 278f, 70f, TextAlignmentOptions.Center, false, 0f);
-            settings = Ui.Button(common, "SETTINGS", 32f, () => TorraraPanel.Show(), 322f, 984f, 278f, 70f, TextAlignmentOptions.Center, false, 0f);
+            settings = Ui.Button(common, "SETTINGS", 32f, () => TorraraPanel.Show(null), 322f, 984f, 278f, 70f, TextAlignmentOptions.Center, false, 0f);
             settings.Accent = Ui.Red; settings.Refresh();
             Ui.Text(common, $"<color=#{Ui.Hex(Ui.Red)}>[ {Brand.Name} ] v2.0</color>", 22f, Color.white, TextAlignmentOptions.TopRight, 1300f, 1030f, 596f, 36f);
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Steamworks.Data;
 using UnityEngine;
 using UnityEngine.UI;
 

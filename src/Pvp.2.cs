@@ -271,7 +271,7 @@ internal static class Rejoin
         ulong id = lobby.Id.Value;
         // Leaving first matters: Retry stops as soon as ServerList.InParty is true, so staying in
         // the old party would end the rejoin before any try.
-        ServerList.LeaveParty(forGood: true);
+        ServerList.LeaveParty(rejoining: true);
         Begin(id, name);
     }
 
@@ -310,6 +310,6 @@ internal static class Rejoin
         tries++;
         nextTryAt = now + BetweenTries;
         Plugin.Log.LogInfo($"rejoin: try {tries} of {Tries}");
-        ServerList.JoinParty(target, targetName, reconnect: true);
+        ServerList.JoinParty(target, targetName, quiet: true);
     }
 }

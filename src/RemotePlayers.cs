@@ -13,6 +13,8 @@ namespace Torrara
     // Other people in the level you are in, drawn beside you.
     internal static class RemotePlayers
     {
+        /// <summary>A player's state, in Profiles' numbers.</summary>
+        internal enum S { Menu, Level, Dead, Finished }
         private static readonly List<EnemyTarget> targets = new List<EnemyTarget>();
         private static readonly List<Vector3> positions = new List<Vector3>();
         private static readonly List<Vector3> bodies = new List<Vector3>();

@@ -108,7 +108,7 @@ internal static class Score
             // 32767, deaths and revives to 255. Best and Rank fit an sbyte, so -1 survives the
             // trip. The meter goes out as 0..255, e.g. 0.5 becomes 127 and reads back as about
             // 0.498.
-            KillNet.Send(Message, onLan: false, w =>
+            KillNet.Send(Message, KillNet.ToEveryone, w =>
             {
                 w.Write(m.Scene);
                 w.Write((short)Mathf.Clamp(m.Kills, 0, short.MaxValue));

@@ -96,7 +96,7 @@ namespace Torrara
             if (!changed) return;
 
             bool was = On;
-            On = SteamNet.InLobby && PartyRules.Mode == GameMode.Versus && Party.IsLevel(scene)
+            On = SteamNet.InLobby && PartyRules.Mode == PartyRules.ModeVersus && Party.IsLevel(scene)
                  && scene != "uk_construct" && !MinosMode.Active;
             ByScore = PartyRules.VersusScore;
             // The Grind never runs as a whole-layer race.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Facepunch.Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -184,7 +183,7 @@ namespace Torrara
                 shown = Color.Lerp(shown, wanted, Mathf.Clamp01(Time.unscaledDeltaTime / 0.1f) * 1.5f);
                 // Lands exactly once within 0.01 of the target (squared 0.0001); otherwise the
                 // lerp only ever approaches it.
-                if ((shown - wanted).sqrMagnitude < 0.0001f)
+                if (((Vector4)(shown - wanted)).sqrMagnitude < 0.0001f)
                 {
                     shown = wanted;
                 }

@@ -103,7 +103,7 @@ namespace Torrara
         {
             if (applying || hook == null || !Room.Sharing || ReplayPlayer.Active) return;
             var id = EnemySync.PathId(hook.transform);
-            KillNet.Send(Broke, writer =>
+            KillNet.Send(Broke, KillNet.ToRoom, writer =>
             {
                 writer.Write(KindHook);
                 writer.Write(id);
@@ -149,7 +149,7 @@ namespace Torrara
             // A call for the floor it's already heading to sends nothing.
             if (applying || __instance == null || __state == target || __instance.targetStop != target || !Room.Sharing || ReplayPlayer.Active) return;
             var id = EnemySync.PathId(__instance.transform);
-            KillNet.Send(Broke, writer =>
+            KillNet.Send(Broke, KillNet.ToRoom, writer =>
             {
                 writer.Write(KindLift);
                 writer.Write(id);
@@ -183,7 +183,7 @@ namespace Torrara
                 // The wave's position among the ActivateNextWave components on its object, because
                 // the path id alone can't tell several on one object apart.
                 var index = (byte)Array.IndexOf(__instance.GetComponents<ActivateNextWave>(), __instance);
-                KillNet.Send(Broke, writer =>
+                KillNet.Send(Broke, KillNet.ToRoom, writer =>
                 {
                     writer.Write(KindWave);
                     writer.Write(id);
@@ -229,7 +229,7 @@ namespace Torrara
             var zone = EnemySync.PathId(target);
             var item = ItemId(__state);
             var type = (int)__state.itemType;
-            KillNet.Send(Broke, w => { w.Write(KindPlaced); w.Write(zone); w.Write(item); w.Write(type); });
+            KillNet.Send(Broke, KillNet.ToRoom, w => { w.Write(KindPlaced); w.Write(zone); w.Write(item); w.Write(type); });
         }
 
         static void HoldBefore(ItemIdentifier itid, out bool __state)
@@ -250,7 +250,7 @@ namespace Torrara
             var type = (int)itid.itemType;
             // Taken needs no altar, but Handle always reads a uint id after the kind, so 0 fills
             // that slot to keep the layout.
-            KillNet.Send(Broke, w => { w.Write(KindTaken); w.Write(0u); w.Write(item); w.Write(type); });
+            KillNet.Send(Broke, KillNet.ToRoom, w => { w.Write(KindTaken); w.Write(0u); w.Write(item); w.Write(type); });
         }
 
         // The altar at one place, found again if whatever held it has been rebuilt since.
@@ -374,7 +374,7 @@ namespace Torrara
         {
             if (applying || !Room.Sharing) return;
             var id = EnemySync.PathId(thing.transform);
-            KillNet.Send(Broke, writer => { writer.Write(kind); writer.Write(id); });
+            KillNet.Send(Broke, KillNet.ToRoom, writer => { writer.Write(kind); writer.Write(id); });
         }
 
         public static void Handle(BinaryReader r)

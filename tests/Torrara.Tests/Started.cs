@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Torrara.Tests
+{
+    /// <summary>The plugin started once for all tests, as BepInEx starts it: a GameObject and its
+    /// component, with its folders in a fresh temporary place.</summary>
+    internal static class Started
+    {
+        private static Plugin plugin;
+
+        public static Plugin Plugin
+        {
+            get
+            {
+                if (plugin != null) return plugin;
+                string root = Path.Combine(Path.GetTempPath(), "torrara-tests-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(root);
+                Environment.SetEnvironmentVariable("BEPINEX_ROOT", root);
+                Environment.SetEnvironmentVariable("UNITY_DATA_DIR", Path.Combine(root, "Game_Data"));
+                var go = new GameObject("BepInEx_Manager");
+                plugin = go.AddComponent<Plugin>();
+                return plugin;
+            }
+        }
+
+        /// <summary>Steps the frame loop, as the host does.</summary>
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) EngineLoop.Step(1f / 60f);
+        }
+    }
+}
