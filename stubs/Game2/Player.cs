@@ -203,6 +203,13 @@ public class PlayerAnimations : MonoSingleton<PlayerAnimations>
 public class Punch : MonoBehaviour
 {
     public ItemIdentifier heldItem;
+    public bool punching;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PunchStart()
+    {
+        punching = true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ForceHold(ItemIdentifier itid)
@@ -266,6 +273,12 @@ public class RevolverBeam : MonoBehaviour
     public BeamType beamType;
     public GameObject sourceWeapon;
     public bool fake;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start()
+    {
+        if (fake) sourceWeapon = null;
+    }
 }
 
 public class WeaponCharges : MonoSingleton<WeaponCharges>

@@ -57,6 +57,7 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Time.Advance(dt);
+            UnityEngine.InputSystem.InputSystem.HostNextFrame();
             SceneManager.RunPending();
             var live = new List<MonoBehaviour>();
             foreach (var go in SceneOrder())
