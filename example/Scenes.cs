@@ -1,0 +1,196 @@
+// The game's scenes, as bare as the plugin allows: only the objects its code looks up (by name, tag,
+// type or MonoSingleton), with the game's own wiring of their buttons. Objects are built inactive and
+// woken together at the end, as a scene's objects are when it loads.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Sandbox.Arm;
+using SettingsMenu.Components;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Example
+{
+    internal static class Scenes
+    {
+        public static void Populate(Scene scene)
+        {
+            var roots = new List<GameObject>();
+            if (scene.name == "Main Menu") MainMenu(roots);
+            else Level(scene.name, roots);
+            roots.Add(Go("EventSystem", null, typeof(EventSystem)));
+            foreach (var r in roots) r.SetActive(true);
+        }
+
+        // -- the main menu: PLAY, OPTIONS, CREDITS and the social links on the left, the options menu --
+
+        static void MainMenu(List<GameObject> roots)
+        {
+            var canvas = Canvas("Canvas");
+            roots.Add(canvas);
+            var screen = Ui("Main Menu (1)", canvas.transform, 0, 1920, 1080);
+            var left = Ui("LeftSide", screen.transform, 0, 400, 800);
+            var options = OptionsMenu(canvas.transform);
+            Button(left.transform, "Continue", "PLAY", 150, () => SceneHelper.LoadScene("Level 1-1"));
+            Button(left.transform, "Options", "OPTIONS", 75, () => options.SetActive(true));
+            Button(left.transform, "Credits", "CREDITS", 0, () => { });
+            var panel = Ui("Panel", left.transform, -300, 400, 60);
+            var discord = Button(panel.transform, "Discord", "DISCORD", 0, () => { });
+            discord.AddComponent<WebButton>().url = "https://discord.com";
+            Rect(discord).sizeDelta = new Vector2(120, 40);
+        }
+
+        // -- a level: the player with its camera, arms and third-person body, the HUD, the pause menu --
+
+        static void Level(string name, List<GameObject> roots)
+        {
+            var player = Go("Player", null, typeof(Rigidbody), typeof(CapsuleCollider), typeof(AudioSource));
+            player.tag = "Player";
+            roots.Add(player);
+            var cam = Go("Main Camera", player.transform, typeof(Camera), typeof(AudioListener));
+            cam.tag = "MainCamera";
+            cam.transform.localPosition = new Vector3(0, 1f, 0);
+            cam.AddComponent<CameraController>();
+            Go("Guns", cam.transform, typeof(GunControl));
+            Go("Punch", cam.transform, typeof(FistControl));
+            if (name == "uk_construct") Go("Sandbox Arm", cam.transform, typeof(SandboxArm));
+            Go("GroundCheck", player.transform, typeof(GroundCheck));
+            Body(player.transform);
+            var nm = player.AddComponent<NewMovement>();
+            nm.endlessMode = name == "Endless";
+
+            var canvas = Canvas("Canvas");
+            roots.Add(canvas);
+            Go("Style", canvas.transform, typeof(StyleHUD));
+            var options = OptionsMenu(canvas.transform);
+            var pause = PauseMenu(canvas.transform, options);
+
+            var game = Go("GameController", null, typeof(StatsManager), typeof(PrefsManager), typeof(TimeController), typeof(PauseKey));
+            roots.Add(game);
+            game.GetComponent<StatsManager>().endlessMode = nm.endlessMode;
+            game.AddComponent<OptionsManager>().pauseMenu = pause;
+            if (name == "Endless") roots.Add(Go("Everything", null, typeof(EndlessGrid)));
+        }
+
+        // V1's third-person body as PlayerAnimations knows it: chest, head, arms (the right one holds
+        // the guns), and the mesh "v1_mdl".
+        static void Body(Transform player)
+        {
+            var body = Go("v1_combined", player, typeof(Animator));
+            Go("v1_mdl", body.transform, typeof(SkinnedMeshRenderer));
+            var chest = Go("Spine", Go("Armature", body.transform).transform);
+            var head = Go("Head", chest.transform);
+            head.transform.localPosition = new Vector3(0, 1.6f, 0);
+            var right = Go("RightArm", chest.transform);
+            Go("RightHand", right.transform);
+            var leftArm = Go("LeftArm", chest.transform);
+            var a = body.AddComponent<PlayerAnimations>();
+            Set(a, "chest", chest.transform);
+            Set(a, "head", head.transform);
+            Set(a, "rightArm", right.transform);
+            Set(a, "leftArm", leftArm.transform);
+            Set(a, "weapons", new GameObject[0]);
+            Set(a, "altweapons", new GameObject[0]);
+        }
+
+        // The pause menu's five buttons, wired as the game wires them.
+        static GameObject PauseMenu(Transform canvas, GameObject options)
+        {
+            var pause = Ui("PauseMenu", canvas, 0, 400, 450);
+            pause.SetActive(false);
+            var om = pause.AddComponent<OptionsMenuToManager>();
+            Button(pause.transform, "Resume", "RESUME", 150, () => OptionsManager.Instance?.UnPause());
+            Button(pause.transform, "Checkpoint", "CHECKPOINT", 75, om.RestartCheckpoint);
+            Button(pause.transform, "Restart Mission", "RESTART MISSION", 0, om.RestartMission);
+            Button(pause.transform, "Options", "OPTIONS", -75, () => options.SetActive(true));
+            Button(pause.transform, "Quit Mission", "QUIT MISSION", -150, () => OptionsManager.Instance?.QuitMission());
+            return pause;
+        }
+
+        // The options menu: a rail of page buttons and the pages (General only), closed.
+        static GameObject OptionsMenu(Transform canvas)
+        {
+            var root = Ui("Options Menu", canvas, 0, 1200, 800);
+            root.SetActive(false);
+            var rail = Ui("Navigation Rail", root.transform, 0, 200, 600);
+            rail.AddComponent<ButtonHighlightParent>();
+            var pages = Ui("Pages", root.transform, 0, 900, 700);
+            var general = Ui("General", pages.transform, 0, 900, 700);
+            general.AddComponent<SettingsPageBuilder>();
+            var menu = root.AddComponent<SettingsMenu.Components.SettingsMenu>();
+            menu.navigationRail = rail.transform;
+            menu.pageContainer = pages.transform;
+            var button = Button(rail.transform, "General", "GENERAL", 250, () => menu.SetActivePage(general));
+            button.GetComponent<Button>().onClick.AddListener(() => rail.GetComponent<ButtonHighlightParent>().ChangeButton(button.GetComponent<Image>()));
+            return root;
+        }
+
+        // -- building blocks --
+
+        static GameObject Go(string name, Transform parent, params Type[] components)
+        {
+            var go = new GameObject(name);
+            if (parent != null) go.transform.SetParent(parent, false);
+            else go.SetActive(false);
+            foreach (var t in components) go.AddComponent(t);
+            return go;
+        }
+
+        static GameObject Ui(string name, Transform parent, float y, float width, float height)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            var rt = Rect(go);
+            rt.sizeDelta = new Vector2(width, height);
+            rt.anchoredPosition = new Vector2(0, y);
+            return go;
+        }
+
+        static GameObject Canvas(string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.SetActive(false);
+            Rect(go).sizeDelta = new Vector2(1920, 1080);
+            go.AddComponent<Canvas>();
+            go.AddComponent<CanvasScaler>();
+            go.AddComponent<GraphicRaycaster>();
+            return go;
+        }
+
+        static GameObject Button(Transform parent, string name, string label, float y, UnityEngine.Events.UnityAction click)
+        {
+            var go = Ui(name, parent, y, 400, 60);
+            go.AddComponent<Image>();
+            go.AddComponent<Button>().onClick.AddListener(click);
+            var text = Ui("Text", go.transform, 0, 400, 60);
+            var tmp = text.AddComponent<TextMeshProUGUI>();
+            tmp.text = label;
+            tmp.fontSize = 36;
+            return go;
+        }
+
+        static RectTransform Rect(GameObject go) => (RectTransform)go.transform;
+
+        // A serialized field the scene sets, as Unity's loader would.
+        static void Set(object target, string field, object value)
+            => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .SetValue(target, value);
+    }
+
+    // The game's pause key: Escape pauses a level, and unpauses it unless something holds the pause.
+    internal sealed class PauseKey : MonoBehaviour
+    {
+        void Update()
+        {
+            var kb = Keyboard.current;
+            var om = OptionsManager.Instance;
+            if (kb == null || om == null || om.mainMenu || !kb.escapeKey.wasPressedThisFrame) return;
+            if (!om.paused) om.Pause();
+            else if (!om.dontUnpause) om.UnPause();
+        }
+    }
+}
