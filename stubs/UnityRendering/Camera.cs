@@ -31,16 +31,14 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
         public float aspect
         {
             get => aspectSet ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => aspectSet = value;
         }
-
-        public void ResetAspect() => aspectSet = null;
 
         public static Camera main
         {
@@ -52,21 +50,10 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var l = new List<Camera>();
-                foreach (var c in FindObjectsOfType<Camera>())
-                    if (c != null && c.enabled && c.gameObject.activeInHierarchy) l.Add(c);
-                return l.ToArray();
-            }
-        }
-
         Vector3 ToView(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         Vector3 FromView(Vector3 view) => transform.position + transform.rotation * view;
 
-        public Vector3 WorldToViewportPoint(Vector3 position)
+        Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 p = ToView(position);
             if (orthographic)
@@ -122,8 +109,6 @@ namespace UnityEngine
             if (buffers.TryGetValue(evt, out var l)) l.Remove(buffer);
         }
 
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) =>
-            buffers.TryGetValue(evt, out var l) ? l.ToArray() : new CommandBuffer[0];
     }
 }
 
@@ -164,7 +149,6 @@ namespace UnityEngine.Rendering
         readonly List<string> commands = new List<string>();
 
         public string name { get; set; } = "";
-        public int sizeInBytes => commands.Count * 16;
 
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => commands.Add("SetGlobalTexture " + nameID + " " + value);
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value, RenderTextureSubElement element) => commands.Add("SetGlobalTexture " + nameID + " " + value + " " + element);
@@ -194,10 +178,7 @@ namespace UnityEngine.Rendering
             hasError = error;
         }
 
-        public bool done => true;
         public bool hasError { get; }
-        public int width { get; internal set; }
-        public int height { get; internal set; }
 
         public Unity.Collections.NativeArray<T> GetData<T>() where T : struct
         {
@@ -226,7 +207,7 @@ namespace UnityEngine.Rendering
                     if (dstFormat == TextureFormat.ARGB32) { bytes[o] = c.a; bytes[o + 1] = c.r; bytes[o + 2] = c.g; bytes[o + 3] = c.b; }
                     else { bytes[o] = c.r; bytes[o + 1] = c.g; bytes[o + 2] = c.b; if (bpp == 4) bytes[o + 3] = c.a; }
                 }
-                req = new AsyncGPUReadbackRequest(bytes, false) { width = src.width, height = src.height };
+                req = new AsyncGPUReadbackRequest(bytes, false);
             }
             callback?.Invoke(req);
             return req;

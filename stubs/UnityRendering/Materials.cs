@@ -27,11 +27,7 @@ namespace UnityEngine
         }
 
         public static void SetGlobalVector(int nameID, Vector4 value) => globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => globals[PropertyToID(name)] = value;
         public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => globals[nameID] = value;
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
-        public static Vector4 GetGlobalVector(int nameID) => globals.TryGetValue(nameID, out var v) && v is Vector4 x ? x : default;
     }
 
     public class Material : Object
@@ -68,31 +64,20 @@ namespace UnityEngine
         }
 
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
 
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.white;
+        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : Color.white;
 
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
 
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public Vector4 GetVector(int nameID) => values.TryGetValue(nameID, out var v) && v is Vector4 x ? x : default;
 
         public void SetMatrix(int nameID, Matrix4x4 value) => values[nameID] = value;
 
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out var v) ? v as Texture : null;
+        public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
@@ -103,15 +88,12 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
 
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
         public bool HasColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color;
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {

@@ -16,7 +16,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool isVisible => false;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
         public Material sharedMaterial
@@ -75,7 +74,7 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
-            if (properties == null || properties.isEmpty) { block = null; return; }
+            if (properties == null || properties.values.Count == 0) { block = null; return; }
             block ??= new MaterialPropertyBlock();
             block.CopyFrom(properties);
         }
@@ -140,7 +139,6 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         bool emitting = true, playing = true;
-        int count;
 
         public struct EmissionModule
         {
@@ -153,18 +151,10 @@ namespace UnityEngine
         }
 
         public EmissionModule emission => new EmissionModule { system = this };
-        public bool isPlaying => playing;
-        public int particleCount => count;
-
-        public void Play() => playing = true;
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this })
-            {
                 ps.playing = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.count = 0;
-            }
         }
     }
 
@@ -172,26 +162,16 @@ namespace UnityEngine
     {
         public float weight0 { get; set; }
         public float weight1 { get; set; }
-        public float weight2 { get; set; }
-        public float weight3 { get; set; }
         public int boneIndex0 { get; set; }
         public int boneIndex1 { get; set; }
-        public int boneIndex2 { get; set; }
-        public int boneIndex3 { get; set; }
     }
 
     public sealed class GraphicsBuffer : IDisposable
     {
         byte[] data;
 
-        internal GraphicsBuffer(byte[] bytes, int stride)
-        {
-            data = bytes ?? new byte[0];
-            this.stride = stride;
-        }
+        internal GraphicsBuffer(byte[] bytes) => data = bytes ?? new byte[0];
 
-        public int stride { get; }
-        public int count => stride > 0 && data != null ? data.Length / stride : 0;
 
         public void GetData(Array data)
         {
@@ -259,8 +239,8 @@ namespace UnityEngine
             if (norms.Length == verts.Length && norms.Length > 0) Add(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3);
             if (weights.Length == verts.Length && weights.Length > 0)
             {
-                Add(VertexAttribute.BlendWeight, VertexAttributeFormat.Float32, 4);
-                Add(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 4);
+                Add(VertexAttribute.BlendWeight, VertexAttributeFormat.Float32, 2);
+                Add(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 2);
             }
             stride = o;
             return l;
@@ -275,7 +255,6 @@ namespace UnityEngine
 
         public bool HasVertexAttribute(VertexAttribute attr) => Find(attr, out _);
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => Find(attr, out var a) ? a.F : VertexAttributeFormat.Float32;
-        public int GetVertexAttributeDimension(VertexAttribute attr) => Find(attr, out var a) ? a.Dim : 0;
         public int GetVertexAttributeStream(VertexAttribute attr) => Find(attr, out _) ? 0 : -1;
         public int GetVertexAttributeOffset(VertexAttribute attr) => Find(attr, out var a) ? a.Offset : -1;
         public int GetVertexBufferStride(int stream) { Layout(out int s); return stream == 0 ? s : 0; }
@@ -293,16 +272,14 @@ namespace UnityEngine
                     {
                         case VertexAttribute.Position: Floats(bytes, o, verts[i].x, verts[i].y, verts[i].z); break;
                         case VertexAttribute.Normal: Floats(bytes, o, norms[i].x, norms[i].y, norms[i].z); break;
-                        case VertexAttribute.BlendWeight: Floats(bytes, o, weights[i].weight0, weights[i].weight1, weights[i].weight2, weights[i].weight3); break;
+                        case VertexAttribute.BlendWeight: Floats(bytes, o, weights[i].weight0, weights[i].weight1); break;
                         case VertexAttribute.BlendIndices:
                             BitConverter.TryWriteBytes(new Span<byte>(bytes, o, 4), weights[i].boneIndex0);
                             BitConverter.TryWriteBytes(new Span<byte>(bytes, o + 4, 4), weights[i].boneIndex1);
-                            BitConverter.TryWriteBytes(new Span<byte>(bytes, o + 8, 4), weights[i].boneIndex2);
-                            BitConverter.TryWriteBytes(new Span<byte>(bytes, o + 12, 4), weights[i].boneIndex3);
                             break;
                     }
                 }
-            return new GraphicsBuffer(bytes, stride);
+            return new GraphicsBuffer(bytes);
         }
 
         static void Floats(byte[] b, int o, params float[] f)

@@ -53,7 +53,6 @@ namespace UnityEngine
         static Texture2D white, black;
 
         public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
-        public int mipmapCount { get; private set; } = 1;
         public bool isReadable => true;
 
         public Texture2D() : this(2, 2) { }
@@ -62,12 +61,11 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
             Resize(width, height);
         }
 
-        public static Texture2D whiteTexture => white ??= Filled("UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => black ??= Filled("UnityBlack", new Color32(0, 0, 0, 255));
+        public static Texture2D whiteTexture => white != null ? white : white = Filled("UnityWhite", new Color32(255, 255, 255, 255));
+        public static Texture2D blackTexture => black != null ? black : black = Filled("UnityBlack", new Color32(0, 0, 0, 255));
 
         static Texture2D Filled(string name, Color32 c)
         {
