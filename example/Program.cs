@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Logging;
 using TMPro;
@@ -22,6 +23,7 @@ namespace Example
     {
         const string Help = @"commands, one a line:
   frames N         step N frames (1/60 s each)
+  wait S           run frames at 60 a second, in real time, for S seconds (for two instances side by side)
   load <scene>     load a scene through the game (Main Menu, Level 1-1, uk_construct, Endless, ...)
   press <Key>      press a key for one frame (Input System names: Escape, Enter, F5, V, Tab, Mouse0..Mouse4)
   hold <Key>       hold a key down; release <Key> lets it go
@@ -29,7 +31,7 @@ namespace Example
   type <text>      type text
   ui               print the texts shown (active TMP/Text objects in hierarchy order, then IMGUI labels)
   log              print the log lines since the last log
-  quit             end
+  quit             end (also at the end of the input)
 press, hold, release, click and type run one frame after acting.
 options: --script <file> (commands from a file), --verbose (log lines as they happen; also env TORRARA_VERBOSE=1),
 other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
@@ -57,7 +59,11 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
             Start();
             IEnumerable<string> lines = commands.Count > 0 ? commands : ReadInput();
             foreach (var line in lines)
-                if (!Do(line.Trim())) break;
+            {
+                // What a host action sets off and nobody catches, Unity logs, as it does for a click's listeners.
+                try { if (!Do(line.Trim())) break; }
+                catch (Exception e) { Debug.LogException(e); }
+            }
             Quit();
             return 0;
         }
@@ -73,6 +79,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
         static void Start()
         {
             string name = Environment.GetEnvironmentVariable("STEAM_NAME");
+            if (string.IsNullOrEmpty(name)) name = Environment.GetEnvironmentVariable("STEAM_ID");
             string run = Path.Combine(Directory.GetCurrentDirectory(), "run", string.IsNullOrEmpty(name) ? "player" : name);
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BEPINEX_ROOT")))
                 Environment.SetEnvironmentVariable("BEPINEX_ROOT", run);
@@ -86,12 +93,12 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
             Console.SetOut(new UnityLog(false));
             Console.SetError(new UnityLog(true));
 
-            Steamworks.SteamClient.Init(1229490);
+            Steamworks.SteamClient.Init(1229490);   // the game's Steam app id
             SceneManager.Populate = Scenes.Populate;
             SceneManager.LoadScene("Main Menu");
 
             // BepInEx: the [BepInPlugin] class on a manager object that lives through scene loads.
-            var type = typeof(Torrara.Plugin).Assembly.GetTypes().First(t =>
+            var type = Assembly.Load(new AssemblyName("Torrara")).GetTypes().First(t =>
                 typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null);
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
@@ -139,12 +146,11 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
             }
         }
 
-        // -- the frame loop: Steam's callbacks, the input for this frame, then Unity's frame --
+        // -- the frame loop: Steam's callbacks, then Unity's frame (which moves the Input System on first) --
 
         static void Frame()
         {
             Steamworks.SteamClient.RunCallbacks();
-            InputSystem.HostNextFrame();
             EngineLoop.Step(1f / 60f);
         }
 
@@ -167,6 +173,17 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     if (!int.TryParse(arg, out int n) || n < 0) { output.WriteLine("frames: a count, e.g. frames 60"); break; }
                     Frames(n);
                     break;
+                case "wait":
+                    if (!double.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double secs) || secs < 0)
+                    { output.WriteLine("wait: seconds, e.g. wait 2.5"); break; }
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    for (int f = 1; clock.Elapsed.TotalSeconds < secs; f++)
+                    {
+                        Frame();
+                        double ahead = f / 60.0 - clock.Elapsed.TotalSeconds;
+                        if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+                    }
+                    break;
                 case "load":
                     if (arg.Length == 0) { output.WriteLine("load: a scene name"); break; }
                     SceneHelper.LoadScene(arg);
@@ -179,7 +196,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     else Frame();
                     break;
                 case "click":
-                    if (!ClickButton(arg)) GUI.Click(arg);
+                    if (!ClickButton(arg) && !ClickImgui(arg)) { output.WriteLine($"click: nothing labelled '{arg}'"); break; }
                     Frame();
                     break;
                 case "type":
@@ -195,8 +212,11 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                 case "quit":
                 case "exit":
                     return false;
-                default:
+                case "help":
                     output.WriteLine(Help);
+                    break;
+                default:
+                    output.WriteLine($"unknown '{cmd}': frames N, wait S, load <scene>, press/hold/release <Key>, click <label>, type <text>, ui, log, quit (help: more)");
                     break;
             }
             return true;
@@ -231,16 +251,42 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
             return false;
         }
 
+        // An IMGUI button drawn last frame with that label is clicked when it is drawn next.
+        static bool ClickImgui(string label)
+        {
+            var drawn = GUI.Drawn.FirstOrDefault(d => string.Equals(Plain(d).Trim(), label, StringComparison.OrdinalIgnoreCase));
+            if (drawn == null) return false;
+            GUI.Click(drawn);
+            return true;
+        }
+
         static IEnumerable<string> Labels(GameObject go)
         {
-            foreach (var t in go.GetComponentsInChildren<TMP_Text>()) if (t.enabled) yield return t.text ?? "";
-            foreach (var t in go.GetComponentsInChildren<Text>()) if (t.enabled) yield return t.text ?? "";
+            foreach (var t in go.GetComponentsInChildren<TMP_Text>()) if (t.enabled) yield return Plain(t.text);
+            foreach (var t in go.GetComponentsInChildren<Text>()) if (t.enabled) yield return Plain(t.text);
+        }
+
+        // A label without its rich-text tags.
+        static string Plain(string text) => Regex.Replace(text ?? "", "<[^<>]*>", "");
+
+        // Shown: no disabled canvas or see-through canvas group above it.
+        static bool Shown(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var canvas = t.GetComponent<Canvas>();
+                if (canvas != null && !canvas.enabled) return false;
+                var group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && group.alpha <= 0f) return false;
+            }
+            return true;
         }
 
         static void PrintUi()
         {
             foreach (var go in EngineLoop.AllObjects)
             {
+                if (!Shown(go)) continue;
                 foreach (var c in go.GetComponents<Component>())
                 {
                     string text = c is TMP_Text t && t.enabled ? t.text : c is Text u && u.enabled ? u.text : null;
@@ -256,6 +302,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
         {
             List<string> lines;
             lock (logLines) { lines = logLines.Skip(logShown).ToList(); logShown = logLines.Count; }
+            if (verbose) return;   // printed as they came
             foreach (var l in lines) output.WriteLine(l);
         }
     }

@@ -51,7 +51,7 @@ namespace Example
             var player = Go("Player", null, typeof(Rigidbody), typeof(CapsuleCollider), typeof(AudioSource));
             player.tag = "Player";
             roots.Add(player);
-            var cam = Go("Main Camera", player.transform, typeof(Camera), typeof(AudioListener));
+            var cam = Go("Main Camera", player.transform, typeof(Camera));
             cam.tag = "MainCamera";
             cam.transform.localPosition = new Vector3(0, 1f, 0);
             cam.AddComponent<CameraController>();
@@ -156,8 +156,6 @@ namespace Example
             go.SetActive(false);
             Rect(go).sizeDelta = new Vector2(1920, 1080);
             go.AddComponent<Canvas>();
-            go.AddComponent<CanvasScaler>();
-            go.AddComponent<GraphicRaycaster>();
             return go;
         }
 
