@@ -3,6 +3,7 @@
 // actions, one a line, from the arguments, a script (--script file) or standard input.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -28,6 +29,8 @@ namespace Example
   press <Key>      press a key for one frame (Input System names: Escape, Enter, F5, V, Tab, Mouse0..Mouse4)
   hold <Key>       hold a key down; release <Key> lets it go
   click <label>    click the active button with that label (uGUI), else an IMGUI button of that label
+  holdclick S <label>  hold the pointer down on the button with that label for S seconds, then let go
+  more <label>     click the unlabelled button (the ... menu) in the row that shows that label, e.g. a player's name
   type <text>      type text
   ui               print the texts shown (active TMP/Text objects in hierarchy order, then IMGUI labels)
   log              print the log lines since the last log
@@ -199,6 +202,20 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     if (!ClickButton(arg) && !ClickImgui(arg)) { output.WriteLine($"click: nothing labelled '{arg}'"); break; }
                     Frame();
                     break;
+                case "holdclick":
+                    var held = arg.Split(' ', 2);
+                    float seconds = 0f;
+                    var target = held.Length == 2 && float.TryParse(held[0], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)
+                        ? Clickable(held[1]) : null;
+                    if (target == null || !EventSystem.HostPress(target, true)) { output.WriteLine($"holdclick: nothing labelled '{arg}'"); break; }
+                    for (int i = 0; i < Mathf.CeilToInt(seconds * 60f); i++) Frame();
+                    EventSystem.HostPress(target, false);
+                    Frame();
+                    break;
+                case "more":
+                    if (!ClickMore(arg)) { output.WriteLine($"more: no menu beside '{arg}'"); break; }
+                    Frame();
+                    break;
                 case "type":
                     InputSystem.HostType(arg);
                     Frame();
@@ -241,12 +258,34 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
         // is the given text (case aside).
         static bool ClickButton(string label)
         {
+            var go = Clickable(label);
+            return go != null && EventSystem.HostClick(go);
+        }
+
+        // The first active, reachable object with a click handler and that label.
+        static GameObject Clickable(string label)
+        {
             foreach (var go in EngineLoop.AllObjects)
             {
                 if (!go.GetComponents<Component>().Any(c => c is IPointerClickHandler && (c is not Behaviour b || b.isActiveAndEnabled)))
                     continue;
                 if (!Labels(go).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase))) continue;
-                if (EventSystem.HostClick(go)) return true;
+                if (EventSystem.Reachable(go)) return go;
+            }
+            return null;
+        }
+
+        // The row showing the label: the nearest parent of that text holding a clickable without a label.
+        static bool ClickMore(string label)
+        {
+            foreach (var go in EngineLoop.AllObjects)
+            {
+                var text = go.GetComponent<TMP_Text>();
+                if (text == null || !text.enabled || !string.Equals(Plain(text.text).Trim(), label, StringComparison.OrdinalIgnoreCase)) continue;
+                for (var row = go.transform.parent; row != null; row = row.parent)
+                    foreach (var c in row.GetComponentsInChildren<Component>())
+                        if (c is IPointerClickHandler && !Labels(c.gameObject).Any(l => l.Trim().Length > 0) && EventSystem.HostClick(c.gameObject))
+                            return true;
             }
             return false;
         }

@@ -84,6 +84,16 @@ namespace UnityEngine.EventSystems
             return true;
         }
 
+        // Host side: the left button pressed on target (enter, down), or let go there (up, exit), for a held press.
+        public static bool HostPress(GameObject target, bool down)
+        {
+            if (!Reachable(target)) return false;
+            var e = new PointerEventData(current) { button = PointerEventData.InputButton.Left, position = Center(target) };
+            if (down) { Send<IPointerEnterHandler>(target, h => h.OnPointerEnter(e)); Send<IPointerDownHandler>(target, h => h.OnPointerDown(e)); }
+            else { Send<IPointerUpHandler>(target, h => h.OnPointerUp(e)); Send<IPointerExitHandler>(target, h => h.OnPointerExit(e)); }
+            return true;
+        }
+
         // A pointer reaches an active object unless a canvas group on the way up blocks raycasts.
         public static bool Reachable(GameObject target)
         {

@@ -13,6 +13,9 @@ namespace Torrara.Tests
     {
         private static Plugin plugin;
 
+        /// <summary>The folder the Steam stand-in shares with other instances.</summary>
+        public static string SteamFolder { get; private set; }
+
         public static Plugin Plugin
         {
             get
@@ -22,6 +25,11 @@ namespace Torrara.Tests
                 Directory.CreateDirectory(root);
                 Environment.SetEnvironmentVariable("BEPINEX_ROOT", root);
                 Environment.SetEnvironmentVariable("UNITY_DATA_DIR", Path.Combine(root, "Game_Data"));
+                SteamFolder = Path.Combine(root, "steam");
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", SteamFolder);
+                Environment.SetEnvironmentVariable("STEAM_ID", "76561190000000011");
+                Environment.SetEnvironmentVariable("STEAM_NAME", "Tester");
+                Steamworks.SteamClient.Init(1229490);
                 var go = new GameObject("BepInEx_Manager");
                 plugin = go.AddComponent<Plugin>();
                 return plugin;
