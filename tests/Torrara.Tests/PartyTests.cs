@@ -41,7 +41,7 @@ namespace Torrara.Tests
         }
 
         [Fact]
-        public void A_party_made_here_is_found_by_its_code_and_joined_by_another_player()
+        public async System.Threading.Tasks.Task A_party_made_here_is_found_by_its_code_and_joined_by_another_player()
         {
             _ = Started.Plugin;
             ServerList.CreateParty();
@@ -56,8 +56,9 @@ namespace Torrara.Tests
                 Assert.True(SteamNet.IAmOwner);
                 var shown = other.StandardOutput.ReadToEndAsync();
                 Assert.True(Until(() => other.HasExited, 30f), "Bob never finished");
-                Assert.Contains("In Tester's party", shown.Result);
-                Assert.Contains("-- SQUAD 2/", shown.Result);
+                string text = await shown;
+                Assert.Contains("In Tester's party", text);
+                Assert.Contains("-- SQUAD 2/", text);
             }
             finally
             {
