@@ -15,7 +15,7 @@ using UnityEngine.UI;
 
 namespace Example
 {
-    internal static class Scenes
+    public static class Scenes
     {
         public static void Populate(Scene scene)
         {

@@ -30,16 +30,27 @@ namespace Torrara.Tests
                 Environment.SetEnvironmentVariable("STEAM_ID", "76561190000000011");
                 Environment.SetEnvironmentVariable("STEAM_NAME", "Tester");
                 Steamworks.SteamClient.Init(1229490);
+                UnityEngine.SceneManagement.SceneManager.Populate = Example.Scenes.Populate;
+                UnityEngine.SceneManagement.SceneManager.LoadScene("Main Menu");
                 var go = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(go);
                 plugin = go.AddComponent<Plugin>();
                 return plugin;
             }
         }
 
-        /// <summary>Steps the frame loop, as the host does.</summary>
+        /// <summary>Steps the frame loop, as the host does: Steam's callbacks, then Unity's frame.</summary>
         public static void Frames(int n)
         {
-            for (int i = 0; i < n; i++) EngineLoop.Step(1f / 60f);
+            for (int i = 0; i < n; i++) { Steamworks.SteamClient.RunCallbacks(); EngineLoop.Step(1f / 60f); }
+        }
+
+        /// <summary>Loads a scene through the game, as the host's `load` does, and runs it a little.</summary>
+        public static void Load(string scene)
+        {
+            _ = Plugin;
+            SceneHelper.LoadScene(scene);
+            Frames(30);
         }
     }
 }
