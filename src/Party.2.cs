@@ -357,8 +357,7 @@ namespace Torrara
 			c.Bar.rectTransform.sizeDelta = new Vector2(4f, rowH);
 
 			// Their rank badge at the right, with its tier bar underneath
-			int bestRank = -1;
-			float tierFill = 0f;
+			int bestRank = Score.MeterOf(m.Id, out int rank, out float tierFill) ? rank : -1;
 			Sprite badgeArt = p.Fresh && bestRank >= 0 ? Score.RankSprite(bestRank) : null;
 			c.Rank.gameObject.SetActive(badgeArt != null);
 			c.RankBack.gameObject.SetActive(badgeArt != null);
