@@ -65,7 +65,7 @@ namespace Example
 
             var canvas = Canvas("Canvas");
             roots.Add(canvas);
-            Go("Style", canvas.transform, typeof(StyleHUD));
+            Style(canvas.transform);
             var options = OptionsMenu(canvas.transform);
             var pause = PauseMenu(canvas.transform, options);
 
@@ -74,6 +74,23 @@ namespace Example
             game.GetComponent<StatsManager>().endlessMode = nm.endlessMode;
             game.AddComponent<OptionsManager>().pauseMenu = pause;
             if (name == "Endless") roots.Add(Go("Everything", null, typeof(EndlessGrid)));
+        }
+
+        // The style meter: its rank picture, its meter and its ranks D to U, with blank art.
+        static void Style(Transform canvas)
+        {
+            var style = Go("Style", canvas, typeof(StyleHUD)).GetComponent<StyleHUD>();
+            var meter = Go("StyleHud", style.transform);
+            style.rankImage = Go("Rank", meter.transform, typeof(Image)).GetComponent<Image>();
+            var slider = Go("Meter", meter.transform, typeof(Slider)).GetComponent<Slider>();
+            typeof(StyleHUD).GetField("styleHud", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(style, meter);
+            typeof(StyleHUD).GetField("styleSlider", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(style, slider);
+            for (int i = 0; i < 8; i++)
+            {
+                var art = new Texture2D(100, 80);
+                style.ranks.Add(new StyleRank { sprite = Sprite.Create(art, new Rect(0, 0, 100, 80), new Vector2(0.5f, 0.5f)) });
+            }
+            style.rankImage.sprite = style.currentRank.sprite;
         }
 
         // V1's third-person body as PlayerAnimations knows it: chest, head, arms (the right one holds

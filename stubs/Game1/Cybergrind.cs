@@ -53,12 +53,13 @@ public class EndlessGrid : MonoSingleton<EndlessGrid>
     internal ArenaPattern currentPattern;
     bool started;
 
+    void Start() => CurrentPatternPool = (ArenaPattern[])patterns.Clone();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTriggerEnter(Collider other)
     {
         if (started || other == null || !other.CompareTag("Player")) return;
         started = true;
-        CurrentPatternPool = (ArenaPattern[])patterns.Clone();
         ShuffleDecks();
         NextWave();
     }
