@@ -103,14 +103,18 @@ namespace Example
             var head = Go("Head", chest.transform);
             head.transform.localPosition = new Vector3(0, 1.6f, 0);
             var right = Go("RightArm", chest.transform);
-            Go("RightHand", right.transform);
+            var hand = Go("RightHand", right.transform);
             var leftArm = Go("LeftArm", chest.transform);
+            // the five guns in the hand, drawn one at a time
+            var weapons = new GameObject[5];
+            string[] guns = { "Revolver", "Shotgun", "Nailgun", "Railcannon", "Rocket Launcher" };
+            for (int i = 0; i < guns.Length; i++) { weapons[i] = Go(guns[i], hand.transform); weapons[i].SetActive(false); }
             var a = body.AddComponent<PlayerAnimations>();
             Set(a, "chest", chest.transform);
             Set(a, "head", head.transform);
             Set(a, "rightArm", right.transform);
             Set(a, "leftArm", leftArm.transform);
-            Set(a, "weapons", new GameObject[0]);
+            Set(a, "weapons", weapons);
             Set(a, "altweapons", new GameObject[0]);
         }
 
