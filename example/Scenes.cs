@@ -26,7 +26,7 @@ namespace Example
             foreach (var r in roots) r.SetActive(true);
         }
 
-        // -- the main menu: PLAY, OPTIONS, CREDITS and the social links on the left, the options menu --
+        // -- the main menu: PLAY, OPTIONS, CREDITS and the social links on the left, the options menu, the game's options manager --
 
         static void MainMenu(List<GameObject> roots)
         {
@@ -42,9 +42,12 @@ namespace Example
             var discord = Button(panel.transform, "Discord", "DISCORD", 0, () => { });
             discord.AddComponent<WebButton>().url = "https://discord.com";
             Rect(discord).sizeDelta = new Vector2(120, 40);
+            var game = Go("GameController", null);
+            game.AddComponent<OptionsManager>().mainMenu = true;
+            roots.Add(game);
         }
 
-        // -- a level: the player with its camera, arms and third-person body, the HUD, the pause menu --
+        // -- a level: the player with its camera, arms and third-person body, the HUD, the pause menu, the picture's post-processing --
 
         static void Level(string name, List<GameObject> roots)
         {
@@ -73,6 +76,10 @@ namespace Example
             roots.Add(game);
             game.GetComponent<StatsManager>().endlessMode = nm.endlessMode;
             game.AddComponent<OptionsManager>().pauseMenu = pause;
+            var post = game.AddComponent<PostProcessV2_Handler>();
+            post.mainCam = cam.GetComponent<Camera>();
+            post.mainTex = new RenderTexture(1920, 1080, 0);
+            post.depthBuffer = new RenderTexture(1920, 1080, 24);
             if (name == "Endless") roots.Add(Go("Everything", null, typeof(EndlessGrid)));
         }
 
