@@ -1,26 +1,14 @@
-using System.IO;
 using Xunit;
 
 namespace Torrara.Tests
 {
     public class MessageTests
     {
-        /// <summary>A frame as SteamNet hands it on: the sender's id, then type, route and data.</summary>
-        private static byte[] Frame(int from, byte type, byte route, System.Action<BinaryWriter> write)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(type); w.Write(route);
-            write(w);
-            w.Flush();
-            return ms.ToArray();
-        }
-
         [Fact]
         public void A_chat_line_from_another_player_reaches_the_chat_through_the_router()
         {
             _ = Started.Plugin;
-            KillNet.Deliver(Frame(4242, PartyChat.ChatMessage, KillNet.ToEveryone, w => w.Write("hello from far away")));
+            Started.Hear(4242, PartyChat.ChatMessage, KillNet.ToEveryone, w => w.Write("hello from far away"));
             KillNet.Receive(Host.Dispatch);
             Assert.Contains(PartyChat.Lines, l => l.Text.Contains("hello from far away"));
         }

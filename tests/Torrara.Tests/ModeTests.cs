@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using HarmonyLib;
 using TMPro;
@@ -11,17 +10,6 @@ namespace Torrara.Tests
 {
     public class ModeTests
     {
-        /// <summary>Another player's message, as SteamNet hands it on: sender, type, route, then the data.</summary>
-        private static void Hear(int from, byte type, Action<BinaryWriter> write, byte route = KillNet.ToEveryone)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(type); w.Write(route);
-            write(w);
-            w.Flush();
-            KillNet.Deliver(ms.ToArray());
-        }
-
         /// <summary>The owner's roster and room (SteamNet.SendParty/SendRooms) naming this player and another,
         /// heard before each frame: the owner's own roster, sent every 2 s, would otherwise leave the other out.</summary>
         private static void With(int other, int frames, Action each = null, bool otherHosts = false)
@@ -29,12 +17,12 @@ namespace Torrara.Tests
             for (int i = 0; i < frames || Party.Members.Count < 2; i++)
             {
                 string scene = SceneHelper.CurrentScene ?? "";
-                Hear(-1, Party.PartyMessage, w =>
+                Started.Hear(-1, Party.PartyMessage, KillNet.ToRoom, w =>
                 {
                     w.Write(2);
                     foreach (var (id, name, flags) in new[] { (Room.MyId, "Tester", otherHosts ? 0 : 3), (other, "Bob", otherHosts ? 2 : 0) })
                     { w.Write(id); w.Write(0L); w.Write(0L); w.Write(name); w.Write(scene); w.Write((byte)flags); }
-                }, KillNet.ToRoom);
+                });
                 Rooms(Room.MyId, other);
                 each?.Invoke();
                 Started.Frames(1);
@@ -42,13 +30,13 @@ namespace Torrara.Tests
         }
 
         /// <summary>The owner's room list for this player (SteamNet.SendRooms): who is in the level with it.</summary>
-        private static void Rooms(params int[] here) => Hear(-1, KillNet.Room, w =>
+        private static void Rooms(params int[] here) => Started.Hear(-1, KillNet.Room, KillNet.ToRoom, w =>
         {
             w.Write(Room.MyId); w.Write(Room.MyId); w.Write(here.Length);
             foreach (int id in here) { w.Write(id); w.Write(0L); w.Write(0L); }
             w.Write((byte)(Plugin.PvP.Value ? 1 : 0)); w.Write(Mathf.Clamp(Plugin.PvpDamage.Value, .1f, 3f));
             w.Write((byte)0); w.Write((byte)(Plugin.PlayerCollision.Value ? 1 : 0));
-        }, KillNet.ToRoom);
+        });
 
         /// <summary>Runs the body as the owner of a party just made, then leaves it as it was.</summary>
         private static void InParty(Action body)
@@ -78,14 +66,14 @@ namespace Torrara.Tests
             return root == null ? "" : string.Join(" | ", root.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled).Select(t => t.text));
         }
 
-        private static void Run(int from, string scene, bool done, float seconds) => Hear(from, Versus.Message, w =>
+        private static void Run(int from, string scene, bool done, float seconds) => Started.Hear(from, Versus.Message, 4, w =>
         {
             w.Write(scene); w.Write(Versus.LayerOf(scene)); w.Write((byte)(done ? 1 : 0)); w.Write(seconds);
             w.Write((sbyte)(done ? 9 : -1)); w.Write(1000); w.Write((short)5); w.Write((byte)0); w.Write(0f); w.Write((short)0); w.Write(0);
-        }, 4);
+        });
 
         private static void Status(int from, byte state, int hp, byte flags, string scene, float seconds = 0f, string rank = "")
-            => Hear(from, Profiles.StatusMessage, w =>
+            => Started.Hear(from, Profiles.StatusMessage, KillNet.ToEveryone, w =>
             { w.Write(state); w.Write((short)hp); w.Write(flags); w.Write(scene); w.Write(seconds); w.Write(rank); w.Write((sbyte)2); });
 
         private static void Versus_(bool on, Action body)
@@ -131,7 +119,7 @@ namespace Torrara.Tests
                 Started.Load("Endless");
                 With(bob, 5, () => { Run(bob, "Endless", false, 10f); Status(bob, Profiles.StatePlaying, 100, 0, "Endless"); });
                 Assert.DoesNotContain(PartyChat.Lines, l => l.Text.Contains("the last one standing!"));
-                Hear(bob, Score.Message, w => { w.Write("Endless"); w.Write((short)3); w.Write((byte)1); w.Write((byte)0); w.Write(900); w.Write((sbyte)2); w.Write((sbyte)1); w.Write((byte)0); w.Write((short)4); });
+                Started.Hear(bob, Score.Message, KillNet.ToEveryone, w => { w.Write("Endless"); w.Write((short)3); w.Write((byte)1); w.Write((byte)0); w.Write(900); w.Write((sbyte)2); w.Write((sbyte)1); w.Write((byte)0); w.Write((short)4); });
                 With(bob, 20, () => { Run(bob, "Endless", false, 10f); Status(bob, Profiles.StateDead, 0, 0, "Endless"); });
                 Assert.Contains(PartyChat.Lines, l => l.Text.Contains("is out, on wave 4."));
                 Assert.Contains(PartyChat.Lines, l => l.Text.Contains("You win - the last one standing!"));
@@ -146,7 +134,7 @@ namespace Torrara.Tests
             Started.Load("Level 1-1");
             try
             {
-                Hear(bob, Score.Message, w => { w.Write("Level 1-1"); w.Write((short)12); w.Write((byte)1); w.Write((byte)0); w.Write(3456); w.Write((sbyte)4); w.Write((sbyte)2); w.Write((byte)128); w.Write((short)0); });
+                Started.Hear(bob, Score.Message, KillNet.ToEveryone, w => { w.Write("Level 1-1"); w.Write((short)12); w.Write((byte)1); w.Write((byte)0); w.Write(3456); w.Write((sbyte)4); w.Write((sbyte)2); w.Write((byte)128); w.Write((short)0); });
                 InputSystem.HostHold(Key.Tab, true);
                 Started.Frames(2);
                 string board = Shown("Torrara scoreboard");
@@ -167,7 +155,7 @@ namespace Torrara.Tests
                 Started.Load("Level 1-1");
                 var ranks = MonoSingleton<StyleHUD>.Instance.ranks;
                 for (int i = 0; i < 8; i++) ranks.Add(new StyleRank { sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero) });
-                Hear(bob, Score.Message, w => { w.Write("Level 1-1"); w.Write((short)1); w.Write((byte)0); w.Write((byte)0); w.Write(500); w.Write((sbyte)2); w.Write((sbyte)2); w.Write((byte)128); w.Write((short)0); });
+                Started.Hear(bob, Score.Message, KillNet.ToEveryone, w => { w.Write("Level 1-1"); w.Write((short)1); w.Write((byte)0); w.Write((byte)0); w.Write(500); w.Write((sbyte)2); w.Write((sbyte)2); w.Write((byte)128); w.Write((short)0); });
                 With(bob, 3, () => Status(bob, Profiles.StatePlaying, 55, Profiles.FlagCheckpoint, "Level 1-1"));
                 string hud = Shown("Torrara party HUD");
                 Assert.Contains("Bob", hud);
@@ -203,7 +191,7 @@ namespace Torrara.Tests
             try
             {
                 Assert.True(PartyStyle.Active);
-                Hear(bob, PartyStyle.PointsMessage, w => { w.Write(3000); w.Write("+ BIG KILL"); }, KillNet.ToRoom);
+                Started.Hear(bob, PartyStyle.PointsMessage, KillNet.ToRoom, w => { w.Write(3000); w.Write("+ BIG KILL"); });
                 Started.Frames(1);
                 Assert.True(PartyStyle.Combo);
                 Assert.True(PartyStyle.Rank >= 1);
@@ -224,14 +212,14 @@ namespace Torrara.Tests
             Started.Load("Level 1-1");
             try
             {
-                Hear(5107, PartyStyle.PointsMessage, w => { w.Write(10000000); w.Write(""); }, KillNet.ToRoom);
+                Started.Hear(5107, PartyStyle.PointsMessage, KillNet.ToRoom, w => { w.Write(10000000); w.Write(""); });
                 Started.Frames(1);
                 Assert.Equal(PartyStyle.Ranks.Length - 1, PartyStyle.Rank);
                 Assert.Equal(1f, PartyStyle.Fill, 2);
-                Hear(5107, PartyStyle.StateMessage, w => { w.Write("Level 1-1"); w.Write((byte)0); w.Write(0f); w.Write(false); }, KillNet.ToRoom);
+                Started.Hear(5107, PartyStyle.StateMessage, KillNet.ToRoom, w => { w.Write("Level 1-1"); w.Write((byte)0); w.Write(0f); w.Write(false); });
                 Started.Frames(1);
                 Assert.True(PartyStyle.Combo);
-                Hear(5107, PartyStyle.PointsMessage, w => { w.Write(-100000000); w.Write(""); }, KillNet.ToRoom);
+                Started.Hear(5107, PartyStyle.PointsMessage, KillNet.ToRoom, w => { w.Write(-100000000); w.Write(""); });
                 Started.Frames(2);
                 Assert.Equal(PartyStyle.Ranks.Length - 2, PartyStyle.Rank);
                 Assert.InRange(PartyStyle.Fill, 0.7f, 0.75f);
@@ -245,7 +233,7 @@ namespace Torrara.Tests
             Started.Load("Level 1-1");
             try
             {
-                Hear(5108, Pings.Message, w => { w.Write(0f); w.Write(1f); w.Write(30f); w.Write(0u); }, KillNet.ToRoom);
+                Started.Hear(5108, Pings.Message, KillNet.ToRoom, w => { w.Write(0f); w.Write(1f); w.Write(30f); w.Write(0u); });
                 Started.Frames(1);
                 Assert.Equal("<size=15>player 5108\n</size>30M", Shown("Torrara pings"));
             }
@@ -267,14 +255,14 @@ namespace Torrara.Tests
                 Started.Frames(1);
                 Assert.Equal("<size=15></size>60M", Shown("Torrara pings"));
                 Plugin.Pings.Value = false;
-                Hear(5109, Pings.Message, w => { w.Write(0f); w.Write(1f); w.Write(30f); w.Write(0u); }, KillNet.ToRoom);
+                Started.Hear(5109, Pings.Message, KillNet.ToRoom, w => { w.Write(0f); w.Write(1f); w.Write(30f); w.Write(0u); });
                 Started.Frames(1);
                 Assert.DoesNotContain("player 5109", Shown("Torrara pings"));
             }
             finally { Plugin.Pings.Value = was; Started.Load("Main Menu"); }
         }
 
-        private static void Voice_(int from) => Hear(from, Voice.VoiceMessage, w =>
+        private static void Voice_(int from) => Started.Hear(from, Voice.VoiceMessage, KillNet.ToEveryone, w =>
         {
             var pcm = new byte[1920];
             for (int i = 1; i < pcm.Length; i += 2) pcm[i] = 0x40;   // samples of 0.5
@@ -340,7 +328,7 @@ namespace Torrara.Tests
             });
         }
 
-        private static void Round(int from, params object[] fields) => Hear(from, MinosMode.RoundMessage, w =>
+        private static void Round(int from, params object[] fields) => Started.Hear(from, MinosMode.RoundMessage, KillNet.ToEveryone, w =>
         {
             foreach (var f in fields)
                 switch (f) { case byte b: w.Write(b); break; case int i: w.Write(i); break; case bool x: w.Write(x); break; }

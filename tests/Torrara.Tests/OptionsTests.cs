@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -13,18 +12,13 @@ namespace Torrara.Tests
         private static int Logged(string text) => BepInEx.Logging.Logger.Lines.Count(l => l.Contains(text));
 
         /// <summary>Another player's position, written as RemotePlayers sends it, handed to the router.</summary>
-        private static void StateFrom(int from)
+        private static void StateFrom(int from) => Started.Hear(from, KillNet.PlayerState, KillNet.ToRoom, w =>
         {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(KillNet.PlayerState); w.Write(KillNet.ToRoom);
             foreach (float f in new[] { 1f, 0f, 2f, 0f, 0f, 0f, 90f }) w.Write(f);
             w.Write((byte)0);
             foreach (float f in new[] { 0f, 0f, 1f }) w.Write(f);
             w.Write((byte)0); w.Write(false); w.Write("");
-            w.Flush();
-            KillNet.Deliver(ms.ToArray());
-        }
+        });
 
         /// <summary>A key pressed, with the frame after it so the same key can be pressed again.</summary>
         private static void Tap(Key key) { Hands.Press(key); Started.Frames(1); }
@@ -183,7 +177,7 @@ namespace Torrara.Tests
             {
                 Started.Load("Main Menu");
                 ReplayTests.PartyOf((4242, "Alice"), (Room.MyId, "Tester"));
-                ReplayTests.Deliver(4242, PartyWake.WakeMessage, KillNet.ToEveryone, w => { w.Write((byte)0); w.Write("Level 1-1"); });
+                Started.Hear(4242, PartyWake.WakeMessage, KillNet.ToEveryone, w => { w.Write((byte)0); w.Write("Level 1-1"); });
                 Started.Frames(1);
                 Assert.True(PartyWake.Active);
                 for (int i = 0; i < 240 && !LoadingScreen.Up; i++) Started.Frames(1);

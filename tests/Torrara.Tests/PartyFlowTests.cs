@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -47,51 +46,8 @@ namespace Torrara.Tests
             Started.Frames(1);
         }
 
-        /// <summary>Runs this instance's frames in real time until the condition holds (as PartyTests does).</summary>
-        private static bool Until(Func<bool> done, float seconds)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                Started.Frames(1);
-                if (done()) return true;
-                System.Threading.Thread.Sleep(15);
-            }
-            return false;
-        }
-
-        /// <summary>Another player: the example program taking the given host actions (as PartyTests does).</summary>
-        private static System.Diagnostics.Process Other(string name, string id, params string[] actions)
-        {
-            string dir = Path.Combine(Path.GetDirectoryName(Started.SteamFolder), name);
-            Directory.CreateDirectory(dir);
-            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardInput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-            foreach (string a in actions) start.ArgumentList.Add(a);
-            start.Environment["STEAM_ID"] = id;
-            start.Environment["STEAM_NAME"] = name;
-            start.Environment["STEAM_STANDIN_DIR"] = Started.SteamFolder;
-            start.Environment["BEPINEX_ROOT"] = Path.Combine(dir, "game");
-            start.Environment["UNITY_DATA_DIR"] = Path.Combine(dir, "game", "Game_Data");
-            var p = System.Diagnostics.Process.Start(start);
-            p.StandardInput.Close();
-            return p;
-        }
-
-        /// <summary>Another player's message as SteamNet hands it on, then the frame that routes it.</summary>
-        private static void Hear(int from, byte type, byte route, Action<BinaryWriter> write)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(type); w.Write(route);
-            write(w);
-            w.Flush();
-            KillNet.Deliver(ms.ToArray());
-            Started.Frames(1);
-        }
-
         /// <summary>The roster as the party's owner sends it: id, uuid, name, scene, flags (3 the host).</summary>
-        private static void Roster(params (int Id, string Name, bool Host)[] who) => Hear(-1, Party.PartyMessage, 0, w =>
+        private static void Roster(params (int Id, string Name, bool Host)[] who) => Started.HearThenFrame(-1, Party.PartyMessage, 0, w =>
         {
             w.Write(who.Length);
             foreach (var m in who) { w.Write(m.Id); w.Write(0L); w.Write(0L); w.Write(m.Name); w.Write(""); w.Write((byte)(m.Host ? 3 : 0)); }
@@ -99,7 +55,7 @@ namespace Torrara.Tests
 
         /// <summary>The room as the party's owner sends it: me, the authority, everyone in it, PvP, damage, Minecraft, collision.</summary>
         private static void Rooms(int me, int authority, IEnumerable<int> here, bool pvp, float damage, bool mc, bool bump)
-            => Hear(-1, KillNet.Room, 0, w =>
+            => Started.HearThenFrame(-1, KillNet.Room, 0, w =>
             {
                 w.Write(me); w.Write(authority); w.Write(here.Count());
                 foreach (int id in here) { w.Write(id); w.Write(0L); w.Write(0L); }
@@ -151,36 +107,36 @@ namespace Torrara.Tests
             {
                 ulong lobby = ServerList.Party.Value.Id.Value;
                 string[] join = { "frames 60", "click PARTY", "click JOIN BY CODE", "type " + ServerList.Code, "press Enter" };
-                var bea = Other("Bea", "76561190000000021", join.Append("wait 8").ToArray());
-                var cal = Other("Cal", "76561190000000022", join.Append("wait 30").ToArray());
+                var bea = Started.Other("Bea", "76561190000000021", join.Append("wait 8").ToArray());
+                var cal = Started.Other("Cal", "76561190000000022", join.Append("wait 30").ToArray());
                 try
                 {
-                    Assert.True(Until(() => Party.Members.Count == 3, 40f), "they never joined");
+                    Assert.True(Started.Until(() => Party.Members.Count == 3, 40f), "they never joined");
                     Started.Frames(20);                             // the squad shows them
                     Plugin.EnemyHealthPerPlayer.Value = 1f;         // a rule changed: the party hears it at once
                     More("Cal");
                     Click("KICK");
-                    Assert.True(Until(() => ServerList.Party.Value.MemberCount == 2 && Party.Members.Count == 2, 10f), "Cal is still in");
+                    Assert.True(Started.Until(() => ServerList.Party.Value.MemberCount == 2 && Party.Members.Count == 2, 10f), "Cal is still in");
                     More("Bea");
                     Click("MAKE HOST");
-                    Assert.True(Until(() => !SteamNet.IAmOwner && Party.HostId() == SteamNet.IdOf(76561190000000021UL), 10f), "Bea isn't host");
+                    Assert.True(Started.Until(() => !SteamNet.IAmOwner && Party.HostId() == SteamNet.IdOf(76561190000000021UL), 10f), "Bea isn't host");
                     Assert.True(Said("Bea is the party host now."));
                     Plugin.EnemyHealthPerPlayer.Value = 0.5f;      // mine no more: the party's is the old host's
-                    Assert.True(Until(() => !PartyRules.Mine && PartyRules.EnemyHealth == 1f, 10f), "the rules weren't kept");
-                    Assert.True(Until(() => Clickable("LEAVE PARTY") != null, 5f));
+                    Assert.True(Started.Until(() => !PartyRules.Mine && PartyRules.EnemyHealth == 1f, 10f), "the rules weren't kept");
+                    Assert.True(Started.Until(() => Clickable("LEAVE PARTY") != null, 5f));
                     Click("LEAVE PARTY");
                     Assert.False(ServerList.InParty);
                     Assert.Equal(1, new Steamworks.Data.Lobby(lobby).MemberCount);
-                    Assert.True(Until(() => Clickable("REJOIN: TESTER'S LOBBY") != null, 5f));
+                    Assert.True(Started.Until(() => Clickable("REJOIN: TESTER'S LOBBY") != null, 5f));
                     Click("REJOIN: TESTER'S LOBBY");
                     float back = Time.unscaledTime;
-                    Assert.True(Until(() => ServerList.Party?.Id.Value == lobby && SteamNet.OwnerHeardAt > back, 10f), "not back in");
+                    Assert.True(Started.Until(() => ServerList.Party?.Id.Value == lobby && SteamNet.OwnerHeardAt > back, 10f), "not back in");
                 }
                 finally
                 {
                     ServerList.LeaveParty();
                     if (!cal.HasExited) cal.Kill(true);
-                    if (!Until(() => bea.HasExited, 20f)) bea.Kill(true);     // her party (with its code) closes as she quits
+                    if (!Started.Until(() => bea.HasExited, 20f)) bea.Kill(true);     // her party (with its code) closes as she quits
                 }
             }
         }
@@ -284,7 +240,7 @@ namespace Torrara.Tests
             using (new Session(hosting: false))
             {
                 Roster((Room.MyId, "Tester", false), (4301, "Alma", true));
-                Hear(4301, Party.GoingMessage, 0, w => w.Write("Level 2-1"));
+                Started.HearThenFrame(4301, Party.GoingMessage, 0, w => w.Write("Level 2-1"));
                 Started.Frames(30);
                 Assert.Equal("Level 2-1", SceneHelper.CurrentScene);
                 Assert.True(Said("Alma took the party to 2-1: MISSION 2-1"));
@@ -297,17 +253,17 @@ namespace Torrara.Tests
             using (new Session(hosting: false))
             {
                 Roster((Room.MyId, "Tester", false), (4311, "Bram", true), (4312, "Cleo", false));
-                Hear(4312, Party.GoingMessage, 0, w => w.Write("Level 2-2"));
+                Started.HearThenFrame(4312, Party.GoingMessage, 0, w => w.Write("Level 2-2"));
                 Started.Frames(30);
                 Assert.Equal("Main Menu", SceneHelper.CurrentScene);
                 Plugin.FollowHost.Value = false;
-                Hear(4311, Party.GoingMessage, 0, w => w.Write("Level 2-2"));
+                Started.HearThenFrame(4311, Party.GoingMessage, 0, w => w.Write("Level 2-2"));
                 Started.Frames(30);
                 Assert.Equal("Main Menu", SceneHelper.CurrentScene);
                 Assert.True(Said("Bram took the party to 2-2: MISSION 2-2 (you're not following"));
                 Plugin.FollowHost.Value = true;
                 Started.Load("Level 0-1");
-                Hear(4311, Party.GoingMessage, 0, w => w.Write("Level 2-2"));
+                Started.HearThenFrame(4311, Party.GoingMessage, 0, w => w.Write("Level 2-2"));
                 Started.Frames(30);
                 Assert.Equal("Level 0-1", SceneHelper.CurrentScene);
                 Assert.True(Said("Bram started 2-2: MISSION 2-2 (you're in a level of your own"));
@@ -336,13 +292,13 @@ namespace Torrara.Tests
             using (new Session(hosting: false))
             {
                 Roster((Room.MyId, "Tester", false), (4401, "Dora", true), (4402, "Emil", false));
-                Hear(4401, PartyWake.WakeMessage, Ch.Party, w => { w.Write((byte)0); w.Write("Level 1-2"); });
+                Started.HearThenFrame(4401, PartyWake.WakeMessage, Ch.Party, w => { w.Write((byte)0); w.Write("Level 1-2"); });
                 Assert.True(PartyWake.Active);
-                Hear(4402, PartyWake.WakeMessage, Ch.Party, w => w.Write((byte)2));
+                Started.HearThenFrame(4402, PartyWake.WakeMessage, Ch.Party, w => w.Write((byte)2));
                 Assert.True(PartyWake.Active);
-                Hear(4401, PartyWake.WakeMessage, Ch.Party, w => w.Write((byte)2));
+                Started.HearThenFrame(4401, PartyWake.WakeMessage, Ch.Party, w => w.Write((byte)2));
                 Assert.False(PartyWake.Active);
-                Hear(4401, PartyWake.WakeMessage, Ch.Party, w => { w.Write((byte)0); w.Write("Level 1-2"); });
+                Started.HearThenFrame(4401, PartyWake.WakeMessage, Ch.Party, w => { w.Write((byte)0); w.Write("Level 1-2"); });
                 Started.Frames(200);
                 Assert.Equal("Level 1-2", SceneHelper.CurrentScene);
             }
@@ -451,13 +407,13 @@ namespace Torrara.Tests
             {
                 Plugin.LevelVote.Value = true;
                 Roster((Room.MyId, "Tester", true), (4601, "Gus", false), (4602, "Hana", false));
-                Hear(4601, LevelVote.Message, 4, w => w.Write("Level 2-1"));
-                Hear(4602, LevelVote.Message, 4, w => w.Write("Level 1-3"));
-                Hear(4603, LevelVote.Message, 4, w => w.Write("Level 2-1"));     // not in the party
+                Started.HearThenFrame(4601, LevelVote.Message, 4, w => w.Write("Level 2-1"));
+                Started.HearThenFrame(4602, LevelVote.Message, 4, w => w.Write("Level 1-3"));
+                Started.HearThenFrame(4603, LevelVote.Message, 4, w => w.Write("Level 2-1"));     // not in the party
                 Assert.Equal("Level 1-3", LevelVote.Winner(out int count));
                 Assert.Equal(1, count);
-                Hear(4602, LevelVote.Message, 4, w => w.Write("Main Menu"));     // not a level: Hana's vote is gone
-                Hear(4601, LevelVote.Message, 4, w => w.Write(new string('L', 65)));   // past 64: dropped, Gus's stands
+                Started.HearThenFrame(4602, LevelVote.Message, 4, w => w.Write("Main Menu"));     // not a level: Hana's vote is gone
+                Started.HearThenFrame(4601, LevelVote.Message, 4, w => w.Write(new string('L', 65)));   // past 64: dropped, Gus's stands
                 Assert.Equal("Level 2-1", LevelVote.Winner(out _));
                 Assert.True(Said("Gus votes for 2-1: MISSION 2-1."));
             }

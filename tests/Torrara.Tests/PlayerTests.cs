@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -16,24 +14,11 @@ namespace Torrara.Tests
         // A remote state's flags, as RemotePlayers writes them: 1 ULTRAKILL mode, 2 on the ground, 8 dead.
         private const byte Playing = 1 | 2, Dead = 1 | 2 | 8;
 
-        /// <summary>Another player's frame, as SteamNet hands it on, then one frame of the plugin.</summary>
-        private static void Hear(int from, byte type, byte route, Action<BinaryWriter> write, int to = 0)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(type); w.Write(route);
-            if (route == KillNet.ToPlayer) w.Write(to);
-            write(w);
-            w.Flush();
-            KillNet.Deliver(ms.ToArray());
-            Started.Frames(1);
-        }
-
         private static void Write(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
 
         /// <summary>A player state (type 2) as RemotePlayers.Send writes it.</summary>
         private static void State(int from, Vector3 feet, byte flags, byte weapon = RemotePlayers.WeaponNone)
-            => Hear(from, KillNet.PlayerState, KillNet.ToRoom, w =>
+            => Started.HearThenFrame(from, KillNet.PlayerState, KillNet.ToRoom, w =>
             {
                 Write(w, feet); Write(w, Vector3.zero); w.Write(0f); w.Write(flags); Write(w, Vector3.forward);
                 w.Write(weapon); w.Write(false); w.Write(""); w.Write((sbyte)-1); w.Write(Time.unscaledTime);
@@ -41,7 +26,7 @@ namespace Torrara.Tests
 
         /// <summary>The owner's room message (type 100): who I am, who else is here, and the host's PvP and collision.</summary>
         private static void Room(int me, int authority, bool pvp, float damage, bool mc, bool bump, params int[] others)
-            => Hear(-1, KillNet.Room, KillNet.ToRoom, w =>
+            => Started.HearThenFrame(-1, KillNet.Room, KillNet.ToRoom, w =>
             {
                 w.Write(me); w.Write(authority);
                 var all = others.Prepend(me).ToArray();
@@ -90,7 +75,7 @@ namespace Torrara.Tests
             _ = Started.Plugin;
             try
             {
-                Hear(5001, Profiles.ProfileMessage, KillNet.ToEveryone, Profile(76561190000000099, "Zed", 3, "ABCD1234", 6));
+                Started.HearThenFrame(5001, Profiles.ProfileMessage, KillNet.ToEveryone, Profile(76561190000000099, "Zed", 3, "ABCD1234", 6));
                 Assert.Equal("Zed", Profiles.NameOf(5001));
                 var zed = Profiles.Of(5001);
                 Assert.Equal(Profiles.Colors[3].Item2, zed.Color);
@@ -107,12 +92,12 @@ namespace Torrara.Tests
             _ = Started.Plugin;
             try
             {
-                Hear(5002, Profiles.ProfileMessage, KillNet.ToEveryone, Profile(10, new string('n', 60), 42, new string('c', 17), 2));
+                Started.HearThenFrame(5002, Profiles.ProfileMessage, KillNet.ToEveryone, Profile(10, new string('n', 60), 42, new string('c', 17), 2));
                 var p = Profiles.Of(5002);
                 Assert.Equal(40, p.SteamName.Length);
                 Assert.Equal("", p.Code);
                 Assert.Equal(Profiles.Colors[10 % Profiles.Colors.Length].Item2, p.Color);   // no such swatch: from the Steam id
-                Hear(5002, Profiles.ProfileMessage, KillNet.ToEveryone, Profile(10, "Old", -1, null, null));
+                Started.HearThenFrame(5002, Profiles.ProfileMessage, KillNet.ToEveryone, Profile(10, "Old", -1, null, null));
                 Assert.Equal("Old", p.SteamName);
                 Assert.Equal(0, p.Hat);
             }
@@ -125,7 +110,7 @@ namespace Torrara.Tests
             _ = Started.Plugin;
             try
             {
-                Hear(5003, Profiles.StatusMessage, KillNet.ToEveryone, w =>
+                Started.HearThenFrame(5003, Profiles.StatusMessage, KillNet.ToEveryone, w =>
                 {
                     w.Write(Profiles.StateDone); w.Write((short)57); w.Write(Profiles.FlagRedSkull); w.Write("Level 1-1");
                     w.Write(83.5f); w.Write("S"); w.Write((sbyte)3);
@@ -166,7 +151,7 @@ namespace Torrara.Tests
             _ = Started.Plugin;
             try
             {
-                void Pong(float ago) => Hear(5004, Profiles.PongMessage, KillNet.ToPlayer,
+                void Pong(float ago) => Started.HearThenFrame(5004, Profiles.PongMessage, KillNet.ToPlayer,
                     w => w.Write(Time.unscaledTime + 1f / 60f - ago), Torrara.Room.MyId);
                 Pong(0.04f);
                 Assert.InRange(Profiles.Of(5004).Ping, 39f, 41f);
@@ -179,40 +164,19 @@ namespace Torrara.Tests
             finally { Profiles.Forget(); }
         }
 
-        /// <summary>Runs this instance's frames in real time until the condition holds.</summary>
-        private static bool Until(Func<bool> done, float seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                Started.Frames(1);
-                if (done()) return true;
-                Thread.Sleep(15);
-            }
-            return false;
-        }
-
         [Fact]
         public void A_player_who_joins_is_heard_with_their_name_status_and_ping()
         {
             _ = Started.Plugin;
             ServerList.CreateParty();
-            Assert.True(Until(() => ServerList.InParty && ServerList.Code.Length > 0, 10f), "no party made");
+            Assert.True(Started.Until(() => ServerList.InParty && ServerList.Code.Length > 0, 10f), "no party made");
             const string steam = "76561190000000013";
-            string dir = Path.Combine(Path.GetDirectoryName(Started.SteamFolder), "Carol");
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Directory.CreateDirectory(dir).FullName, RedirectStandardOutput = true };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "frames 60", "click PARTY",
-                "click JOIN BY CODE", "type " + ServerList.Code, "press Enter", "wait 5", "quit" }) start.ArgumentList.Add(a);
-            start.Environment["STEAM_ID"] = steam;
-            start.Environment["STEAM_NAME"] = "Carol";
-            start.Environment["STEAM_STANDIN_DIR"] = Started.SteamFolder;
-            start.Environment["BEPINEX_ROOT"] = Path.Combine(dir, "game");
-            start.Environment["UNITY_DATA_DIR"] = Path.Combine(dir, "game", "Game_Data");
-            var carol = Process.Start(start);
+            var carol = Started.Other("Carol", steam, "frames 60", "click PARTY", "click JOIN BY CODE", "type " + ServerList.Code,
+                "press Enter", "wait 5", "quit");
             int id = SteamNet.IdOf(ulong.Parse(steam));
             try
             {
-                Assert.True(Until(() => Profiles.Has(id) && Profiles.Of(id).Ping >= 0f, 40f), "no pong from Carol");
+                Assert.True(Started.Until(() => Profiles.Has(id) && Profiles.Of(id).Ping >= 0f, 40f), "no pong from Carol");
                 var p = Profiles.Of(id);
                 Assert.Equal("Carol", Profiles.NameOf(id));
                 Assert.Equal(ulong.Parse(steam), p.SteamId);
@@ -223,7 +187,7 @@ namespace Torrara.Tests
             finally
             {
                 // she leaves as she quits, so the party's code finds no one left in it
-                if (!Until(() => carol.HasExited, 20f)) carol.Kill(true);
+                if (!Started.Until(() => carol.HasExited, 20f)) carol.Kill(true);
                 ServerList.LeaveParty();
                 Profiles.Forget();
             }
@@ -316,7 +280,7 @@ namespace Torrara.Tests
             => UnityEngine.Object.FindObjectsOfType<LineRenderer>().Where(l => l.name == "Torrara other player's shot").ToList();
 
         private static void Shots(int from, params Action<BinaryWriter>[] records)
-            => Hear(from, Torrara.Shots.Fired, KillNet.ToRoom, w => { w.Write(records.Length); foreach (var r in records) r(w); });
+            => Started.HearThenFrame(from, Torrara.Shots.Fired, KillNet.ToRoom, w => { w.Write(records.Length); foreach (var r in records) r(w); });
 
         private static Action<BinaryWriter> Spawn(uint id, string name, Vector3 at, Vector3 v) => w =>
         {
@@ -367,7 +331,7 @@ namespace Torrara.Tests
         // -- PvP and damage numbers --
 
         private static void Hit(int from, float hp, byte kind = 2)
-            => Hear(from, Pvp.HitMessage, KillNet.ToPlayer, w =>
+            => Started.HearThenFrame(from, Pvp.HitMessage, KillNet.ToPlayer, w =>
             {
                 w.Write(hp); w.Write(kind); Write(w, new Vector3(0f, 1f, -50f)); Write(w, Vector3.zero);
             }, Torrara.Room.MyId);

@@ -230,20 +230,8 @@ namespace Torrara.Tests
             finally { Clean(); }
         }
 
-        /// <summary>Another player's message as SteamNet hands it on: sender, type, route, [target], data.</summary>
-        internal static void Deliver(int from, byte type, byte route, Action<BinaryWriter> write)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(type); w.Write(route);
-            if (route == KillNet.ToPlayer) w.Write(Room.MyId);
-            write(w);
-            w.Flush();
-            KillNet.Deliver(ms.ToArray());
-        }
-
         /// <summary>The party's status as its host, the first member, sends it (none: no party).</summary>
-        internal static void PartyOf(params (int id, string name)[] members) => Deliver(members.Length > 0 ? members[0].id : 0,
+        internal static void PartyOf(params (int id, string name)[] members) => Started.Hear(members.Length > 0 ? members[0].id : 0,
             Party.PartyMessage, KillNet.ToEveryone, w =>
             {
                 w.Write(members.Length);
@@ -254,7 +242,7 @@ namespace Torrara.Tests
                 }
             });
 
-        private static void Offer(int from, string key, int meta, int kcr, int png) => Deliver(from, ReplayPlayer.OfferMessage, KillNet.ToEveryone, w =>
+        private static void Offer(int from, string key, int meta, int kcr, int png) => Started.Hear(from, ReplayPlayer.OfferMessage, KillNet.ToEveryone, w =>
             { w.Write(key); w.Write("1-1: INTO THE FIRE"); w.Write(meta); w.Write(kcr); w.Write(png); });
 
         [Fact]
@@ -271,18 +259,18 @@ namespace Torrara.Tests
                 Offer(alice, "Alices run", meta.Length, kcr.Length, 0);
                 Started.Frames(1);
                 Assert.Contains(PartyChat.Log, l => l.Contains("GETTING ALICE'S REPLAY"));
-                Deliver(alice, ReplayPlayer.ChunkMessage, KillNet.ToPlayer, w =>
-                    { w.Write("Alices run"); w.Write(0); w.Write((ushort)(meta.Length + kcr.Length)); w.Write(meta); w.Write(kcr); });
+                Started.Hear(alice, ReplayPlayer.ChunkMessage, KillNet.ToPlayer, w =>
+                    { w.Write("Alices run"); w.Write(0); w.Write((ushort)(meta.Length + kcr.Length)); w.Write(meta); w.Write(kcr); }, Room.MyId);
                 Started.Frames(1);
                 Assert.Equal(kcr, File.ReadAllBytes(Path.Combine(Replay.Folder, "Alices run.kcr")));
                 for (int i = 0; i < 120 && !ReplayPlayer.Active; i++) Started.Frames(1);
                 Assert.True(ReplayPlayer.Active);
                 Hands.Click("▲");
                 Assert.True(Hands.Shows("WATCHING TOGETHER  ·  ALICE LEADS"));
-                Deliver(alice, ReplayPlayer.ControlMessage, KillNet.ToEveryone, w => { w.Write("Alices run"); w.Write(0.5f); w.Write((byte)2); w.Write(true); w.Write(false); });
+                Started.Hear(alice, ReplayPlayer.ControlMessage, KillNet.ToEveryone, w => { w.Write("Alices run"); w.Write(0.5f); w.Write((byte)2); w.Write(true); w.Write(false); });
                 Started.Frames(2);
                 Assert.Equal(0f, Time.timeScale);
-                Deliver(alice, ReplayPlayer.ControlMessage, KillNet.ToEveryone, w => { w.Write("Alices run"); w.Write(0.5f); w.Write((byte)2); w.Write(true); w.Write(true); });
+                Started.Hear(alice, ReplayPlayer.ControlMessage, KillNet.ToEveryone, w => { w.Write("Alices run"); w.Write(0.5f); w.Write((byte)2); w.Write(true); w.Write(true); });
                 Started.Frames(1);
                 Assert.Contains(PartyChat.Lines, l => l.Text.Contains("Alice stopped watching: the replay's yours now."));
             }

@@ -15,19 +15,6 @@ namespace Torrara.Tests
     {
         const int Me = 501, Other = 502;
 
-        /// <summary>Another player's message as SteamNet hands it on, read by the plugin's next frame.</summary>
-        private static void Hear(int from, byte type, Action<BinaryWriter> write, byte route = KillNet.ToRoom, int to = 0)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write(from); w.Write(type); w.Write(route);
-            if (route == KillNet.ToPlayer) w.Write(to);
-            write?.Invoke(w);
-            w.Flush();
-            KillNet.Deliver(ms.ToArray());
-            Started.Frames(1);
-        }
-
         /// <summary>The party owner's room message: who this player is, who runs the enemies, who is here.
         /// Disposing it puts the room back as it was, with nobody else in it.</summary>
         private sealed class InRoom : IDisposable
@@ -38,7 +25,7 @@ namespace Torrara.Tests
 
             public InRoom(int me, int authority, params int[] here) => Tell(me, authority, here);
 
-            void Tell(int me, int authority, int[] here) => Hear(-1, KillNet.Room, w =>
+            void Tell(int me, int authority, int[] here) => Started.HearThenFrame(-1, KillNet.Room, KillNet.ToRoom, w =>
             {
                 w.Write(me); w.Write(authority); w.Write(here.Length);
                 foreach (int id in here) { w.Write(id); w.Write((long)id); w.Write(1L); }
@@ -49,11 +36,11 @@ namespace Torrara.Tests
         }
 
         /// <summary>A mate's status: playing (or down, revivable) in the scene shown here.</summary>
-        private static void Mate(int id, byte state = Profiles.StatePlaying, string scene = null) => Hear(id, Profiles.StatusMessage, w =>
+        private static void Mate(int id, byte state = Profiles.StatePlaying, string scene = null) => Started.HearThenFrame(id, Profiles.StatusMessage, KillNet.ToEveryone, w =>
         {
             w.Write(state); w.Write((short)100); w.Write(state == Profiles.StateDead ? Profiles.FlagRevivable : (byte)0);
             w.Write(scene ?? SceneHelper.CurrentScene); w.Write(0f); w.Write(""); w.Write((sbyte)2);
-        }, KillNet.ToEveryone);
+        });
 
         /// <summary>The texts of the active objects, as the host's `ui` prints them.</summary>
         private static string Shown() => string.Join(" / ", EngineLoop.AllObjects
@@ -103,10 +90,10 @@ namespace Torrara.Tests
             {
                 using (new InRoom(Me, Other, Me, Other))
                 {
-                    Hear(Other, EnemySync.Snapshot, w => Snapshot(w, id, new Vector3(5, 0, 5), 3f));
+                    Started.HearThenFrame(Other, EnemySync.Snapshot, KillNet.ToRoom, w => Snapshot(w, id, new Vector3(5, 0, 5), 3f));
                     Assert.Equal(new Vector3(5, 0, 5), eid.transform.position);
                     Assert.Equal(3f, eid.health);
-                    Hear(Other, EnemySync.Died, w => { w.Write(id); w.Write(Other); });
+                    Started.HearThenFrame(Other, EnemySync.Died, KillNet.ToRoom, w => { w.Write(id); w.Write(Other); });
                     Assert.True(eid.dead);
                 }
             }
@@ -115,13 +102,13 @@ namespace Torrara.Tests
 
         /// <summary>Another player's hit as EnemySync sends it to the authority: the enemy's id, the part,
         /// force, point, multiplier, crit, flags, then its kind, where the hitter had it, and the hitter.</summary>
-        private static void Hit(uint id, EnemyType kind, Vector3 at, float multiplier) => Hear(Other, EnemySync.Damage, w =>
+        private static void Hit(uint id, EnemyType kind, Vector3 at, float multiplier) => Started.HearThenFrame(Other, EnemySync.Damage, KillNet.ToAuthority, w =>
         {
             w.Write(id); w.Write("");
             for (int i = 0; i < 6; i++) w.Write(0f);
             w.Write(multiplier); w.Write(0f); w.Write((byte)0);
             w.Write((int)kind); w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write("revolver");
-        }, KillNet.ToAuthority);
+        });
 
         [Fact]
         public void The_authority_runs_another_players_hit_on_the_enemy_named_or_else_the_nearest_of_its_kind()
@@ -157,11 +144,11 @@ namespace Torrara.Tests
             {
                 using (new InRoom(Me, Other, Me, Other))
                 {
-                    Hear(Other, EnemySync.Snapshot, w => Snapshot(w, id, new Vector3(5, 0, 5), 6f));
+                    Started.HearThenFrame(Other, EnemySync.Snapshot, KillNet.ToRoom, w => Snapshot(w, id, new Vector3(5, 0, 5), 6f));
                     eid.DeliverDamage(eid.gameObject, Vector3.zero, Vector3.zero, 2f, false);
                     Assert.Equal(6f, eid.health);   // sent to the authority, who runs it
-                    Hear(Other, EnemySync.Snapshot, w => Snapshot(w, id, new Vector3(9, 0, 9), 1f, count: 2));
-                    Hear(503, EnemySync.Snapshot, w => Snapshot(w, id, new Vector3(9, 0, 9), 1f));   // not the authority
+                    Started.HearThenFrame(Other, EnemySync.Snapshot, KillNet.ToRoom, w => Snapshot(w, id, new Vector3(9, 0, 9), 1f, count: 2));
+                    Started.HearThenFrame(503, EnemySync.Snapshot, KillNet.ToRoom, w => Snapshot(w, id, new Vector3(9, 0, 9), 1f));   // not the authority
                     Assert.Equal(new Vector3(5, 0, 5), eid.transform.position);
                     Assert.Equal(6f, eid.health);
                 }
@@ -178,7 +165,7 @@ namespace Torrara.Tests
             try
             {
                 Started.Frames(300);   // the level's breakables are looked for again at most every five seconds
-                Hear(Other, WorldSync.Broke, w => { w.Write((byte)0); w.Write(EnemySync.PathId(glass.transform)); });   // 0: glass
+                Started.HearThenFrame(Other, WorldSync.Broke, KillNet.ToRoom, w => { w.Write((byte)0); w.Write(EnemySync.PathId(glass.transform)); });   // 0: glass
                 Assert.True(glass.broken);
             }
             finally { Started.Load("Main Menu"); }
@@ -197,11 +184,11 @@ namespace Torrara.Tests
             {
                 Started.Frames(300);   // the level's lifts are looked for again at most every five seconds
                 uint id = EnemySync.PathId(lift.transform);
-                Hear(Other, WorldSync.Broke, w => { w.Write((byte)6); w.Write(id); w.Write(5); });   // 6: a lift, to floor 5
+                Started.HearThenFrame(Other, WorldSync.Broke, KillNet.ToRoom, w => { w.Write((byte)6); w.Write(id); w.Write(5); });   // 6: a lift, to floor 5
                 Assert.Equal(0, lift.targetStop);
-                Hear(Other, WorldSync.Broke, w => { w.Write((byte)6); w.Write(id); w.Write(1); });
+                Started.HearThenFrame(Other, WorldSync.Broke, KillNet.ToRoom, w => { w.Write((byte)6); w.Write(id); w.Write(1); });
                 Assert.Equal(1, lift.targetStop);
-                Hear(Other, WorldSync.Broke, w => { w.Write((byte)4); w.Write(EnemySync.PathId(wave.transform)); w.Write((byte)0); });   // 4: a wave
+                Started.HearThenFrame(Other, WorldSync.Broke, KillNet.ToRoom, w => { w.Write((byte)4); w.Write(EnemySync.PathId(wave.transform)); w.Write((byte)0); });   // 4: a wave
                 Started.Frames(2);
                 Assert.True(wave.activated);
             }
@@ -217,8 +204,8 @@ namespace Torrara.Tests
             var button = new GameObject("Switch").AddComponent<LimboSwitch>();
             try
             {
-                Hear(Other, LevelEvents.Message, w => { w.Write((byte)0); w.Write(EnemySync.PathId(tram.transform)); w.Write(2); });   // 0: tram
-                Hear(Other, LevelEvents.Message, w => { w.Write((byte)1); w.Write(EnemySync.PathId(button.transform)); });   // 1: switch
+                Started.HearThenFrame(Other, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)0); w.Write(EnemySync.PathId(tram.transform)); w.Write(2); });   // 0: tram
+                Started.HearThenFrame(Other, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)1); w.Write(EnemySync.PathId(button.transform)); });   // 1: switch
                 Assert.Equal(2, tram.currentSpeedStep);
                 Assert.True(button.beenPressed);
             }
@@ -238,10 +225,10 @@ namespace Torrara.Tests
             {
                 using (new InRoom(Me, Me, Me, Other, 503))
                 {
-                    Hear(Other, LevelEvents.Message, w => { w.Write((byte)5); w.Write(id); });   // 5: a skip vote
-                    Hear(Other, LevelEvents.Message, w => { w.Write((byte)5); w.Write(id); });
+                    Started.HearThenFrame(Other, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)5); w.Write(id); });   // 5: a skip vote
+                    Started.HearThenFrame(Other, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)5); w.Write(id); });
                     Assert.False(skipped);
-                    Hear(503, LevelEvents.Message, w => { w.Write((byte)5); w.Write(id); });
+                    Started.HearThenFrame(503, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)5); w.Write(id); });
                     Assert.True(skipped);
                 }
             }
@@ -261,9 +248,9 @@ namespace Torrara.Tests
             var here = NewMovement.Instance.transform.position;
             try
             {
-                Hear(Other, LevelEvents.Message, w => { w.Write((byte)6); w.Write(id); w.Write(here.x + 60f); w.Write(here.y); w.Write(here.z); });   // 6: a boss
+                Started.HearThenFrame(Other, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)6); w.Write(id); w.Write(here.x + 60f); w.Write(here.y); w.Write(here.z); });   // 6: a boss
                 Assert.False(start.activated);
-                Hear(Other, LevelEvents.Message, w => { w.Write((byte)6); w.Write(id); w.Write(here.x + 10f); w.Write(here.y); w.Write(here.z); });
+                Started.HearThenFrame(Other, LevelEvents.Message, KillNet.ToRoom, w => { w.Write((byte)6); w.Write(id); w.Write(here.x + 10f); w.Write(here.y); w.Write(here.z); });
                 Assert.True(start.activated);
                 Assert.True(boss.activeSelf);
             }
@@ -278,7 +265,7 @@ namespace Torrara.Tests
             return so;
         }
 
-        private static void Placed(uint net, string identifier, Vector3 at) => Hear(Other, SandboxSync.Placed, w =>
+        private static void Placed(uint net, string identifier, Vector3 at) => Started.HearThenFrame(Other, SandboxSync.Placed, KillNet.ToRoom, w =>
         {
             w.Write(net); w.Write(0); w.Write(0); w.Write((byte)2);   // nobody's Place answered; 2: a prop
             w.Write(JsonConvert.SerializeObject(new SavedProp { ObjectIdentifier = identifier, Position = new SavedVector3(at),
@@ -301,14 +288,14 @@ namespace Torrara.Tests
                     Placed(77u, so.identifier, new Vector3(1, 2, 3));
                     var piece = Assert.Single(Made(so));
                     Assert.Equal(new Vector3(1, 2, 3), piece.transform.position);
-                    Hear(Other, SandboxSync.Moved, w =>
+                    Started.HearThenFrame(Other, SandboxSync.Moved, KillNet.ToRoom, w =>
                     {
                         w.Write(77u); w.Write(4f); w.Write(5f); w.Write(6f); w.Write(0f); w.Write(0f); w.Write(0f); w.Write(1f);
                         w.Write(1f); w.Write(1f); w.Write(1f); w.Write(true); w.Write(0f); w.Write(0f); w.Write(0f);
                     });
                     Assert.Equal(new Vector3(4, 5, 6), piece.transform.position);
                     Assert.True(piece.frozen);
-                    Hear(Other, SandboxSync.Removed, w => w.Write(77u));
+                    Started.HearThenFrame(Other, SandboxSync.Removed, KillNet.ToRoom, w => w.Write(77u));
                     Assert.Empty(Made(so));
                 }
             }
@@ -330,7 +317,7 @@ namespace Torrara.Tests
                     Assert.Single(Made(so));
                     Placed(79u, "torrara.test.nothing", Vector3.zero);
                     Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("spawned torrara.test.nothing, which this ULTRAKILL hasn't got"));
-                    Hear(Other, SandboxSync.Removed, w => w.Write(78u));
+                    Started.HearThenFrame(Other, SandboxSync.Removed, KillNet.ToRoom, w => w.Write(78u));
                 }
             }
             finally { UnityEngine.Object.DestroyImmediate(so); Started.Load("Main Menu"); }
@@ -456,7 +443,7 @@ namespace Torrara.Tests
                     var checkpoint = new GameObject("Checkpoint").AddComponent<CheckPoint>();
                     checkpoint.transform.position = new Vector3(0, 0, 30);
                     var at = new Vector3(0, 1.25f, 30);   // where Reached says it is: 1.25 up from it
-                    Hear(Other, Spectate.CheckpointMessage, w => { w.Write("Level 1-1"); w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(90f); }, KillNet.ToEveryone);
+                    Started.HearThenFrame(Other, Spectate.CheckpointMessage, KillNet.ToEveryone, w => { w.Write("Level 1-1"); w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(90f); });
                     Assert.False(Spectate.Active);
                     Assert.False(nm.dead);
                     Assert.Equal(at, nm.transform.position);
@@ -477,10 +464,10 @@ namespace Torrara.Tests
                     var nm = Down();
                     var downAt = nm.transform.position;
                     nm.transform.position = new Vector3(0, -50, 0);
-                    Hear(Other, Spectate.ReviveMessage, w => w.Write(0.5f), KillNet.ToPlayer, Me);
+                    Started.HearThenFrame(Other, Spectate.ReviveMessage, KillNet.ToPlayer, w => w.Write(0.5f), Me);
                     Assert.Contains("BEING REVIVED BY", Shown());
                     Assert.True(nm.dead);
-                    Hear(Other, Spectate.ReviveMessage, w => w.Write(1f), KillNet.ToPlayer, Me);
+                    Started.HearThenFrame(Other, Spectate.ReviveMessage, KillNet.ToPlayer, w => w.Write(1f), Me);
                     Assert.False(Spectate.Active);
                     Assert.False(nm.dead);
                     Assert.Equal(downAt + Vector3.up * 0.5f, nm.transform.position);
@@ -500,7 +487,7 @@ namespace Torrara.Tests
                 using (new InRoom(Me, Me, Me, Other))
                 {
                     var nm = Down();
-                    Hear(Other, Spectate.ReviveMessage, w => w.Write(1f), KillNet.ToPlayer, Me);
+                    Started.HearThenFrame(Other, Spectate.ReviveMessage, KillNet.ToPlayer, w => w.Write(1f), Me);
                     Assert.True(Spectate.Active);
                     Assert.True(nm.dead);
                 }
