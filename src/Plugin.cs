@@ -67,7 +67,7 @@ namespace Torrara
             PartyMode = Bind(c, "Rules", "PartyMode", 0, "Game mode: 0 co-op, 1 versus.", Range(0, 1));
             PvP = Bind(c, "Rules", "PvP", false, "Players hurt each other.");
             PvpDamage = Bind(c, "Rules", "PvpDamage", 1f, "PvP damage.", Range(0.1f, 3f));
-            PlayerCollision = Bind(c, "Rules", "PlayerCollision", false, "Players bump into each other.");
+            PlayerCollision = Bind(c, "Rules", "PlayerCollision", true, "Players bump into each other.");
             OutOfMapRescue = Bind(c, "Rules", "OutOfMapRescue", true, "Back on solid ground after falling out of the map.");
             LevelVote = Bind(c, "Rules", "LevelVote", false, "Level vote on the party screen.");
             VersusScore = Bind(c, "Rules", "VersusScore", true, "Versus is won by score (else by time).");
