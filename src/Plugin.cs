@@ -72,7 +72,7 @@ namespace Torrara
             LevelVote = Bind(c, "Rules", "LevelVote", false, "Level vote on the party screen.");
             VersusScore = Bind(c, "Rules", "VersusScore", true, "Versus is won by score (else by time).");
             VersusLayer = Bind(c, "Rules", "VersusLayer", false, "Versus races through a whole layer.");
-            EnemyHealthPerPlayer = Bind(c, "Rules", "EnemyHealthPerPlayer", 0.5f, "Enemy health per extra player.", Range(0f, 2f));
+            EnemyHealthPerPlayer = Bind(c, "Rules", "EnemyHealthPerPlayer", 0.25f, "Enemy health per extra player.", Range(0f, 2f));
             BossHealthPerPlayer = Bind(c, "Rules", "BossHealthPerPlayer", 0.5f, "Boss health per extra player.", Range(0f, 2f));
             MinosLives = Bind(c, "Rules", "MinosLives", 3, "Minos mode: lives.", Range(1, 20));
             MinosPick = Bind(c, "Rules", "MinosPick", 0, "Minos mode: who plays Minos.", Range(0, 2));
