@@ -20,7 +20,7 @@ using UnityEngine.UI;
 
 namespace Example
 {
-    internal static class Program
+    public static class Program
     {
         const string Help = @"commands, one a line:
   frames N         step N frames (1/60 s each)
@@ -263,13 +263,17 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
         }
 
         // The first active, reachable object with a click handler and that label.
-        static GameObject Clickable(string label)
+        public static GameObject Clickable(string label)
+            => Clickable(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase));
+
+        // The first active, reachable object with a click handler and a label the test takes.
+        public static GameObject Clickable(Func<string, bool> label)
         {
             foreach (var go in EngineLoop.AllObjects)
             {
                 if (!go.GetComponents<Component>().Any(c => c is IPointerClickHandler && (c is not Behaviour b || b.isActiveAndEnabled)))
                     continue;
-                if (!Labels(go).Any(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase))) continue;
+                if (!Labels(go).Any(label)) continue;
                 if (EventSystem.Reachable(go)) return go;
             }
             return null;
@@ -306,7 +310,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
         }
 
         // A label without its rich-text tags.
-        static string Plain(string text) => Regex.Replace(text ?? "", "<[^<>]*>", "");
+        public static string Plain(string text) => Regex.Replace(text ?? "", "<[^<>]*>", "");
 
         // Shown: no disabled canvas or see-through canvas group above it.
         static bool Shown(GameObject go)

@@ -14,14 +14,9 @@ namespace Torrara.Tests
     {
         // -- the host's actions, as the example takes them --
 
-        private static string Plain(string text) => Regex.Replace(text ?? "", "<[^<>]*>", "");
+        private static string Plain(string text) => Example.Program.Plain(text);
 
-        private static GameObject Clickable(string label) => Clickable(t => string.Equals(t, label, StringComparison.OrdinalIgnoreCase));
-
-        private static GameObject Clickable(Func<string, bool> label) => EngineLoop.AllObjects.FirstOrDefault(go =>
-            go.GetComponents<Component>().Any(c => c is IPointerClickHandler && (c is not Behaviour b || b.isActiveAndEnabled))
-            && go.GetComponentsInChildren<TMP_Text>().Any(t => t.enabled && label(Plain(t.text).Trim()))
-            && EventSystem.Reachable(go));
+        private static GameObject Clickable(string label) => Example.Program.Clickable(label);
 
         private static void Click(string label) => Click(Clickable(label), label);
 
@@ -160,7 +155,7 @@ namespace Torrara.Tests
             {
                 Click("PARTY");
                 Click("SETTINGS");
-                Click(Clickable(t => Regex.IsMatch(t, @"^PARTY \d+/10$")), "the PARTY tab");
+                Click(Example.Program.Clickable(t => Regex.IsMatch(t.Trim(), @"^PARTY \d+/10$")), "the PARTY tab");
                 Click("OPEN + INVITE");
                 Started.Frames(2);
                 Assert.True(ServerList.InParty);

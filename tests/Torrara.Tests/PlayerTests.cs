@@ -50,8 +50,7 @@ namespace Torrara.Tests
         /// <summary>A pointer click on the active button showing that label, as the host's `click` does.</summary>
         private static void Click(string label)
         {
-            var go = EngineLoop.AllObjects.FirstOrDefault(g => g.GetComponents<Component>().Any(c => c is IPointerClickHandler)
-                && g.GetComponentsInChildren<TMP_Text>().Any(t => t.enabled && t.text.Trim() == label) && EventSystem.Reachable(g));
+            var go = Example.Program.Clickable(label);
             Assert.True(go != null, "nothing labelled " + label);
             Assert.True(EventSystem.HostClick(go));
             Started.Frames(1);

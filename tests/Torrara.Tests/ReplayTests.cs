@@ -15,19 +15,8 @@ namespace Torrara.Tests
     /// <summary>The host's hands, as the example program has them: clicks on what is shown, keys, typing.</summary>
     internal static class Hands
     {
-        private static string Plain(string s) => Regex.Replace(s ?? "", "<[^<>]*>", "").Trim();
-
-        /// <summary>The first active, reachable clickable showing that label.</summary>
-        public static GameObject Find(string label)
-        {
-            foreach (var go in EngineLoop.AllObjects)
-            {
-                if (!go.GetComponents<Component>().Any(c => c is IPointerClickHandler && (c is not Behaviour b || b.isActiveAndEnabled))) continue;
-                if (go.GetComponentsInChildren<TMP_Text>().Any(t => t.enabled && string.Equals(Plain(t.text), label, StringComparison.OrdinalIgnoreCase))
-                    && EventSystem.Reachable(go)) return go;
-            }
-            return null;
-        }
+        /// <summary>The first active, reachable clickable showing that label, as the host's `click` finds it.</summary>
+        public static GameObject Find(string label) => Example.Program.Clickable(label);
 
         public static void Click(string label)
         {
@@ -42,7 +31,7 @@ namespace Torrara.Tests
 
         /// <summary>Whether an active label shows the text.</summary>
         public static bool Shows(string text) => EngineLoop.AllObjects.Any(go => go.activeInHierarchy
-            && go.GetComponent<TMP_Text>() is { enabled: true } t && Plain(t.text).Contains(text));
+            && go.GetComponent<TMP_Text>() is { enabled: true } t && Example.Program.Plain(t.text).Trim().Contains(text));
 
         /// <summary>Waits in real time, without frames, for work the plugin does off the frame loop (its file writes).</summary>
         public static bool Until(Func<bool> done, float seconds)
