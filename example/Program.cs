@@ -177,7 +177,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     Frames(n);
                     break;
                 case "wait":
-                    if (!double.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double secs) || secs < 0)
+                    if (!double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double secs) || secs < 0)
                     { output.WriteLine("wait: seconds, e.g. wait 2.5"); break; }
                     var clock = System.Diagnostics.Stopwatch.StartNew();
                     for (int f = 1; clock.Elapsed.TotalSeconds < secs; f++)

@@ -128,7 +128,6 @@ namespace UnityEngine
             return m == null ? null : Invoke(m, target, null);
         }
 
-        internal static void Send(Object target, string name) => Call(target, name);
 
         internal static bool SendWith(MonoBehaviour target, string name, object value)
         {

@@ -157,8 +157,8 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject
         {
             var o = (T)Activator.CreateInstance(typeof(T), true);
-            EngineLoop.Send(o, "Awake");
-            EngineLoop.Send(o, "OnEnable");
+            EngineLoop.Call(o, "Awake");
+            EngineLoop.Call(o, "OnEnable");
             return o;
         }
     }
