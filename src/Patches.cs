@@ -6,7 +6,7 @@ namespace Torrara
     /// <summary>
     /// Flags other modules read while they patch the game, and the patches that only fit here.
     /// </summary>
-    internal static partial class Patches
+    internal static class Patches
     {
         /// <summary>True when another part moves the player's body (never in this build).</summary>
         public static bool OwnsPlayer => false;
