@@ -28,14 +28,21 @@ namespace Example
   load <scene>     load a scene through the game (Main Menu, Level 1-1, uk_construct, Endless, ...)
   press <Key>      press a key for one frame (Input System names: Escape, Enter, F5, V, Tab, Mouse0..Mouse4)
   hold <Key>       hold a key down; release <Key> lets it go
-  click <label>    click the active button with that label (uGUI), else an IMGUI button of that label
+  click <label>    click the active button with that label, its whole text or one of its lines (uGUI, the innermost), else an IMGUI button
   holdclick S <label>  hold the pointer down on the button with that label for S seconds, then let go
   more <label>     click the unlabelled button (the ... menu) in the row that shows that label, e.g. a player's name
   type <text>      type text
+  enemy <kind>     an enemy of that kind in front of the player (Stray, Stalker, V2, Virtue, ...)
+  shoot <target>   the held revolver fires at the first living enemy whose name holds that (another player's body: shoot player)
+  hurt N           the player takes N damage
+  style N <name>   a style bonus of N points named so
+  finish           the level's end, with its rank
+  move x y z       the player to that place
+  mic <amplitude>  what the microphone hears from now on, 0..1 (0: silence)
   ui               print the texts shown (active TMP/Text objects in hierarchy order, then IMGUI labels)
   log              print the log lines since the last log
   quit             end (also at the end of the input)
-press, hold, release, click and type run one frame after acting.
+press, hold, release, click, type and the game's actions (enemy ... move) run one frame after acting.
 options: --script <file> (commands from a file), --verbose (log lines as they happen; also env TORRARA_VERBOSE=1),
 other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
 
@@ -153,6 +160,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
 
         static void Frame()
         {
+            Play.Heard();
             Steamworks.SteamClient.RunCallbacks();
             EngineLoop.Step(1f / 60f);
         }
@@ -220,6 +228,42 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     InputSystem.HostType(arg);
                     Frame();
                     break;
+                case "enemy":
+                    if (!Play.Enemy(arg)) { output.WriteLine($"enemy: a kind ({string.Join(", ", Enum.GetNames<EnemyType>())}), in a level"); break; }
+                    Frame();
+                    break;
+                case "shoot":
+                    if (!Play.Shoot(arg)) { output.WriteLine($"shoot: no living enemy named '{arg}' in front of a gun"); break; }
+                    Frame();
+                    break;
+                case "hurt":
+                    if (!int.TryParse(arg, out int damage) || NewMovement.Instance == null) { output.WriteLine("hurt: damage, in a level, e.g. hurt 30"); break; }
+                    NewMovement.Instance.GetHurt(damage, true);
+                    Frame();
+                    break;
+                case "style":
+                    var bonus = arg.Split(' ', 2);
+                    if (bonus.Length < 2 || !int.TryParse(bonus[0], out int points) || StyleHUD.Instance == null)
+                    { output.WriteLine("style: points and a name, in a level, e.g. style 100 KILL"); break; }
+                    StyleHUD.Instance.RegisterStyleItem(bonus[1], bonus[1]);
+                    StyleHUD.Instance.AddPoints(points, bonus[1]);
+                    Frame();
+                    break;
+                case "finish":
+                    if (!Play.Finish()) { output.WriteLine("finish: in a level"); break; }
+                    Frame();
+                    break;
+                case "move":
+                    var at = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                        .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : float.NaN).ToArray();
+                    if (at.Length != 3 || at.Any(float.IsNaN) || NewMovement.Instance == null) { output.WriteLine("move: x y z, in a level"); break; }
+                    NewMovement.Instance.transform.position = new Vector3(at[0], at[1], at[2]);
+                    Frame();
+                    break;
+                case "mic":
+                    if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float amplitude)) { output.WriteLine("mic: an amplitude 0..1"); break; }
+                    Play.Mic(amplitude);
+                    break;
                 case "ui":
                     PrintUi();
                     break;
@@ -233,7 +277,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     output.WriteLine(Help);
                     break;
                 default:
-                    output.WriteLine($"unknown '{cmd}': frames N, wait S, load <scene>, press/hold/release <Key>, click <label>, type <text>, ui, log, quit (help: more)");
+                    output.WriteLine($"unknown '{cmd}': frames N, wait S, load <scene>, press/hold/release <Key>, click <label>, type <text>, enemy, shoot, hurt, style, finish, move, mic, ui, log, quit (help: more)");
                     break;
             }
             return true;
@@ -254,27 +298,29 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
             return true;
         }
 
-        // A pointer click on the first active clickable object whose own label, or its children's,
-        // is the given text (case aside).
+        // A pointer click on the innermost active clickable object holding a text that is the given
+        // one, or has it as one of its lines (case aside).
         static bool ClickButton(string label)
         {
             var go = Clickable(label);
             return go != null && EventSystem.HostClick(go);
         }
 
-        // The first active, reachable object with a click handler and that label.
+        // The innermost active, reachable object with a click handler and that label, or a line of it.
         public static GameObject Clickable(string label)
-            => Clickable(t => string.Equals(t.Trim(), label, StringComparison.OrdinalIgnoreCase));
+            => Clickable(t => t.Split('\n').Prepend(t).Any(l => string.Equals(l.Trim(), label, StringComparison.OrdinalIgnoreCase)));
 
-        // The first active, reachable object with a click handler and a label the test takes.
+        // The innermost active, reachable object with a click handler around a label the test takes:
+        // a dropdown's choice rather than the full-screen catcher around it.
         public static GameObject Clickable(Func<string, bool> label)
         {
             foreach (var go in EngineLoop.AllObjects)
             {
-                if (!go.GetComponents<Component>().Any(c => c is IPointerClickHandler && (c is not Behaviour b || b.isActiveAndEnabled)))
-                    continue;
-                if (!Labels(go).Any(label)) continue;
-                if (EventSystem.Reachable(go)) return go;
+                if (!Labels(go, false).Any(label)) continue;
+                var t = go.transform;
+                while (t != null && !t.GetComponents<Component>().Any(c => c is IPointerClickHandler && (c is not Behaviour b || b.isActiveAndEnabled)))
+                    t = t.parent;
+                if (t != null && EventSystem.Reachable(t.gameObject)) return t.gameObject;
             }
             return null;
         }
@@ -303,14 +349,15 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
             return true;
         }
 
-        static IEnumerable<string> Labels(GameObject go)
+        // The labels of an object and, unless told otherwise, of its children.
+        static IEnumerable<string> Labels(GameObject go, bool children = true)
         {
-            foreach (var t in go.GetComponentsInChildren<TMP_Text>()) if (t.enabled) yield return Plain(t.text);
-            foreach (var t in go.GetComponentsInChildren<Text>()) if (t.enabled) yield return Plain(t.text);
+            foreach (var t in children ? go.GetComponentsInChildren<TMP_Text>() : go.GetComponents<TMP_Text>()) if (t.enabled) yield return Plain(t.text);
+            foreach (var t in children ? go.GetComponentsInChildren<Text>() : go.GetComponents<Text>()) if (t.enabled) yield return Plain(t.text);
         }
 
-        // A label without its rich-text tags.
-        public static string Plain(string text) => Regex.Replace(text ?? "", "<[^<>]*>", "");
+        // A label without its rich-text tags (a tag starts with a letter, / or #, so "<  AUTO  >" stays).
+        public static string Plain(string text) => Regex.Replace(text ?? "", "</?[A-Za-z#][^<>]*>", "");
 
         // Shown: no disabled canvas or see-through canvas group above it.
         static bool Shown(GameObject go)

@@ -26,7 +26,8 @@ namespace Example
             foreach (var r in roots) r.SetActive(true);
         }
 
-        // -- the main menu: PLAY, OPTIONS, CREDITS and the social links on the left, the options menu, the game's options manager --
+        // -- the main menu: PLAY, OPTIONS, CREDITS and the social links on the left, the options menu, the game's options manager,
+        // and the game's prefs, made here once and living through scene loads --
 
         static void MainMenu(List<GameObject> roots)
         {
@@ -45,9 +46,17 @@ namespace Example
             var game = Go("GameController", null);
             game.AddComponent<OptionsManager>().mainMenu = true;
             roots.Add(game);
+            if (PrefsManager.Instance != null) return;
+            var prefs = Go("PrefsManager", null, typeof(PrefsManager));
+            UnityEngine.Object.DontDestroyOnLoad(prefs);
+            roots.Add(prefs);
         }
 
-        // -- a level: the player with its camera, arms and third-person body, the HUD, the pause menu, the picture's post-processing --
+        // Where a level's enemies go: `enemy` puts them here, in the order it makes them.
+        public static Transform Enemies;
+
+        // -- a level: the player with its camera, held revolver, arms and third-person body, the HUD, the pause menu, the level's
+        // end, the picture's post-processing, and a place for its enemies --
 
         static void Level(string name, List<GameObject> roots)
         {
@@ -58,7 +67,9 @@ namespace Example
             cam.tag = "MainCamera";
             cam.transform.localPosition = new Vector3(0, 1f, 0);
             cam.AddComponent<CameraController>();
-            Go("Guns", cam.transform, typeof(GunControl));
+            var guns = Go("Guns", cam.transform, typeof(GunControl)).GetComponent<GunControl>();
+            guns.slots.Add(new List<GameObject> { Go("Revolver", guns.transform, typeof(Revolver)) });
+            guns.ForceWeapon(guns.slots[0][0]);
             Go("Punch", cam.transform, typeof(FistControl));
             if (name == "uk_construct") Go("Sandbox Arm", cam.transform, typeof(SandboxArm));
             Go("GroundCheck", player.transform, typeof(GroundCheck));
@@ -71,8 +82,12 @@ namespace Example
             Style(canvas.transform);
             var options = OptionsMenu(canvas.transform);
             var pause = PauseMenu(canvas.transform, options);
+            var end = Go("FinalRank", canvas.transform, typeof(FinalRank));
+            end.GetComponent<FinalRank>().totalRank = Go("Total Rank", end.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+            end.SetActive(false);
 
-            var game = Go("GameController", null, typeof(StatsManager), typeof(PrefsManager), typeof(TimeController), typeof(PauseKey));
+            var game = Go("GameController", null, typeof(StatsManager), typeof(TimeController), typeof(EnemyTracker),
+                typeof(BloodsplatterManager), typeof(PauseKey));
             roots.Add(game);
             game.GetComponent<StatsManager>().endlessMode = nm.endlessMode;
             game.AddComponent<OptionsManager>().pauseMenu = pause;
@@ -81,15 +96,17 @@ namespace Example
             post.mainTex = new RenderTexture(1920, 1080, 0);
             post.depthBuffer = new RenderTexture(1920, 1080, 24);
             if (name == "Endless") roots.Add(Go("Everything", null, typeof(EndlessGrid)));
+            roots.Add((Enemies = Go("Enemies", null).transform).gameObject);
         }
 
-        // The style meter: its rank picture, its meter and its ranks D to U, with blank art.
+        // The style meter: its rank picture, its meter, the latest bonuses and its ranks D to U, with blank art.
         static void Style(Transform canvas)
         {
             var style = Go("Style", canvas, typeof(StyleHUD)).GetComponent<StyleHUD>();
             var meter = Go("StyleHud", style.transform);
             style.rankImage = Go("Rank", meter.transform, typeof(Image)).GetComponent<Image>();
             var slider = Go("Meter", meter.transform, typeof(Slider)).GetComponent<Slider>();
+            style.styleItems = Go("Items", meter.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
             typeof(StyleHUD).GetField("styleHud", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(style, meter);
             typeof(StyleHUD).GetField("styleSlider", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(style, slider);
             for (int i = 0; i < 8; i++)
@@ -101,11 +118,12 @@ namespace Example
         }
 
         // V1's third-person body as PlayerAnimations knows it: chest, head, arms (the right one holds
-        // the guns), and the mesh "v1_mdl".
+        // the guns), and the mesh "v1_mdl" with its material.
         static void Body(Transform player)
         {
             var body = Go("v1_combined", player, typeof(Animator));
-            Go("v1_mdl", body.transform, typeof(SkinnedMeshRenderer));
+            Go("v1_mdl", body.transform, typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>().sharedMaterial =
+                new Material(Shader.Find("Standard")) { name = "V1", mainTexture = new Texture2D(64, 64) };
             var chest = Go("Spine", Go("Armature", body.transform).transform);
             var head = Go("Head", chest.transform);
             head.transform.localPosition = new Vector3(0, 1.6f, 0);

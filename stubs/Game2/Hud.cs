@@ -17,6 +17,7 @@ public class StyleHUD : MonoSingleton<StyleHUD>
     public int rankIndex;
     public Image rankImage;
     public bool forceMeterOn;
+    public TMPro.TMP_Text styleItems;   // the latest bonuses, shown in the meter
 
     GameObject styleHud;
     Slider styleSlider;
@@ -100,6 +101,7 @@ public class StyleHUD : MonoSingleton<StyleHUD>
             if (styleHud.activeSelf != visible) styleHud.SetActive(visible);
         }
         while (hudItemsQueue.Count > 5) hudItemsQueue.Dequeue();
+        if (styleItems != null) styleItems.text = string.Join("\n", hudItemsQueue);
         ShowRank();
     }
 }
@@ -162,6 +164,8 @@ public class StatsManager : MonoSingleton<StatsManager>
         GetRanks(timeRanks, seconds, true, true);
         GetRanks(killRanks, kills, false, true);
         GetRanks(styleRanks, stylePoints, false, true);
+        var end = MonoSingleton<FinalRank>.Instance;
+        if (end != null && end.totalRank != null) end.totalRank.text = Letters[Mathf.Clamp(Mathf.RoundToInt(rankScore / 3f), 0, Letters.Length - 1)];
     }
 }
 

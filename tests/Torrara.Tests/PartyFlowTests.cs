@@ -64,6 +64,7 @@ namespace Torrara.Tests
             private readonly string last;
             private readonly bool open, follow, vote;
             private readonly float enemy, boss;
+            private readonly int mode;
             private readonly List<Party.Member> members;
 
             public Session(bool hosting)
@@ -72,6 +73,7 @@ namespace Torrara.Tests
                 Started.Frames(2);
                 last = Plugin.LastParty.Value; open = Plugin.PartyOpen.Value; follow = Plugin.FollowHost.Value;
                 vote = Plugin.LevelVote.Value; enemy = Plugin.EnemyHealthPerPlayer.Value; boss = Plugin.BossHealthPerPlayer.Value;
+                mode = Plugin.PartyMode.Value;
                 members = new List<Party.Member>(Party.Members);
                 if (!hosting) return;
                 Click("PARTY"); Click("HOST PARTY"); Click("CREATE");
@@ -88,6 +90,7 @@ namespace Torrara.Tests
                 Started.Frames(2);
                 Plugin.LastParty.Value = last; Plugin.PartyOpen.Value = open; Plugin.FollowHost.Value = follow;
                 Plugin.LevelVote.Value = vote; Plugin.EnemyHealthPerPlayer.Value = enemy; Plugin.BossHealthPerPlayer.Value = boss;
+                Plugin.PartyMode.Value = mode;
                 Party.Members.Clear();
                 Party.Members.AddRange(members);
             }
@@ -341,6 +344,8 @@ namespace Torrara.Tests
                 Click("LEVEL VOTE:  OFF");
                 Assert.Equal(0.75f, PartyRules.EnemyHealth);
                 Assert.True(PartyRules.Vote);
+                Click("VERSUS");                                // the first line of its row
+                Assert.Equal(PartyRules.ModeVersus, PartyRules.Mode);
             }
         }
 
