@@ -226,8 +226,8 @@ namespace Torrara
                 ChatLines.Add(who + " took the party to " + LevelName(scene) + " (you're not following: the party screen)");
                 return;
             }
-            // Non-levels, the level already loaded, and a scene PartyWake just loaded are ignored.
-            if (!IsLevel(scene) || scene == SceneHelper.CurrentScene || PartyWake.JustLoaded(scene)) return;
+            // Non-levels, the level already loaded, a scene PartyWake just loaded, and any while it counts down (it loads its own) are ignored.
+            if (!IsLevel(scene) || scene == SceneHelper.CurrentScene || PartyWake.JustLoaded(scene) || PartyWake.Active) return;
             string here = SceneHelper.CurrentScene ?? "";
             if (Versus.KeepsPlaying(here)) // a versus one: finish it first
             {

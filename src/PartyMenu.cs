@@ -1237,7 +1237,7 @@ namespace Torrara
             var p = me ? Profiles.Mine : Profiles.Of(id);
 
             r.Strip.color = p.Color;
-            r.Crown.gameObject.SetActive(false);
+            r.Crown.gameObject.SetActive(host);
             r.Avatar.texture = p.Avatar;
             r.Avatar.color = p.Avatar != null ? Color.white : new Color(0, 0, 0, 0);
             string name = me ? Profiles.Mine.SteamName : Profiles.NameOf(id);

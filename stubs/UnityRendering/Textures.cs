@@ -35,6 +35,7 @@ namespace UnityEngine
 
         internal Color32 Sample(float u, float v)
         {
+            (this as RenderTexture)?.Ensure();     // a render texture is created on first use
             if (w == 0 || h == 0) return new Color32(0, 0, 0, 0);
             int x = Wrap((int)Math.Floor(u * w), w), y = Wrap((int)Math.Floor(v * h), h);
             return pixels[y * w + x];

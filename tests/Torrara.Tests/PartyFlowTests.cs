@@ -31,6 +31,11 @@ namespace Torrara.Tests
 
         private static bool Said(string text) => PartyChat.Lines.Any(l => Plain(l.Text).Contains(text));
 
+        /// <summary>The squad row showing that name has its crown shown.</summary>
+        private static bool Crowned(string name) => EngineLoop.AllObjects.First(go => go.activeInHierarchy
+            && go.GetComponents<TMP_Text>().Any(t => t.enabled && Plain(t.text).Trim() == name)).transform.parent
+            .GetComponentsInChildren<UnityEngine.UI.Image>().Any(i => i.sprite == Ui.Crown);
+
         /// <summary>The ... menu in the row showing that label (a player's name).</summary>
         private static void More(string label)
         {
@@ -111,6 +116,7 @@ namespace Torrara.Tests
                 {
                     Assert.True(Started.Until(() => Party.Members.Count == 3, 40f), "they never joined");
                     Started.Frames(20);                             // the squad shows them
+                    Assert.True(Crowned("Tester") && !Crowned("Bea"));
                     Plugin.EnemyHealthPerPlayer.Value = 1f;         // a rule changed: the party hears it at once
                     More("Cal");
                     Click("KICK");
@@ -119,6 +125,7 @@ namespace Torrara.Tests
                     Click("MAKE HOST");
                     Assert.True(Started.Until(() => !SteamNet.IAmOwner && Party.HostId() == SteamNet.IdOf(76561190000000021UL), 10f), "Bea isn't host");
                     Assert.True(Said("Bea is the party host now."));
+                    Assert.True(Started.Until(() => Crowned("Bea") && !Crowned("Tester"), 5f), "the crown didn't move");
                     Plugin.EnemyHealthPerPlayer.Value = 0.5f;      // mine no more: the party's is the old host's
                     Assert.True(Started.Until(() => !PartyRules.Mine && PartyRules.EnemyHealth == 1f, 10f), "the rules weren't kept");
                     Assert.True(Started.Until(() => Clickable("LEAVE PARTY") != null, 5f));
@@ -297,7 +304,10 @@ namespace Torrara.Tests
                 Started.HearThenFrame(4401, PartyWake.WakeMessage, Ch.Party, w => w.Write((byte)2));
                 Assert.False(PartyWake.Active);
                 Started.HearThenFrame(4401, PartyWake.WakeMessage, Ch.Party, w => { w.Write((byte)0); w.Write("Level 1-2"); });
-                Started.Frames(200);
+                Started.HearThenFrame(4401, Party.GoingMessage, 0, w => w.Write("Level 1-2"));     // the host's countdown ended first
+                Started.Frames(170);
+                Assert.Equal("Main Menu", SceneHelper.CurrentScene);        // loaded by my own countdown, once
+                Started.Frames(40);
                 Assert.Equal("Level 1-2", SceneHelper.CurrentScene);
             }
         }
