@@ -287,7 +287,7 @@ internal static class EnemySync
         applying = true;
         try
         {
-            // The same payload as a hit's wire form: its hitter, when there is one,
+            // A hit's wire form without the kind and place: its hitter, when there is one,
             // is set on the enemy before the hit is run.
             long at = r.BaseStream.Position;
             uint id = r.ReadUInt32();
@@ -881,8 +881,9 @@ internal static class EnemySync
         int kind = -1;
         Vector3 at = point;
         string hitter = "";
-        // The tail is there when at least 16 bytes remain: a 4-byte kind and a 3-float place.
-        if (r.BaseStream.Length - r.BaseStream.Position >= 4 * 4)
+        // A player's hit has the tail when at least 16 bytes remain: a 4-byte kind and a 3-float
+        // place. A recorded one (from -1) has none: its hitter follows the flags, set by ReplayHit.
+        if (from >= 0 && r.BaseStream.Length - r.BaseStream.Position >= 4 * 4)
         {
             kind = r.ReadInt32();
             at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());

@@ -561,8 +561,10 @@ namespace Torrara
             }
             catch { }
 
+            // The run's own stats, read even once they went with their level (a save when the
+            // run ends after the scene changed): a destroyed object still holds its fields.
             StatsManager s = r.Stats;
-            if (s != null)
+            if ((object)s != null)
             {
                 it.Seconds = s.seconds; it.Kills = s.kills; it.Style = s.stylePoints;
                 it.Restarts = s.restarts; it.TookDamage = s.tookDamage; it.MajorUsed = s.majorUsed;

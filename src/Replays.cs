@@ -590,6 +590,9 @@ namespace Torrara
                 marks.Add(new KeyValuePair<float, string>(i.MarkTimes[m], i.MarkLabels[m]));
             }
 
+            // The marks made by hand (MARK THIS MOMENT), numbered as the pause menu's panel lists them.
+            for (int b = 0; b < i.Bookmarks.Length; b++) marks.Add(new KeyValuePair<float, string>(i.Bookmarks[b], "MARK " + (b + 1)));
+            marks.Sort((a, b) => a.Key.CompareTo(b.Key));
             return marks;
         }
 

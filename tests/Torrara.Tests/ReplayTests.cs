@@ -136,6 +136,86 @@ namespace Torrara.Tests
         }
 
         [Fact]
+        public void A_mark_made_at_six_seconds_shows_on_the_run_pulse_and_in_the_case_file()
+        {
+            _ = Started.Plugin;
+            try
+            {
+                Started.Load("Level 1-1");
+                Started.Frames(345);
+                Hands.Press(Key.Escape);
+                Hands.Click(Brand.Name);
+                Hands.Click("REPLAY");
+                Hands.Click("MARK THIS MOMENT");
+                Hands.Click("X");
+                Hands.Click("RESUME");
+                Started.Frames(240);
+                Replay.SaveNow();
+                Leave();
+                Assert.True(Hands.Until(() => Replay.List().Count == 1, 5f));
+                var saved = Replay.List()[0];
+                OpenLibrary();
+                Hands.Click("CASE FILE  ▼");
+                Assert.True(Hands.Shows("MARK 1 6S"));
+                var pulse = (Texture2D)EngineLoop.AllObjects.First(go => go.name == "Pulse" && go.activeInHierarchy).GetComponent<UnityEngine.UI.RawImage>().texture;
+                int x = (int)(saved.Bookmarks[0] / saved.Length * pulse.width);
+                Assert.Equal(new Color32(255, 200, 60, 255), pulse.GetPixels32()[30 * pulse.width + x]);   // a bright mark, under the health line
+                Hands.Click("CLOSE  ▲");
+            }
+            finally { Clean(); }
+        }
+
+        [Fact]
+        public void A_run_left_in_the_tail_after_the_levels_end_keeps_its_stats_ranks_and_difficulty()
+        {
+            _ = Started.Plugin;
+            try
+            {
+                Started.Load("Level 1-1");
+                MonoSingleton<PrefsManager>.Instance.SetInt("difficulty", 3);
+                var stats = MonoSingleton<StatsManager>.Instance;
+                stats.kills = 7;
+                stats.tookDamage = true;
+                stats.killRanks = new[] { 2, 4, 6, 8 };
+                Started.Frames(60);
+                stats.SendInfo();   // the level's end: saved 8 s on
+                Started.Frames(60);
+                Hands.Press(Key.Escape);
+                Hands.Click("QUIT MISSION");
+                Assert.True(Hands.Until(() => Replay.List().Count == 1, 5f));
+                var saved = Replay.List()[0];
+                Assert.Equal((7, true, stats.seconds, "A", "VIOLENT"), (saved.Kills, saved.TookDamage, saved.Seconds, saved.KillsRank, saved.Difficulty));
+            }
+            finally { Clean(); }
+        }
+
+        [Fact]
+        public void A_recorded_hit_by_a_long_named_hitter_plays_back_with_its_damage()
+        {
+            _ = Started.Plugin;
+            try
+            {
+                Started.Load("Level 1-1");
+                var eid = new GameObject("Cerberus").AddComponent<EnemyIdentifier>();
+                Started.Frames(1);
+                eid.hitter = "railcannon-electric";
+                eid.DeliverDamage(eid.gameObject, Vector3.forward, Vector3.zero, 2.5f, false);
+                Assert.Equal(7.5f, eid.health);
+                Started.Frames(60);
+                Replay.SaveNow();
+                Leave();
+                Assert.True(Hands.Until(() => Replay.List().Count == 1, 5f));
+                OpenLibrary();
+                Hands.Click("PLAY");
+                for (int i = 0; i < 120 && !ReplayPlayer.Active; i++) Started.Frames(1);
+                var again = new GameObject("Cerberus").AddComponent<EnemyIdentifier>();   // the level's own enemy, there again
+                Started.Frames(90);
+                Assert.Equal((7.5f, "railcannon-electric"), (again.health, again.hitter));
+            }
+            finally { Clean(); }
+        }
+
+        [Fact]
         public void The_library_lists_a_saved_run_and_searches_what_it_holds()
         {
             _ = Started.Plugin;
