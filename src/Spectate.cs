@@ -616,7 +616,9 @@ internal static class Spectate
     // Respawn() stands him up. If that fails, ULTRAKILL's restart is used instead.
     private static void Revive(Vector3 at, float facing, bool checkpoint = false)
     {
-        // Stop comes first, so Frame won't stop a spectate that is no longer running.
+        // Stop comes first, so Frame won't stop a spectate that is no longer running. V1 is still
+        // dead there, so its guns come back below, once he stands again.
+        var spectating = Active;
         Stop();
         var nm = MonoSingleton<NewMovement>.Instance;
         if (nm == null) return;
@@ -636,6 +638,7 @@ internal static class Spectate
             nm.GetHealth(0, true, false, true);
             if (cc != null) cc.StopShake();
             nm.ActivatePlayer();
+            if (spectating) GunsBack();
             if (checkpoint) TakeCheckpoint(at);
         }
         catch (Exception e)

@@ -446,6 +446,7 @@ namespace Torrara.Tests
                     Started.HearThenFrame(Other, Spectate.CheckpointMessage, KillNet.ToEveryone, w => { w.Write("Level 1-1"); w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(90f); });
                     Assert.False(Spectate.Active);
                     Assert.False(nm.dead);
+                    Assert.True(GunControl.Instance.activated);
                     Assert.Equal(at, nm.transform.position);
                     Assert.Same(checkpoint, StatsManager.Instance.currentCheckPoint);
                 }
