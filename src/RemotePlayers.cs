@@ -1087,9 +1087,10 @@ namespace Torrara
         public static bool HeadOf(int id, out Vector3 at)
         {
             if (MinosMode.IsMinos(id) && MinosControl.HeadOf(out at)) return true;
-            if (remotes.TryGetValue(id, out Remote r) && r.Placed && r.Body != null && Time.unscaledTime - r.At < 3f)
+            // A downed player's body is hidden, so they are found where they went down: their last heard feet.
+            if (remotes.TryGetValue(id, out Remote r) && (r.Placed && r.Body != null || (r.Flags & FlagDead) != 0) && Time.unscaledTime - r.At < 3f)
             {
-                at = r.Shown + Vector3.up * (1.6f * Coords.U);
+                at = ((r.Flags & FlagDead) != 0 ? r.Feet : r.Shown) + Vector3.up * (1.6f * Coords.U);
                 return true;
             }
             at = Vector3.zero;

@@ -43,8 +43,8 @@ internal static class Spectate
     private static Vector3 lastCheckpoint;
     public static bool IsWatching => Active && watching;
     /// <summary>Revives can be turned off in the config. A Mino Round makes its own rules:
-    /// out means out.</summary>
-    public static bool Revivable => Active && Plugin.Revive.Value && !MinosMode.Round;
+    /// out means out. A watcher isn't down: Handle ignores a revive while watching.</summary>
+    public static bool Revivable => Active && !watching && Plugin.Revive.Value && !MinosMode.Round;
 
     private static float noOneSince = -1f;
     /// <summary>A player to watch once their level has loaded (see WatchFromMenu).</summary>

@@ -12,12 +12,12 @@ namespace Torrara.Tests
     public class PlayerTests
     {
         // A remote state's flags, as RemotePlayers writes them: 1 ULTRAKILL mode, 2 on the ground, 8 dead.
-        private const byte Playing = 1 | 2, Dead = 1 | 2 | 8;
+        internal const byte Playing = 1 | 2, Dead = 1 | 2 | 8;
 
         private static void Write(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
 
         /// <summary>A player state (type 2) as RemotePlayers.Send writes it.</summary>
-        private static void State(int from, Vector3 feet, byte flags, byte weapon = RemotePlayers.WeaponNone)
+        internal static void State(int from, Vector3 feet, byte flags, byte weapon = RemotePlayers.WeaponNone)
             => Started.HearThenFrame(from, KillNet.PlayerState, KillNet.ToRoom, w =>
             {
                 Write(w, feet); Write(w, Vector3.zero); w.Write(0f); w.Write(flags); Write(w, Vector3.forward);
@@ -58,7 +58,7 @@ namespace Torrara.Tests
 
         // -- profiles, status, ping, colours --
 
-        private static Action<BinaryWriter> Profile(ulong steam, string name, sbyte colour, string code, byte? hat)
+        internal static Action<BinaryWriter> Profile(ulong steam, string name, sbyte colour, string code, byte? hat)
             => w =>
             {
                 w.Write(steam); w.Write(name); w.Write(colour);

@@ -35,10 +35,10 @@ namespace Torrara.Tests
             public void Dispose() => Tell(me, authority, new int[0]);
         }
 
-        /// <summary>A mate's status: playing (or down, revivable) in the scene shown here.</summary>
-        private static void Mate(int id, byte state = Profiles.StatePlaying, string scene = null) => Started.HearThenFrame(id, Profiles.StatusMessage, KillNet.ToEveryone, w =>
+        /// <summary>A mate's status: playing (or down, revivable unless told) in the scene shown here.</summary>
+        private static void Mate(int id, byte state = Profiles.StatePlaying, string scene = null, bool revivable = true) => Started.HearThenFrame(id, Profiles.StatusMessage, KillNet.ToEveryone, w =>
         {
-            w.Write(state); w.Write((short)100); w.Write(state == Profiles.StateDead ? Profiles.FlagRevivable : (byte)0);
+            w.Write(state); w.Write((short)100); w.Write(state == Profiles.StateDead && revivable ? Profiles.FlagRevivable : (byte)0);
             w.Write(scene ?? SceneHelper.CurrentScene); w.Write(0f); w.Write(""); w.Write((sbyte)2);
         });
 
@@ -455,45 +455,61 @@ namespace Torrara.Tests
         }
 
         [Fact]
-        public void A_spectator_is_revived_where_he_went_down_once_a_mates_revive_fills()
+        public void A_mate_standing_beside_a_downed_player_revives_him_there_with_his_guns()
         {
             _ = Started.Plugin;
+            ServerList.CreateParty();
+            Assert.True(Started.Until(() => ServerList.InParty && ServerList.Code.Length > 0, 10f), "no party made");
+            // Alice joins and stands at the start of Level 1-1, where this V1 goes down.
+            var alice = Started.Other("Alice", "76561190000000031", "frames 60", "click PARTY", "click JOIN BY CODE",
+                "type " + ServerList.Code, "press Enter", "wait 3", "load Level 1-1", "wait 10", "quit");
+            int id = SteamNet.IdOf(76561190000000031UL);
             try
             {
-                using (new InRoom(Me, Me, Me, Other))
-                {
-                    var nm = Down();
-                    var downAt = nm.transform.position;
-                    nm.transform.position = new Vector3(0, -50, 0);
-                    Started.HearThenFrame(Other, Spectate.ReviveMessage, KillNet.ToPlayer, w => w.Write(0.5f), Me);
-                    Assert.Contains("BEING REVIVED BY", Shown());
-                    Assert.True(nm.dead);
-                    Started.HearThenFrame(Other, Spectate.ReviveMessage, KillNet.ToPlayer, w => w.Write(1f), Me);
-                    Assert.False(Spectate.Active);
-                    Assert.False(nm.dead);
-                    Assert.Equal(downAt + Vector3.up * 0.5f, nm.transform.position);
-                }
+                Started.Load("Level 1-1");
+                Assert.True(Started.Until(() => Room.Shared && Profiles.Of(id).Fresh && Profiles.Of(id).State == Profiles.StatePlaying
+                    && Profiles.Of(id).Scene == "Level 1-1", 40f), "Alice never came");
+                var nm = NewMovement.Instance;
+                var downAt = nm.transform.position;
+                nm.GetHurt(500, false);
+                Started.Frames(1);
+                Assert.True(Spectate.Active);
+                Assert.False(GunControl.Instance.activated);
+                Assert.True(Started.Until(() => !nm.dead, 15f), "never revived");
+                Assert.Contains(PartyChat.Lines, l => l.Text.Contains("Alice revived you."));
+                Assert.True((nm.transform.position - downAt).magnitude < 1f);    // beside her: bumping into her moves him a little
+                Assert.True(GunControl.Instance.activated);
             }
-            finally { Profiles.Forget(); Started.Load("Main Menu"); }
+            finally
+            {
+                // she leaves as she quits, so the party's code finds no one left in it
+                if (!Started.Until(() => alice.HasExited, 20f)) alice.Kill(true);
+                ServerList.LeaveParty();
+                Profiles.Forget(); Started.Load("Main Menu");
+            }
         }
 
         [Fact]
-        public void With_revives_off_a_mates_revive_is_ignored()
+        public void A_mate_heard_down_beside_me_is_revived_only_once_he_can_be()
         {
             _ = Started.Plugin;
-            bool was = Plugin.Revive.Value;
-            Plugin.Revive.Value = false;
             try
             {
                 using (new InRoom(Me, Me, Me, Other))
                 {
-                    var nm = Down();
-                    Started.HearThenFrame(Other, Spectate.ReviveMessage, KillNet.ToPlayer, w => w.Write(1f), Me);
-                    Assert.True(Spectate.Active);
-                    Assert.True(nm.dead);
+                    Started.Load("Level 1-1");
+                    var feet = NewMovement.Instance.transform.position + new Vector3(2f, -1.5f, 0f);
+                    Mate(Other, Profiles.StateDead, revivable: false);   // his revives are off
+                    PlayerTests.State(Other, feet, PlayerTests.Dead);
+                    Started.Frames(90);
+                    Assert.DoesNotContain("REVIVING", Shown());
+                    Mate(Other, Profiles.StateDead);
+                    PlayerTests.State(Other, feet, PlayerTests.Dead);
+                    Started.Frames(90);
+                    Assert.Contains("REVIVING", Shown());
                 }
             }
-            finally { Plugin.Revive.Value = was; Profiles.Forget(); Started.Load("Main Menu"); }
+            finally { Profiles.Forget(); Started.Load("Main Menu"); }
         }
 
         [Fact]
@@ -538,6 +554,7 @@ namespace Torrara.Tests
                     Spectate.WatchFromMenu(Other, "Level 1-1");   // the party menu's SPECTATE
                     Started.Frames(60);
                     Assert.True(Spectate.IsWatching);
+                    Assert.Equal(0, Profiles.Mine.Flags & Profiles.FlagRevivable);    // nobody revives a watcher
                     Escape();
                     var pause = OptionsManager.Instance.pauseMenu;
                     var buttons = pause.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<TMP_Text>().text).ToList();
