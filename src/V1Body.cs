@@ -114,6 +114,8 @@ internal sealed class V1Body
             UnityEngine.Object.Destroy(made);
             throw new Exception("its PlayerAnimations isn't as expected");
         }
+        // The hat Hats fitted to this player's own head came along: the other player wears only their own.
+        foreach (var t in head.GetComponentsInChildren<Transform>(true)) if (t.name.StartsWith("Torrara hat")) UnityEngine.Object.DestroyImmediate(t.gameObject);
         //the parts to paint are collected before Strip touches the copy
         parts = Skins.Collect(made);
         Strip(made);

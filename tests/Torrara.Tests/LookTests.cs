@@ -1,3 +1,4 @@
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -30,6 +31,27 @@ namespace Torrara.Tests
                 Hats.LateFrame(false);
                 Object.DestroyImmediate(body);
             }
+        }
+
+        [Fact]
+        public void Another_players_copy_of_V1_wears_only_their_own_hat()
+        {
+            Started.Load("Level 1-1");
+            int was = Plugin.Hat.Value;
+            Plugin.Hat.Value = 3;   // a CROWN on my own V1
+            try
+            {
+                Started.Frames(1);
+                Started.HearThenFrame(7101, Profiles.ProfileMessage, KillNet.ToEveryone, PlayerTests.Profile(76561190000000041, "Bob", 2, "", 0));
+                PlayerTests.State(7101, new Vector3(3f, 0f, 3f), PlayerTests.Playing);
+                Started.Frames(1);
+                var copy = EngineLoop.AllObjects.Single(g => g.name == "Torrara other player");
+                string Worn() => string.Join(",", copy.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("Torrara hat")).Select(t => t.name));
+                Assert.Equal("", Worn());
+                Started.HearThenFrame(7101, Profiles.ProfileMessage, KillNet.ToEveryone, PlayerTests.Profile(76561190000000041, "Bob", 2, "", 6));
+                Assert.Equal("Torrara hat: TOP HAT", Worn());
+            }
+            finally { Plugin.Hat.Value = was; Profiles.Forget(); Started.Load("Main Menu"); }
         }
     }
 }
