@@ -186,7 +186,7 @@ namespace Torrara.Tests
                 var saved = Replay.List()[0];
                 Assert.Equal((7, true, stats.seconds, "A", "VIOLENT"), (saved.Kills, saved.TookDamage, saved.Seconds, saved.KillsRank, saved.Difficulty));
             }
-            finally { Clean(); }
+            finally { MonoSingleton<PrefsManager>.Instance.SetInt("difficulty", 0); Clean(); }
         }
 
         [Fact]
