@@ -110,7 +110,7 @@ namespace Torrara.Tests
             {
                 ulong lobby = ServerList.Party.Value.Id.Value;
                 string[] join = { "frames 60", "click PARTY", "click JOIN BY CODE", "type " + ServerList.Code, "press Enter" };
-                var bea = Started.Other("Bea", "76561190000000021", join.Append("wait 8").ToArray());
+                var bea = Started.Other("Bea", "76561190000000021", join.Append("wait 15").ToArray());
                 var cal = Started.Other("Cal", "76561190000000022", join.Append("wait 30").ToArray());
                 try
                 {
