@@ -60,6 +60,18 @@ namespace Example
             return true;
         }
 
+        // A checkpoint where the player stands, touched as walking into it does.
+        public static bool Checkpoint()
+        {
+            var nm = NewMovement.Instance;
+            if (nm == null || nm.playerCollider == null) return false;
+            var cp = new GameObject("Checkpoint", typeof(BoxCollider));
+            cp.GetComponent<BoxCollider>().isTrigger = true;
+            cp.transform.position = nm.transform.position;
+            cp.AddComponent<CheckPoint>().SendMessage("OnTriggerEnter", nm.playerCollider, SendMessageOptions.RequireReceiver);
+            return true;
+        }
+
         // What the microphone hears each frame: a 440 Hz tone of that amplitude (0..1), or nothing.
         static byte[] tone;
 

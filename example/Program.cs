@@ -37,7 +37,9 @@ namespace Example
   hurt N           the player takes N damage
   style N <name>   a style bonus of N points named so
   finish           the level's end, with its rank
-  move x y z       the player to that place
+  move x y z [vx vy vz]  the player to that place, with that speed (a fall: move 0 -300 0 0 -40 0)
+  checkpoint       the player touches a checkpoint where he stands
+  where            where the player is and how fast he goes, and where each living enemy (other players' bodies, Minos) is
   mic <amplitude>  what the microphone hears from now on, 0..1 (0: silence)
   ui               print the texts shown (active TMP/Text objects in hierarchy order, then IMGUI labels)
   log              print the log lines since the last log
@@ -256,9 +258,20 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                 case "move":
                     var at = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                         .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : float.NaN).ToArray();
-                    if (at.Length != 3 || at.Any(float.IsNaN) || NewMovement.Instance == null) { output.WriteLine("move: x y z, in a level"); break; }
+                    if (at.Length != 3 && at.Length != 6 || at.Any(float.IsNaN) || NewMovement.Instance == null) { output.WriteLine("move: x y z [vx vy vz], in a level"); break; }
                     NewMovement.Instance.transform.position = new Vector3(at[0], at[1], at[2]);
+                    if (at.Length == 6) NewMovement.Instance.rb.velocity = new Vector3(at[3], at[4], at[5]);
                     Frame();
+                    break;
+                case "checkpoint":
+                    if (!Play.Checkpoint()) { output.WriteLine("checkpoint: in a level"); break; }
+                    Frame();
+                    break;
+                case "where":
+                    if (NewMovement.Instance == null) { output.WriteLine("where: in a level"); break; }
+                    output.WriteLine($"player at {NewMovement.Instance.transform.position}, speed {NewMovement.Instance.rb.velocity}");
+                    foreach (var e in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>().Where(e => !e.dead))
+                        output.WriteLine($"{e.name} at {e.transform.position}");
                     break;
                 case "mic":
                     if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float amplitude)) { output.WriteLine("mic: an amplitude 0..1"); break; }
@@ -277,7 +290,7 @@ other arguments are commands (quote each: ""frames 300"" ""load Level 1-1"")";
                     output.WriteLine(Help);
                     break;
                 default:
-                    output.WriteLine($"unknown '{cmd}': frames N, wait S, load <scene>, press/hold/release <Key>, click <label>, type <text>, enemy, shoot, hurt, style, finish, move, mic, ui, log, quit (help: more)");
+                    output.WriteLine($"unknown '{cmd}': frames N, wait S, load <scene>, press/hold/release <Key>, click <label>, type <text>, enemy, shoot, hurt, style, finish, move, checkpoint, where, mic, ui, log, quit (help: more)");
                     break;
             }
             return true;

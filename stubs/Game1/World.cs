@@ -312,6 +312,7 @@ public class CheckPoint : MonoBehaviour
     {
         var nm = MonoSingleton<NewMovement>.Instance;
         if (nm != null) nm.transform.position = transform.position;
+        if (nm != null && nm.rb != null) nm.rb.velocity = Vector3.zero;
         if (newRooms != null)
             foreach (var room in newRooms) if (room != null) Destroy(room);
         var made = new List<GameObject>();
