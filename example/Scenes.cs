@@ -47,9 +47,39 @@ namespace Example
             game.AddComponent<OptionsManager>().mainMenu = true;
             roots.Add(game);
             if (PrefsManager.Instance != null) return;
-            var prefs = Go("PrefsManager", null, typeof(PrefsManager));
+            var prefs = Go("PrefsManager", null, typeof(PrefsManager), typeof(InputManager));
             UnityEngine.Object.DontDestroyOnLoad(prefs);
             roots.Add(prefs);
+            prefs.GetComponent<InputManager>().InputSource = Controls();
+            // The game's list of spawnable enemies, loaded: Minos Prime's prefab, with a blank grid icon.
+            var minos = ScriptableObject.CreateInstance<SpawnableObject>();
+            minos.identifier = "MinosPrime";
+            minos.enemyType = EnemyType.MinosPrime;
+            minos.gameObject = MinosPrime(null);
+            SceneManager.HostAsset(minos.gameObject);
+            minos.gridIcon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+            Spawnables = ScriptableObject.CreateInstance<SpawnableObjectsDatabase>();
+            Spawnables.enemies = new[] { minos };
+        }
+
+        static SpawnableObjectsDatabase Spawnables;
+
+        // The game's controls, bound to the keys as its default controls bind them.
+        static PlayerInput Controls()
+        {
+            var p = new PlayerInput();
+            var kb = Keyboard.current;
+            p.Move.Action.HostBindComposite(kb[Key.W], kb[Key.S], kb[Key.A], kb[Key.D]);
+            p.Jump.Action.HostBind(kb[Key.Space]);
+            p.Dodge.Action.HostBind(kb[Key.LeftShift]);
+            p.Slide.Action.HostBind(kb[Key.LeftCtrl]);
+            p.Fire1.Action.HostBind(Mouse.current.leftButton);
+            p.Fire2.Action.HostBind(Mouse.current.rightButton);
+            p.Punch.Action.HostBind(kb[Key.F]);
+            p.Hook.Action.HostBind(kb[Key.R]);
+            p.Pause.Action.HostBind(kb[Key.Escape]);
+            p.Enable();
+            return p;
         }
 
         // Where a level's enemies go: `enemy` puts them here, in the order it makes them.
@@ -96,7 +126,49 @@ namespace Example
             post.mainTex = new RenderTexture(1920, 1080, 0);
             post.depthBuffer = new RenderTexture(1920, 1080, 24);
             if (name == "Endless") roots.Add(Go("Everything", null, typeof(EndlessGrid)));
+            if (name == "Level P-1") MinosArena(roots);
             roots.Add((Enemies = Go("Enemies", null).transform).gameObject);
+        }
+
+        // P-1's last arena, switched off until it is reached: its waves (Minos Prime's with its trigger, Minos asleep in it), its
+        // intro, lights and entrance, and the level's music and reverb.
+        static void MinosArena(List<GameObject> roots)
+        {
+            var stuff = Go("3 Stuff", Go("3 - Fuckatorium", null).transform).transform;
+            foreach (var part in new[] { "FleshPrisonWave", "MinosPrimeIntro", "No Enemies Version", "Lights", "EntranceCloser" })
+                Go(part, stuff).SetActive(part != "Lights" && part != "EntranceCloser");
+            var wave = Go("MinosPrimeWave", stuff);
+            Go("Trigger (1)", wave.transform, typeof(BoxCollider)).GetComponent<BoxCollider>().isTrigger = true;
+            var minos = MinosPrime(wave.transform);
+            minos.transform.position = new Vector3(440f, -598.5f, 110f);
+            minos.transform.rotation = Quaternion.Euler(0f, 270f, 0f);
+            minos.SetActive(false);
+            wave.SetActive(false);
+            var music = Go("Music 2", null);
+            Go("Ominous Ambiance 2", music.transform, typeof(AudioSource));
+            roots.Add(music);
+            roots.Add(Go("Reverb", null));
+        }
+
+        // Minos Prime as the game's enemy: a boss, his model and animator, the bone he aims from, and his ground and swing checks
+        // (he stands on the arena's floor).
+        static GameObject MinosPrime(Transform parent)
+        {
+            var go = Go("MinosPrime", parent, typeof(Rigidbody), typeof(CapsuleCollider));
+            var eid = go.AddComponent<EnemyIdentifier>();
+            eid.enemyType = EnemyType.MinosPrime;
+            eid.isBoss = true;
+            var model = Go("Model", go.transform, typeof(Animator));
+            Go("MinosPrime_Body", model.transform, typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>().sharedMaterial =
+                new Material(Shader.Find("Standard")) { name = "MinosPrime", mainTexture = new Texture2D(64, 64) };
+            var aim = Go("Aim", model.transform);
+            aim.transform.localPosition = new Vector3(0f, 3.5f, 0f);
+            Go("GroundCheck", go.transform, typeof(GroundCheckEnemy)).GetComponent<GroundCheckEnemy>().onGround = true;
+            var swing = Go("SwingCheck", go.transform, typeof(BoxCollider), typeof(SwingCheck2));
+            swing.GetComponent<BoxCollider>().isTrigger = true;
+            swing.GetComponent<SwingCheck2>().eid = eid;
+            go.AddComponent<MinosPrime>().aimingBone = aim.transform;
+            return go;
         }
 
         // The style meter: its rank picture, its meter, the latest bonuses and its ranks D to U, with blank art.

@@ -83,6 +83,13 @@ namespace UnityEngine.SceneManagement
             to.roots.Add(root);
         }
 
+        // The host's asset: a root taken out of every scene, as a prefab is; Instantiate copies it into the active scene.
+        public static void HostAsset(GameObject root)
+        {
+            root.m_Scene?.roots.Remove(root);
+            root.m_Scene = null;
+        }
+
         public static Scene GetActiveScene() => new Scene(ActiveData);
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);

@@ -126,6 +126,22 @@ namespace UnityEngine.InputSystem
         public void HostBind(ButtonControl control) { if (control != null) controls.Add(control); }
         public void HostSetValue(Vector2 value) { vector = value; }
 
+        // A 2D vector from four buttons (up, down, left, right), as a 2D Vector composite binding gives it.
+        private readonly List<ButtonControl[]> composites = new List<ButtonControl[]>();
+        public void HostBindComposite(ButtonControl up, ButtonControl down, ButtonControl left, ButtonControl right)
+        {
+            composites.Add(new[] { up, down, left, right });
+            controls.AddRange(composites[composites.Count - 1]);
+        }
+
+        private Vector2 Composite()
+        {
+            var v = Vector2.zero;
+            foreach (var c in composites)
+                v += new Vector2((c[3].isPressed ? 1f : 0f) - (c[2].isPressed ? 1f : 0f), (c[0].isPressed ? 1f : 0f) - (c[1].isPressed ? 1f : 0f));
+            return v.sqrMagnitude > 1f ? v.normalized : v;
+        }
+
         public bool triggered => WasPressedThisFrame();
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -155,7 +171,7 @@ namespace UnityEngine.InputSystem
         {
             object v;
             if (!enabled) v = default(T);
-            else if (typeof(T) == typeof(Vector2)) v = vector;
+            else if (typeof(T) == typeof(Vector2)) v = vector + Composite();
             else if (typeof(T) == typeof(float)) v = IsPressed() ? 1f : vector.magnitude;
             else if (typeof(T) == typeof(bool)) v = IsPressed();
             else v = default(T);

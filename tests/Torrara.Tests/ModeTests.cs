@@ -331,7 +331,7 @@ namespace Torrara.Tests
         private static void Round(int from, params object[] fields) => Started.Hear(from, MinosMode.RoundMessage, KillNet.ToEveryone, w =>
         {
             foreach (var f in fields)
-                switch (f) { case byte b: w.Write(b); break; case int i: w.Write(i); break; case bool x: w.Write(x); break; }
+                switch (f) { case byte b: w.Write(b); break; case int i: w.Write(i); break; case bool x: w.Write(x); break; case string t: w.Write(t); break; }
         });
 
         [Fact]
@@ -363,6 +363,43 @@ namespace Torrara.Tests
                     Started.Frames(500);   // out of the arena's level, a round that never came up there ends by itself
                     Assert.False(MinosMode.Active);
                 }
+            });
+        }
+
+        [Fact]
+        public void A_round_in_p1_sets_up_his_arena_with_minos_asleep_in_it_and_puts_me_on_my_spawn()
+        {
+            const int bob = 5114;
+            InParty(() =>
+            {
+                With(bob, 1, () => Round(bob, (byte)0, bob, (byte)0, (byte)1, 1, Room.MyId), otherHosts: true);
+                Started.Load(MinosMode.Scene);
+                With(bob, 90, otherHosts: true);
+                Assert.Equal(MinosArena.SpawnPoint(0), NewMovement.Instance.transform.position);
+                Assert.True(MinosControl.Body != null && MinosControl.Body.GetComponent<EnemyIdentifier>().enemyType == EnemyType.MinosPrime);
+                Assert.Contains(PartyChat.Log, l => l.Contains("BOB IS MINOS PRIME"));
+            });
+            Assert.False(MinosMode.Active);
+        }
+
+        [Fact]
+        public void Turned_into_minos_by_the_host_i_am_made_him_where_i_stand_and_the_move_keys_walk_him()
+        {
+            const int bob = 5115;
+            InParty(() =>
+            {
+                Started.Load("Level 1-1");
+                With(bob, 2, otherHosts: true);
+                With(bob, 1, () => Round(bob, (byte)7, Room.MyId, "Level 1-1", 1), otherHosts: true);
+                Assert.True(MinosMode.IAmMinos && MinosMode.Free && MinosControl.Body != null);
+                var at = MinosControl.Body.transform.position;
+                Assert.Equal(NewMovement.Instance.transform.position.x, at.x);
+                InputSystem.HostHold(Key.W, true);
+                With(bob, 60, otherHosts: true);
+                InputSystem.HostHold(Key.W, false);
+                Assert.InRange(Vector3.Distance(at, MinosControl.Body.transform.position), 20f, 25f);
+                With(bob, 1, () => Round(bob, (byte)8, Room.MyId), otherHosts: true);
+                Assert.False(MinosMode.Active);
             });
         }
     }
