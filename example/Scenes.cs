@@ -58,11 +58,10 @@ namespace Example
             minos.gameObject = MinosPrime(null);
             SceneManager.HostAsset(minos.gameObject);
             minos.gridIcon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-            Spawnables = ScriptableObject.CreateInstance<SpawnableObjectsDatabase>();
-            Spawnables.enemies = new[] { minos };
+            var spawnables = ScriptableObject.CreateInstance<SpawnableObjectsDatabase>();
+            spawnables.enemies = new[] { minos };
+            spawnables.hideFlags = HideFlags.DontUnloadUnusedAsset;
         }
-
-        static SpawnableObjectsDatabase Spawnables;
 
         // The game's controls, bound to the keys as its default controls bind them.
         static PlayerInput Controls()

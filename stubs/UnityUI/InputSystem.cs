@@ -130,8 +130,9 @@ namespace UnityEngine.InputSystem
         private readonly List<ButtonControl[]> composites = new List<ButtonControl[]>();
         public void HostBindComposite(ButtonControl up, ButtonControl down, ButtonControl left, ButtonControl right)
         {
-            composites.Add(new[] { up, down, left, right });
-            controls.AddRange(composites[composites.Count - 1]);
+            var parts = new[] { up, down, left, right };
+            composites.Add(parts);
+            controls.AddRange(parts);
         }
 
         private Vector2 Composite()
