@@ -19,6 +19,8 @@ namespace Torrara
         private static int calls;
         private static bool seeded;
         private static UnityEngine.Random.State saved;
+        // How many seeded picks are running, nested ones included; the state goes back when it reaches 0.
+        private static int depth;
 
         private static bool Shared { get { return Room.Shared; } }
 
@@ -26,9 +28,11 @@ namespace Torrara
         {
             // While seeded, later calls neither reseed nor overwrite saved, so saved keeps the
             // state from before the first pick and a nested pick can't replace it.
+            if (seeded) depth++;
             if (!Shared || seeded) return;
             saved = UnityEngine.Random.state;
             seeded = true;
+            depth = 1;
             int wave = grid != null ? grid.currentWave : 0;
             // calls++ gives each pick in a wave its own seed. Every copy must reset it at the same
             // points (run start and NextWave) to stay in step. The products can overflow int; they
@@ -138,6 +142,7 @@ namespace Torrara
         {
             if (seeded)
             {
+                if (--depth > 0) return;
                 seeded = false;
                 UnityEngine.Random.state = saved;
             }
