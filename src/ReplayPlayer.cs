@@ -826,6 +826,7 @@ namespace Torrara
             {
                 NewMovement nm = MonoSingleton<NewMovement>.Instance;
                 if (nm != null && nm.rb != null) nm.rb.useGravity = true;
+                if (nm != null) nm.activated = true;
                 CameraController cc = MonoSingleton<CameraController>.Instance;
                 if (cc != null) cc.activated = true;
                 GunControl gc = MonoSingleton<GunControl>.Instance;
