@@ -160,8 +160,8 @@ namespace Torrara
             {
                 Plugin.Log.LogInfo("party: " + after + " is the party host (" + Members.Count + " in the world)");
                 // beforeId is 0 when there was no host before.
-                bool gone = Members.Exists(delegate (Member m) { return m.Id == beforeId; }); // the old host is still in the party
-                PartyRules.HostChanged(before, gone, after, HostId() == Room.MyId);
+                bool stillHere = Members.Exists(delegate (Member m) { return m.Id == beforeId; }); // the old host is still in the party
+                PartyRules.HostChanged(before, stillHere, after, HostId() == Room.MyId);
             }
         }
 
