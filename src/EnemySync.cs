@@ -374,7 +374,7 @@ internal static class EnemySync
 
         // Payload: an int count, then 4 bytes per id. Three ids come to 16 bytes.
         if (woken.Count > 0)
-            KillNet.Send(Woken, 1, w =>
+            KillNet.Send(Woken, KillNet.ToAuthority, w =>
             {
                 w.Write(woken.Count);
                 foreach (var i in woken) w.Write(i);
@@ -482,7 +482,7 @@ internal static class EnemySync
         var living = new List<EnemyIdentifier>();
         foreach (var eid in current)
             if (eid != null && !eid.dead && eid.gameObject.activeInHierarchy && !Pvp.Is(eid) && IdOf(eid) != 0) living.Add(eid);
-        KillNet.Send(Snapshot, 0, w =>
+        KillNet.Send(Snapshot, KillNet.ToRoom, w =>
         {
             // The count and every loop below use the same cap, so the sections line up on the
             // receiving end.
@@ -611,7 +611,7 @@ internal static class EnemySync
                         uint id = r.ReadUInt32();
                         var eid = Lookup(id, -1);
                         if (eid != null && eid.dead)
-                            KillNet.Send(Died, 2, w => w.Write(id), from);
+                            KillNet.Send(Died, KillNet.ToPlayer, w => w.Write(id), from);
                         else if (eid != null && !eid.gameObject.activeInHierarchy)
                         {
                             string refusal = WakeRefused(eid);
@@ -1034,7 +1034,7 @@ internal static class EnemySync
         string hitter = eid.hitter ?? "";
         if (toldSent < 5) {toldSent++;
             Plugin.Log.LogInfo($"KillNet: hit {eid.name} ({id}, {hitter}, x{multiplier:0.##}): sent to player {Room.AuthorityId}, who runs it");}
-        KillNet.Send(Damage, toPlayer != int.MinValue ? (byte)2 : (byte)1, w =>
+        KillNet.Send(Damage, toPlayer != int.MinValue ? KillNet.ToPlayer : KillNet.ToAuthority, w =>
         {
             w.Write(id);
             w.Write(part);
@@ -1147,7 +1147,7 @@ internal static class EnemySync
         // Only the authority, or a lone recorder, tells of deaths.
         if (!Authority && !Recorder) return;
         uint id = IdOf(__instance);
-        KillNet.Send(Died, 0, w => { w.Write(id); w.Write(killer); }, 0);
+        KillNet.Send(Died, KillNet.ToRoom, w => { w.Write(id); w.Write(killer); }, 0);
     }
 
     // At the authority's, an enemy after the player turns to a remote player that

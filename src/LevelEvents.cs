@@ -72,7 +72,7 @@ internal static class LevelEvents
         }
     }
 
-    private static void Send(Action<BinaryWriter> write) => KillNet.Send(Message, 0, write);
+    private static void Send(Action<BinaryWriter> write) => KillNet.Send(Message, KillNet.ToRoom, write);
 
     /// <summary>
     /// Nothing is sent while a received event is being done, outside a sharing room, or while a

@@ -53,7 +53,7 @@ internal static class LevelVote
     {
         sentAt = UnityEngine.Time.unscaledTime;
         string v = mine;
-        KillNet.Send(Message, 4, w => w.Write(v), 0);
+        KillNet.Send(Message, KillNet.ToEveryone, w => w.Write(v), 0);
     }
 
     public static void Handle(int from, BinaryReader r)

@@ -814,7 +814,7 @@ namespace Torrara
             float yaw = mp.transform.eulerAngles.y;
             int target = TargetId; uint enemy = targetEnemyId;
             // This uses the same layout as Do's attack message, carrying a chain or cut code.
-            KillNet.Send(56, 0, w =>
+            KillNet.Send(56, KillNet.ToRoom, w =>
             {
                 w.Write(code);
                 w.Write(Time.unscaledTime);
@@ -925,7 +925,7 @@ namespace Torrara
             if (code == AttCombo && lastAttackOf(mp) == MPAttack.Boxing) sent = AttBoxing;
             if (code == AttTeleportGround || code == AttTeleportAir) teleportedAt = Time.unscaledTime;
             int target = TargetId; uint enemy = targetEnemyId;
-            KillNet.Send(56, 0, w => {
+            KillNet.Send(56, KillNet.ToRoom, w => {
                 w.Write((byte)sent);
                 w.Write(Time.unscaledTime);
                 w.Write(p.x); w.Write(p.y); w.Write(p.z);
@@ -1040,7 +1040,7 @@ namespace Torrara
             // The Enemy component's health comes first, then the identifier's.
             float health = enemyC != null ? enemyC.health : (eid != null ? eid.health : 0f);
             int target = TargetId;
-            KillNet.Send(55, 0, w =>
+            KillNet.Send(55, KillNet.ToRoom, w =>
             {
                 w.Write(now);
                 w.Write(pos.x); w.Write(pos.y); w.Write(pos.z);

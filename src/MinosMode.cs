@@ -29,7 +29,7 @@ namespace Torrara
         public const byte RulesOneLife = 0, RulesShared = 1;
 
         // how KillNet.Send passes a message on: to everyone, or to the one player given
-        private const byte SendAll = 4, SendOne = 2;
+        private const byte SendAll = KillNet.ToEveryone, SendOne = KillNet.ToPlayer;
 
         // RoundMessage sub-types
         private const byte KStart = 0, KReady = 1, KCountdown = 2, KGo = 3, KDied = 4, KVerdict = 5, KEnd = 6,

@@ -264,20 +264,20 @@ namespace Torrara
         public static void KickOut(Member m)
         {
             Plugin.Log.LogInfo("party: kicking " + m.Name + " (" + m.Id + ")");
-            KillNet.Send(Kick, 3, delegate (BinaryWriter w) { w.Write(m.Id); }, 0);
+            KillNet.Send(Kick, KillNet.ToServer, delegate (BinaryWriter w) { w.Write(m.Id); }, 0);
         }
 
         public static void MakeHost(Member m)
         {
             Plugin.Log.LogInfo("party: making " + m.Name + " (" + m.Id + ") the party host");
-            KillNet.Send(Lead, 3, delegate (BinaryWriter w) { w.Write(m.Id); }, 0);
+            KillNet.Send(Lead, KillNet.ToServer, delegate (BinaryWriter w) { w.Write(m.Id); }, 0);
         }
 
         public static void TakeEveryone(string scene)
         {
             if (!IsLevel(scene)) return;
             Plugin.Log.LogInfo("party: taking everyone to " + scene);
-            KillNet.Send(Go, 3, delegate (BinaryWriter w) { w.Write(scene); }, 0);
+            KillNet.Send(Go, KillNet.ToServer, delegate (BinaryWriter w) { w.Write(scene); }, 0);
             // The host loads too. LoadQuiet keeps the Starting prefix from sending Go a second
             // time.
             if (scene != SceneHelper.CurrentScene) Load(scene);
@@ -290,7 +290,7 @@ namespace Torrara
 
         public static void SendGo(string scene)
         {
-            KillNet.Send(Go, 3, delegate (BinaryWriter w) { w.Write(scene); }, 0);
+            KillNet.Send(Go, KillNet.ToServer, delegate (BinaryWriter w) { w.Write(scene); }, 0);
         }
 
         private static bool quietLoad;
@@ -337,7 +337,7 @@ namespace Torrara
                 if (PartyWake.Active) return false;
                 Plugin.Log.LogInfo("party: the party host started " + sceneName + ": taking everyone");
                 // Go goes out first. Returning true then lets the host's own load proceed.
-                KillNet.Send(Go, 3, delegate (BinaryWriter w) { w.Write(sceneName); }, 0);
+                KillNet.Send(Go, KillNet.ToServer, delegate (BinaryWriter w) { w.Write(sceneName); }, 0);
             }
             catch (Exception ex) { Plugin.Log.LogWarning("party: couldn't take the party along (" + ex.Message + ")"); }
             // Any failure still lets the game load the scene.
@@ -391,7 +391,7 @@ namespace Torrara
 
         private static void SendAction(byte action, string arg)
         {
-            KillNet.Send(Action, 255, delegate (BinaryWriter w) { w.Write(action); w.Write(arg ?? ""); }, 0);
+            KillNet.Send(Action, KillNet.ToMinecraft, delegate (BinaryWriter w) { w.Write(action); w.Write(arg ?? ""); }, 0);
         }
 
         // The levels that exist, in order, as (scene, line shown): built once from ULTRAKILL's own list

@@ -95,7 +95,7 @@ namespace Torrara
             var mode = Mode; var enemy = EnemyHealth; var boss = BossHealth; var vote = Vote; var score = VersusScore; var layer = VersusLayer;
             // The last byte packs the versus flags: bit 1 is win by score, bit 2 is race the whole
             // layer. Score on with layer off is 1, and both on is 3.
-            KillNet.Send(Message, 4, w => { w.Write((byte)mode); w.Write(enemy); w.Write(boss); w.Write(vote); w.Write((byte)((score ? 1 : 0) | (layer ? 2 : 0))); });
+            KillNet.Send(Message, KillNet.ToEveryone, w => { w.Write((byte)mode); w.Write(enemy); w.Write(boss); w.Write(vote); w.Write((byte)((score ? 1 : 0) | (layer ? 2 : 0))); });
         }
 
         public static void Handle(int from, BinaryReader r)
@@ -295,7 +295,7 @@ namespace Torrara
                 Said(Room.MyId, points, label);
                 // Applied here before sending, since no message comes back to the sender. The
                 // label is cut to 80 characters, and receivers cut it again.
-                KillNet.Send(PointsMessage, 0, w => { w.Write(points); w.Write(label.Length > 80 ? label.Substring(0, 80) : label); });
+                KillNet.Send(PointsMessage, KillNet.ToRoom, w => { w.Write(points); w.Write(label.Length > 80 ? label.Substring(0, 80) : label); });
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("party style: " + e.Message); }
         }
@@ -308,7 +308,7 @@ namespace Torrara
             // meter.
             if (!Active || points <= 0) return;
             Said(Room.MyId, -points, "");
-            KillNet.Send(PointsMessage, 0, w => { w.Write(-points); w.Write(""); });
+            KillNet.Send(PointsMessage, KillNet.ToRoom, w => { w.Write(-points); w.Write(""); });
         }
 
         /// <summary>One of the party saying what their points were worth, or the host's meter.</summary>
@@ -418,7 +418,7 @@ namespace Torrara
             {
                 sentAt = Time.unscaledTime;
                 var s = scene; var r = Rank; var m = meter; var c = Combo;
-                KillNet.Send(StateMessage, 0, w => { w.Write(s); w.Write((byte)r); w.Write(m); w.Write(c); });
+                KillNet.Send(StateMessage, KillNet.ToRoom, w => { w.Write(s); w.Write((byte)r); w.Write(m); w.Write(c); });
             }
         }
     }
@@ -505,7 +505,7 @@ namespace Torrara
             var id = hitEid != null ? EnemySync.IdOf(hitEid) : 0u;
             Add(Room.MyId, at, id, hitEid);
             var point = at;
-            if (KillNet.Connected) KillNet.Send(Message, 0, w => { w.Write(point.x); w.Write(point.y); w.Write(point.z); w.Write(id); });
+            if (KillNet.Connected) KillNet.Send(Message, KillNet.ToRoom, w => { w.Write(point.x); w.Write(point.y); w.Write(point.z); w.Write(id); });
         }
 
         /// <summary>The enemy a collider belongs to, whatever it is (the game's way of getting there).</summary>

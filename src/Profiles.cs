@@ -145,7 +145,7 @@ namespace Torrara
                 if (now - pingAt > 2f && Party.Members.Count > 1)
                 {
                     pingAt = now;
-                    KillNet.Send(PingMessage, 4, w => w.Write(now));
+                    KillNet.Send(PingMessage, KillNet.ToEveryone, w => w.Write(now));
                 }
                 Avatars();
             }
@@ -314,7 +314,7 @@ namespace Torrara
         static void SendProfile()
         {
             var m = Mine;
-            KillNet.Send(ProfileMessage, 4, w =>
+            KillNet.Send(ProfileMessage, KillNet.ToEveryone, w =>
             {
                 w.Write(m.SteamId);
                 w.Write(m.SteamName ?? "");
@@ -347,7 +347,7 @@ namespace Torrara
         static void SendStatus()
         {
             var m = Mine;
-            KillNet.Send(StatusMessage, 4, w =>
+            KillNet.Send(StatusMessage, KillNet.ToEveryone, w =>
             {
                 w.Write(m.State);
                 // Clamped to -999..9999 so it fits a short.
@@ -420,7 +420,7 @@ namespace Torrara
                     float t = r.ReadSingle();
                     // The sender's own timestamp is echoed back unchanged, so the round trip is
                     // measured on one clock only.
-                    KillNet.Send(PongMessage, 2, w => w.Write(t), from);
+                    KillNet.Send(PongMessage, KillNet.ToPlayer, w => w.Write(t), from);
                     break;
                 }
                 case PongMessage:

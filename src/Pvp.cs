@@ -340,7 +340,7 @@ static internal class Pvp
             // for 0.6 s this player's shots and blasts are ignored here, so a shot punched out of
             // the air can't also land from the gunner's side.
             immuneFrom[player] = Time.unscaledTime + 0.6f;
-            KillNet.Send(ShotParriedMessage, 2, w =>
+            KillNet.Send(ShotParriedMessage, KillNet.ToPlayer, w =>
             {
                 w.Write(back);
                 Write(w, eyes);
@@ -403,7 +403,7 @@ static internal class Pvp
         var back = -push * 1.25f;
         // the chain rides in one byte, so past 255 it stays 255.
         byte depth = (byte)Mathf.Min(chain, 255);
-        KillNet.Send(ParriedMessage, 2, w => { w.Write(harder); w.Write((byte)0); Write(w, blastAt); Write(w, back); w.Write(depth); }, from);
+        KillNet.Send(ParriedMessage, KillNet.ToPlayer, w => { w.Write(harder); w.Write((byte)0); Write(w, blastAt); Write(w, back); w.Write(depth); }, from);
         // chain 2 is the first parry of a parry, shown as x1.
         Plugin.Log.LogInfo($"PvP: ULTRAPARRY x{chain - 1}: parried player {from}'s parry ({harder:0} damage back)");
         ChatLines.Add($"ULTRAPARRY x{chain - 1}! {Party.NameOf(from)}'s parry, parried back");
@@ -437,7 +437,7 @@ static internal class Pvp
                 // railcannon round, 3 otherwise.
                 float push = kind == KindBlast ? 28f : kind == KindMelee ? 14f : kind == KindRail ? ToV1 : 3f;   // away from the hit, with what it hit with
                 var shove = kv.Value.Push.sqrMagnitude > 1e-6f ? kv.Value.Push.normalized * push : Vector3.zero;
-                KillNet.Send(HitMessage, 2, w =>   // to the player who was hit
+                KillNet.Send(HitMessage, KillNet.ToPlayer, w =>   // to the player who was hit
                 {
                     w.Write(hp);
                     w.Write(kind);
@@ -485,7 +485,7 @@ static internal class Pvp
             Plugin.Log.LogInfo($"PvP: parried player {from}'s hit ({hp:0} damage, sent back)");
             var back = -shove;
             // depth 1 marks a first parry, so the thrower only booms on depth 2 and up.
-            KillNet.Send(ParriedMessage, 2, w => { w.Write(hp); w.Write((byte)0); Write(w, MyEyes()); Write(w, back); w.Write((byte)1); }, from);
+            KillNet.Send(ParriedMessage, KillNet.ToPlayer, w => { w.Write(hp); w.Write((byte)0); Write(w, MyEyes()); Write(w, back); w.Write((byte)1); }, from);
         }
     }
 
@@ -557,7 +557,7 @@ static internal class Pvp
         // taken and reset before the room check, so blood shed with no shared room is dropped.
         float a = bledAmount; var p = bledWhere; int by = bledBy; bledAmount = 0f; bledBy = 0;
         if (!Room.Shared) return;
-        KillNet.Send(BledMessage, 0, w => { w.Write(a); Write(w, p); w.Write(by); }, 0);
+        KillNet.Send(BledMessage, KillNet.ToRoom, w => { w.Write(a); Write(w, p); w.Write(by); }, 0);
     }
 
     public static void HandleBled(int from, System.IO.BinaryReader r)

@@ -39,7 +39,7 @@ internal static class PvpSetting
         // sentDamage -1 make the first frame always send.
         if (on == sentOn && Mathf.Abs(damage - sentDamage) < .01f && Time.unscaledTime - sentAt < 3f) return;
         sentOn = on; sentDamage = damage; sentAt = Time.unscaledTime;
-        KillNet.Send(Message, 4, w => { w.Write(on); w.Write(damage); });
+        KillNet.Send(Message, KillNet.ToEveryone, w => { w.Write(on); w.Write(damage); });
     }
 
     /// <summary>The party host's word - PvP on or off, and how hard another player's bullets hit

@@ -157,7 +157,7 @@ namespace Torrara
             {
                 lastHidden = mix;
                 hideTimer = 2f;
-                KillNet.Send(200, 255, w =>
+                KillNet.Send(200, KillNet.ToMinecraft, w =>
                 {
                     // The wire format is an int count followed by that many uuids.
                     w.Write(hide.Count);
@@ -217,7 +217,7 @@ namespace Torrara
 
             // The field order must match HandleNow. The last two fields are an optional 5-byte
             // tail, skipped by older readers.
-            KillNet.Send(2, 0, w =>
+            KillNet.Send(2, KillNet.ToRoom, w =>
             {
                 w.Write(feet.x); w.Write(feet.y); w.Write(feet.z);
                 w.Write(velocity.x); w.Write(velocity.y); w.Write(velocity.z);
@@ -1148,7 +1148,7 @@ namespace Torrara
             if (item == itemSent && Time.unscaledTime - itemSentAt < 2f) return;
             itemSent = item;
             itemSentAt = Time.unscaledTime;
-            KillNet.Send(HeldMessage, 0, w => w.Write(item), 0);
+            KillNet.Send(HeldMessage, KillNet.ToRoom, w => w.Write(item), 0);
         }
 
         public static void HandleItem(int from, BinaryReader r)

@@ -1767,7 +1767,7 @@ namespace Torrara
                 offeredKcr = kcr.Length;
                 offeredPng = png.Length;
                 sends.Clear();
-                KillNet.Send(OfferMessage, 4, w =>
+                KillNet.Send(OfferMessage, KillNet.ToEveryone, w =>
                 {
                     w.Write(offeredKey);
                     w.Write(i.Level ?? "");
@@ -1799,7 +1799,7 @@ namespace Torrara
                     continue;
                 }
                 int at = s.At;
-                KillNet.Send(ChunkMessage, 2, w =>
+                KillNet.Send(ChunkMessage, KillNet.ToPlayer, w =>
                 {
                     w.Write(offeredKey);
                     w.Write(at);
@@ -1817,7 +1817,7 @@ namespace Torrara
             // Key and clock are taken now, so what's written doesn't depend on when the writer
             // runs.
             float at = clock;
-            KillNet.Send(ControlMessage, 4, w =>
+            KillNet.Send(ControlMessage, KillNet.ToEveryone, w =>
             {
                 w.Write(key);
                 w.Write(at);
@@ -1872,7 +1872,7 @@ namespace Torrara
                     incomingKcr = kcr;
                     incomingPng = png;
                     incomingGot = 0;
-                    KillNet.Send(WantMessage, 2, w => w.Write(key), from);
+                    KillNet.Send(WantMessage, KillNet.ToPlayer, w => w.Write(key), from);
                     PartyChat.Event("GETTING " + Typing.Escape(Profiles.NameOf(from).ToUpperInvariant()) + "'S REPLAY...");
                     return;
                 }

@@ -112,7 +112,7 @@ namespace Torrara
             if (!Room.IAmAuthority && wantedFrom != Room.AuthorityId)
             {
                 wantedFrom = Room.AuthorityId;
-                KillNet.Send(Want, 1, null);
+                KillNet.Send(Want, KillNet.ToAuthority, null);
             }
             else if (Room.IAmAuthority) wantedFrom = int.MinValue;
 
@@ -241,13 +241,13 @@ namespace Torrara
                 if (json == null) continue;
                 // The authority names the piece itself. Origin 0 and key 0 mean it answers no
                 // one's Place.
-                if (Room.IAmAuthority) { SendPlaced(Track(NewNet(), s, kind), json, 0, 0, 0, 0); }
+                if (Room.IAmAuthority) { SendPlaced(Track(NewNet(), s, kind), json, 0, 0, KillNet.ToRoom, 0); }
                 else
                 {
                     // Others ask the authority and keep the piece pending. After 3 s with no
                     // answer it is asked for again.
                     pending[key] = (s, Time.unscaledTime);
-                    KillNet.Send(Place, 1, w => { w.Write(key); w.Write(kind); w.Write(json); });
+                    KillNet.Send(Place, KillNet.ToAuthority, w => { w.Write(key); w.Write(kind); w.Write(json); });
                 }
             }
             lastSeen = live;
@@ -262,7 +262,7 @@ namespace Torrara
                 // On a non-authority, a dead enemy's removal is left to the host.
                 if (it.Kind == KindEnemy && !Room.IAmAuthority && !it.Alive) continue; // a dead enemy: the host reports it
                 uint n = it.Net;
-                KillNet.Send(Removed, 0, w => w.Write(n));
+                KillNet.Send(Removed, KillNet.ToRoom, w => w.Write(n));
             }
         }
 
@@ -328,7 +328,7 @@ namespace Torrara
                         string d = DataOf(s, it.Kind);
                         // A change sends the whole JSON; other pieces are rebuilt from it on
                         // arrival.
-                        if (d != it.Data) { it.Data = d; string json = Json(s, it.Kind); if (json != null) { uint net = it.Net; KillNet.Send(Changed, 0, w => { w.Write(net); w.Write(json); }); } }
+                        if (d != it.Data) { it.Data = d; string json = Json(s, it.Kind); if (json != null) { uint net = it.Net; KillNet.Send(Changed, KillNet.ToRoom, w => { w.Write(net); w.Write(json); }); } }
                     }
                 }
             }
@@ -341,7 +341,7 @@ namespace Torrara
             // Velocity only for a non-kinematic rigidbody, zero otherwise.
             Vector3 v = rb != null && !rb.isKinematic ? rb.velocity : Vector3.zero;
             uint net = it.Net; Vector3 p = it.Pos, sc = it.Scale; Quaternion q = it.Rot; bool frozen = it.Frozen;
-            KillNet.Send(Moved, 0, w =>
+            KillNet.Send(Moved, KillNet.ToRoom, w =>
             {
                 // Order must match the Moved reader: net, position 3, rotation 4, scale 3, frozen,
                 // velocity 3, which makes 57 bytes.
@@ -426,7 +426,7 @@ namespace Torrara
                         if (s == null) break;
                         // Carries the asker's id and key, so the asker can match its pending
                         // piece.
-                        SendPlaced(Track(NewNet(), s, kind), json, from, key, 0, 0);
+                        SendPlaced(Track(NewNet(), s, kind), json, from, key, KillNet.ToRoom, 0);
                         break;
                     }
                     case Removed:
@@ -476,7 +476,7 @@ namespace Torrara
                             string json = Json(it.Inst, it.Kind);
                             if (json == null) continue;
                             // Route 2 with to = from sends these to the player who asked.
-                            SendPlaced(it, json, 0, 0, 2, from); sent++;
+                            SendPlaced(it, json, 0, 0, KillNet.ToPlayer, from); sent++;
                         }
                         if (sent > 0) Plugin.Log.LogInfo($"sandbox: sent player {from} the {sent} things spawned here");
                         break;

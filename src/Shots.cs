@@ -243,7 +243,7 @@ namespace Torrara
                         // Records go out in chunks of at most 250, each prefixed with its count.
                         // For example, 600 records become messages of 250, 250 and 100.
                         List<Action<BinaryWriter>> part = pending.GetRange(start, Mathf.Min(PerMessage, pending.Count - start));
-                        KillNet.Send(Fired, 0, w => { w.Write(part.Count); foreach (var action in part) action(w); });
+                        KillNet.Send(Fired, KillNet.ToRoom, w => { w.Write(part.Count); foreach (var action in part) action(w); });
                     }
                 // This is cleared even when not sharing, so records queued while sharing was off
                 // aren't sent later.

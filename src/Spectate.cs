@@ -517,7 +517,7 @@ internal static class Spectate
             reviving[id] = held;
             var progress = Mathf.Clamp01(held / need);
             shownReviving = id; shownRevivingProgress = progress;
-            if (tick || progress >= 1) KillNet.Send(ReviveMessage, 2, w =>
+            if (tick || progress >= 1) KillNet.Send(ReviveMessage, KillNet.ToPlayer, w =>
             {
                 w.Write(progress);
             }, id);
@@ -549,7 +549,7 @@ internal static class Spectate
             var at = t.position + t.up * 1.25f;
             var facing = t.rotation.eulerAngles.y + 0.01f;
             var scene = SceneHelper.CurrentScene ?? "";
-            KillNet.Send(CheckpointMessage, 4, w =>
+            KillNet.Send(CheckpointMessage, KillNet.ToEveryone, w =>
             {
                 w.Write(scene);
                 w.Write(at.x); w.Write(at.y); w.Write(at.z);

@@ -546,7 +546,7 @@ internal sealed class V1Body
     {
         // With neither on, nothing is sent and the others never hear the move.
         if (!Room.Sharing && !Room.Ghosts) return;
-        KillNet.Send(Channel.Animation, 0, w =>
+        KillNet.Send(Channel.Animation, KillNet.ToRoom, w =>
         {
             // The layout is a byte, a float and then the sender's time as a float; Read takes them
             // in this same order.

@@ -317,7 +317,7 @@ namespace Torrara
             if (Time.unscaledTime - sentAt < 0.5f) return;
             sentAt = Time.unscaledTime;
             Run m = mine;
-            KillNet.Send(Message, 4, w =>
+            KillNet.Send(Message, KillNet.ToEveryone, w =>
             {
                 w.Write(m.Scene ?? "");
                 w.Write(m.Layer ?? "");

@@ -89,7 +89,7 @@ internal static class Voice
                 Hear(MeId, data); // the speaker too, so the microphone is actually tested
             if (data != null && data.Length > 0 && data.Length < 20000 && KillNet.Connected && Plugin.VoiceMode.Value != 0)
             {
-                KillNet.Send(VoiceMessage, 4, w =>
+                KillNet.Send(VoiceMessage, KillNet.ToEveryone, w =>
                 {
                     w.Write((ushort)data.Length);
                     w.Write(data);
