@@ -14,7 +14,7 @@ namespace Torrara
         {
             if (__instance == null) return;
             // Where the mode sets this enemy's figure, the host's setting does not add on top.
-            if (MinosMode.HealthFor(__instance, out float hp)) { __instance.totalHealthModifier *= hp; return; }
+            if (MinosMode.HealthFor(__instance, out float times)) { __instance.totalHealthModifier *= times; return; }
             // Alone the game is itself, and a PvP peer is left as it is.
             if (!Room.Shared || Pvp.Is(__instance)) return;
             // Applied once per spawn, when UpdateModifiers sets the figure: hp does not move with the count after.

@@ -33,7 +33,7 @@ internal static class Link
         return false;
     }
 
-    public static void PushInput(ushort type, ushort code = 0, int a = 0, int bArg = 0, int c = 0)
+    public static void PushInput(ushort type, ushort code = 0, int a = 0, int b = 0, int c = 0)
     {
     }
 

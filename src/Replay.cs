@@ -471,12 +471,12 @@ namespace Torrara
                 foreach (int id in r.Ids)
                 {
                     // The colours they had on, so the viewer can make them again.
-                    Profiles.Info db = id == Room.MyId ? Profiles.Mine : Profiles.Of(id);
+                    Profiles.Info profile = id == Room.MyId ? Profiles.Mine : Profiles.Of(id);
                     ps.Add(new PlayerMeta
                     {
                         Id = id, Name = Profiles.NameOf(id),
-                        SteamId = db.SteamId.ToString(), ColorIndex = db.ColorIndex,
-                        Body = Hex(db.Body), Lights = Hex(db.Lights), Wings = Hex(db.Wings)
+                        SteamId = profile.SteamId.ToString(), ColorIndex = profile.ColorIndex,
+                        Body = Hex(profile.Body), Lights = Hex(profile.Lights), Wings = Hex(profile.Wings)
                     });
                 }
                 // A file always names at least one player, even if no event noted anyone.

@@ -165,13 +165,13 @@ namespace Torrara
         {
             if (active || pending) Stop(false);
             Replay.Header h;
-            List<Replay.Rec> q;
-            if (!Replay.Load(i, out h, out q)) { PartyChat.System("Couldn't read that replay (the log says why)."); return; }
-            info = i; header = h; recs = q;
+            List<Replay.Rec> records;
+            if (!Replay.Load(i, out h, out records)) { PartyChat.System("Couldn't read that replay (the log says why)."); return; }
+            info = i; header = h; recs = records;
             Tracks();
             // length is the longer of the header's length and the last message. If the header says
             // 120 and the last message is at 123.4, length is 123.4.
-            length = Mathf.Max(h.Length, q.Count > 0 ? q[q.Count - 1].T : 0);
+            length = Mathf.Max(h.Length, records.Count > 0 ? records[records.Count - 1].T : 0);
             scene = h.Scene;
             povs.Clear();
             foreach (Replay.PlayerMeta m in h.Players) povs.Add(Fake + m.Id);
@@ -181,7 +181,7 @@ namespace Torrara
                 // the file's list of players where there's one.
                 List<int> ids = new List<int>();
                 // Senders in order of first message. A negative From isn't a player.
-                foreach (Replay.Rec r in q) if (r.From >= 0 && !ids.Contains(r.From)) ids.Add(r.From);
+                foreach (Replay.Rec r in records) if (r.From >= 0 && !ids.Contains(r.From)) ids.Add(r.From);
                 List<Replay.PlayerMeta> cast = new List<Replay.PlayerMeta>();
                 // The nth sender takes the nth name in the file's list. Past the end of that list,
                 // the recorder takes the first name and others stay unnamed.
@@ -207,7 +207,7 @@ namespace Torrara
             if (withParty && OthersInParty()) { together = true; Offer(i); }
             Load(0f);
             Plugin.Log.LogInfo("replay: playing " + Path.GetFileName(i.File)
-                + " (" + q.Count + " messages, " + Replay.Clock(length) + ", " + h.Players.Length + " players"
+                + " (" + records.Count + " messages, " + Replay.Clock(length) + ", " + h.Players.Length + " players"
                 + (together ? ", with the party" : "") + ")");
         }
 
@@ -1213,7 +1213,7 @@ namespace Torrara
             {
                 if (live)
                 {
-                    try { using (var nb = new BinaryReader(new MemoryStream(r.Data))) EnemySync.ReplayHit(nb); }
+                    try { using (var reader = new BinaryReader(new MemoryStream(r.Data))) EnemySync.ReplayHit(reader); }
                     catch (Exception ex) { Plugin.Log.LogWarning("replay: a hit at " + r.T.ToString("0.0") + " went wrong (" + ex.Message + ")"); }
                 }
                 return;
@@ -1253,11 +1253,11 @@ namespace Torrara
             if (still && r.Type == 10 && data.Length >= 4)
             {
                 data = (byte[])data.Clone();
-                int n0 = BitConverter.ToInt32(data, 0);
+                int count = BitConverter.ToInt32(data, 0);
                 // A type 10 message is a count followed by 44-byte entries, and bytes 32 to 43 of
                 // each entry are zeroed. Entry 1 starts at byte 48, so bytes 80 to 91 are cleared.
                 // The bound stops at the last entry that fits, even if the count claims more.
-                for (int i = 0; i < n0 && 4 + i * 44 + 44 <= data.Length; i++)
+                for (int i = 0; i < count && 4 + i * 44 + 44 <= data.Length; i++)
                     Array.Clear(data, 4 + i * 44 + 32, 12);
             }
             try
