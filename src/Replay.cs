@@ -224,8 +224,8 @@ namespace Torrara
         {
             switch (type)
             {
-                case 2: case 3: case 10: case 12: case 13: case 20: case 21:
-                case 30: case 31: case 32: case 44: case 57: return true;
+                case KillNet.PlayerState: case V1Body.Moves: case EnemySync.Snapshot: case EnemySync.Died: case EnemySync.Woken: case Shots.Fired: case WorldSync.Broke:
+                case Voice.VoiceMessage: case Profiles.ProfileMessage: case Profiles.StatusMessage: case RemotePlayers.HeldMessage: case LevelEvents.Message: return true;
                 default: return false;
             }
         }
@@ -234,10 +234,10 @@ namespace Torrara
         {
             switch (type)
             {
-                case 2: case 3: case 10: case 11: case 12: case 13: case 14:
-                case 20: case 21: case 22: case 23: case 24: case 25:
-                case 36: case 37: case 38: case 44: case 45: case 46:
-                case 47: case 48: case 49: case 50: case 57:
+                case KillNet.PlayerState: case V1Body.Moves: case EnemySync.Snapshot: case EnemySync.Damage: case EnemySync.Died: case EnemySync.Woken: case EnemySync.Reset:
+                case Shots.Fired: case WorldSync.Broke: case Pvp.HitMessage: case Pvp.ParriedMessage: case Pvp.BledMessage: case Pvp.ShotParriedMessage:
+                case Spectate.CheckpointMessage: case Spectate.ReviveMessage: case Spectate.LetInMessage: case RemotePlayers.HeldMessage: case SandboxSync.Placed: case SandboxSync.Place:
+                case SandboxSync.Removed: case SandboxSync.Moved: case SandboxSync.Want: case SandboxSync.Changed: case LevelEvents.Message:
                     return true;
                 default: return false;
             }

@@ -218,7 +218,7 @@ namespace Torrara
             arms.Clear();
             foreach (Replay.Rec r in recs)
             {
-                if (r.Type == 248 && r.Data.Length >= 1)
+                if (r.Type == Replay.InputEvent && r.Data.Length >= 1)
                 {
                     // Their inputs in the first byte; their arm in the second, where
                     // it's recorded.
@@ -228,7 +228,7 @@ namespace Torrara
                         arms.Add(new KeyValuePair<float, byte>(r.T, r.Data[1]));
                     continue;
                 }
-                if (r.Type != 2) continue;
+                if (r.Type != KillNet.PlayerState) continue;
                 try
                 {
                     using (var rr = new BinaryReader(new MemoryStream(r.Data)))
@@ -1195,21 +1195,21 @@ namespace Torrara
             while (cursor < recs.Count && recs[cursor].T <= to) { Apply(recs[cursor], live); cursor++; }
         }
 
-        static bool Continuous(byte type) { return type == 2 || type == 10; }
+        static bool Continuous(byte type) { return type == KillNet.PlayerState || type == EnemySync.Snapshot; }
 
         static void Apply(Replay.Rec r, bool live)
         {
             // Record types 248 to 253 are the recording's own, handled here and never dispatched.
             // Type 249 (hits) acts only when live.
-            if (r.Type == 250) // who holds the level, by their number
+            if (r.Type == Replay.AuthorityEvent) // who holds the level, by their number
             {
                 if (r.Data.Length >= 4) Room.ReplayAuthority = Fake + BitConverter.ToInt32(r.Data, 0);
                 return;
             }
-            if (r.Type == 251) { Restart(); return; }
-            if (r.Type == 252) { if (r.Data.Length >= 4) Checkpoint(BitConverter.ToUInt32(r.Data, 0)); return; }
-            if (r.Type == 253) return;
-            if (r.Type == 249)
+            if (r.Type == Replay.RestartEvent) { Restart(); return; }
+            if (r.Type == Replay.CheckpointEvent) { if (r.Data.Length >= 4) Checkpoint(BitConverter.ToUInt32(r.Data, 0)); return; }
+            if (r.Type == Replay.MarkEvent) return;
+            if (r.Type == Replay.HitEvent)
             {
                 if (live)
                 {
@@ -1219,8 +1219,8 @@ namespace Torrara
                 return;
             }
             // Type 30 plays only live at 1x speed. Types 3 and 20 play only live, never on a skip.
-            if (r.Type == 30 && (!live || Mathf.Abs(Speed - 1f) > 0.01f)) return;
-            if (r.Type == 3 || r.Type == 20) { if (!live) return; }
+            if (r.Type == Voice.VoiceMessage && (!live || Mathf.Abs(Speed - 1f) > 0.01f)) return;
+            if (r.Type == V1Body.Moves || r.Type == Shots.Fired) { if (!live) return; }
             // Continuous messages (poses and type 10) are also kept per sender and type, so each
             // pair holds only its latest one. The key is the sender shifted up by eight bits with
             // the type in the low byte, so sender 5 and type 10 give 1290. On a skip they are
@@ -1233,7 +1233,7 @@ namespace Torrara
         {
             byte[] data = r.Data;
             // Stamped with our own time; held still, a pose goes without its velocity.
-            if (r.Type == 2 && data.Length >= 4)
+            if (r.Type == KillNet.PlayerState && data.Length >= 4)
             {
                 // The bytes are copied before the time stamp goes in because the same record stays
                 // in recs and in last and is sent again on refreshes and seeks. Writing into it
@@ -1245,12 +1245,12 @@ namespace Torrara
                 // from drifting.
                 if (still && data.Length >= 24) Array.Clear(data, 12, 12);
             }
-            else if (r.Type == 3 && data.Length >= 9)
+            else if (r.Type == V1Body.Moves && data.Length >= 9)
             {
                 data = (byte[])data.Clone();
                 Buffer.BlockCopy(BitConverter.GetBytes(Time.unscaledTime), 0, data, data.Length - 4, 4);
             }
-            if (still && r.Type == 10 && data.Length >= 4)
+            if (still && r.Type == EnemySync.Snapshot && data.Length >= 4)
             {
                 data = (byte[])data.Clone();
                 int count = BitConverter.ToInt32(data, 0);
