@@ -173,7 +173,7 @@ namespace Torrara
             canvas = Ui.Canvas("Torrara replays", 60, false);
 
             page = Ui.Fill(canvas.transform, "Page", 0f);
-            Ui.Button(page, "<  BACK", LineStep, Close, 390f, 110f, 120f, 34f, TextAlignmentOptions.MidlineLeft, true, 2.2f);
+            Ui.Button(page, "<  BACK", 18f, Close, 390f, 110f, 120f, 34f, TextAlignmentOptions.MidlineLeft, true, 2.2f);
 
             // The title, in red like the menu's own headings.
             Ui.Text(page, "REPLAYS", 30f, Ui.Red, TextAlignmentOptions.Center, 760f, 108f, 400f, 36f);
@@ -373,7 +373,7 @@ namespace Torrara
             string campaign = colon > 0 ? title.Substring(0, colon).Trim() : "";
             string level = colon > 0 ? title.Substring(colon + 1).Trim() : title;
 
-            float left = FirstLine;
+            float left = 22f;
             if (campaign.Length > 0)
             {
                 TextMeshProUGUI camp = Ui.Text(
@@ -396,12 +396,12 @@ namespace Torrara
             {
                 // About 8.4px per character plus 22px padding; the case file's tags use the same
                 // sizing.
-                RectTransform diff = Ui.Rect(r, "Difficulty", left, 13f, i.Difficulty.Length * 8.4f + FirstLine, 20f);
+                RectTransform diff = Ui.Rect(r, "Difficulty", left, 13f, i.Difficulty.Length * 8.4f + 22f, 20f);
                 Ui.Picture(diff, Ui.SmallFill, new Color(0.33f, 0.33f, 0.37f, 1f));
                 Ui.Label(Ui.Fill(diff, "Text", 0f), Typing.Escape(i.Difficulty), 12f, Color.white, TextAlignmentOptions.Midline);
             }
 
-            TextMeshProUGUI lvl = Ui.Text(r, Typing.Escape(level), 33f, Color.white, TextAlignmentOptions.MidlineLeft, FirstLine, 40f, 560f, 50f);
+            TextMeshProUGUI lvl = Ui.Text(r, Typing.Escape(level), 33f, Color.white, TextAlignmentOptions.MidlineLeft, 22f, 40f, 560f, 50f);
             outlined.Add(lvl);
 
             // PLAYERS - and under it the players in a column: the host first, in red, then the rest.
@@ -438,20 +438,20 @@ namespace Torrara
             // The overall rank.
             string rank = string.IsNullOrEmpty(i.Rank) ? "-" : i.Rank.ToUpperInvariant();
 
-            RectTransform badge = Ui.Rect(r, "Rank", 868f, FirstLine, 68f, 68f);
+            RectTransform badge = Ui.Rect(r, "Rank", 868f, 22f, 68f, 68f);
             Ui.Picture(badge, Ui.SmallFill, RankColor(rank));
             Ui.Label(Ui.Fill(badge, "Text", 0f), Typing.Escape(rank), 52f, Color.white, TextAlignmentOptions.Midline);
 
             // The run's ladder ranks on three rows at the right.
             if (i.Finished || i.TimeRank.Length > 0)
             {
-                Ranked(r, 952f, FirstLine, i.TimeRank, "TIME", PartyHud.Clock(i.Seconds));
+                Ranked(r, 952f, 22f, i.TimeRank, "TIME", PartyHud.Clock(i.Seconds));
                 Ranked(r, 952f, 48f, i.KillsRank, "KILLS", i.Kills.ToString());
                 Ranked(r, 952f, 74f, i.StyleRank, "STYLE", i.Style.ToString("N0"));
             }
 
             // The buttons - in the kill red.
-            UiButton play = Ui.Button(r, "PLAY", LineStep, () => ReplayPlayer.Play(i, true), 1060f, 26f, 88f, 36f, TextAlignmentOptions.Center, true, 2.5f);
+            UiButton play = Ui.Button(r, "PLAY", 18f, () => ReplayPlayer.Play(i, true), 1060f, 26f, 88f, 36f, TextAlignmentOptions.Center, true, 2.5f);
             play.On = true;
             play.Accent = TorraraPanel.KillRed;
             play.TextOn = Color.white;
@@ -459,7 +459,7 @@ namespace Torrara
 
             // The delete X takes two clicks: the first arms it.
             UiButton x = null;
-            x = Ui.Button(r, "X", LineStep, () =>
+            x = Ui.Button(r, "X", 18f, () =>
             {
                 // A second click within 3 seconds of arming this same file deletes it. Any other
                 // click (re)arms it. armedFile is a single field, so arming one replay disarms the
@@ -601,7 +601,7 @@ namespace Torrara
         {
             float base_ = HeadH;
             // A divider where the card's band meets the case file's.
-            Ui.Line(row, new Color(0.45f, 0.45f, 0.45f), LineStep, base_, 1164f, 1f);
+            Ui.Line(row, new Color(0.45f, 0.45f, 0.45f), 18f, base_, 1164f, 1f);
 
             // Tags, at the top left: how the run was played and how it went.
             float tagX = 20f;
@@ -614,7 +614,7 @@ namespace Torrara
                          string.IsNullOrEmpty(i.Difficulty) ? "-" : i.Difficulty
                      })
             {
-                float w = FirstLine + tag.Length * 8.4f;
+                float w = 22f + tag.Length * 8.4f;
                 // Each tag is 22px plus 8.4px per character wide, with a 7px gap to the next.
                 RectTransform t = Ui.Rect(row, "Tag", tagX, base_ + 12f, w, 23f);
                 Ui.Sliced(Ui.Picture(t, Ui.SmallLine, Color.white), 2f);
@@ -658,7 +658,7 @@ namespace Torrara
                 // only when that room is at least 18px. With a 300s replay, marks at 0 and 3 leave
                 // about 4.6px, so START is skipped.
                 float to = (m + 1 < marks.Count ? marks[m + 1].Key / length * 1160f : 1160f) - from - 7f;
-                if (to < LineStep)
+                if (to < 18f)
                 {
                     continue;   // marks too close together for another label
                 }
