@@ -214,8 +214,8 @@ namespace Torrara
                 // and the tempo at least MinAnimSpeed, except while a chain is slowed on purpose.
                 attackAmountOf(mp) = 0;
                 if (cooldownOf(mp) > MaxRest) cooldownOf(mp) = MaxRest;
-                var hanim = animOf(mp);
-                if (hanim != null && hanim.speed < MinAnimSpeed && !chainWaiting) hanim.speed = MinAnimSpeed;
+                var animator = animOf(mp);
+                if (animator != null && animator.speed < MinAnimSpeed && !chainWaiting) animator.speed = MinAnimSpeed;
             }
             // The game's FixedUpdate is skipped for him, so its gravity is called from here.
             customPhysics.Invoke(mp, null);   // gravity the game's way
@@ -287,15 +287,15 @@ namespace Torrara
                 else if (!grounded && wish.sqrMagnitude > 0.01f)
                 {
                     // In the air, steered through the body's horizontal velocity.
-                    var arigid = rbOf(mp);
-                    if (arigid != null && !arigid.isKinematic)
+                    var rb = rbOf(mp);
+                    if (rb != null && !rb.isKinematic)
                     {
-                        var av = arigid.velocity;
+                        var av = rb.velocity;
                         // Only the horizontal velocity is steered, changing by at most AirAccel a
                         // second towards AirSpeed. Vertical speed is left alone.
                         var target = Vector3.MoveTowards(new Vector3(av.x, 0f, av.z),
                             wish * AirSpeed, AirAccel * dt);
-                        arigid.velocity = new Vector3(target.x, av.y, target.z);
+                        rb.velocity = new Vector3(target.x, av.y, target.z);
                     }
                     if (!FirstPerson) tr.rotation = Quaternion.RotateTowards(tr.rotation,
                         Quaternion.LookRotation(new Vector3(wish.x, 0f, wish.z)), 540f * dt);
@@ -431,9 +431,9 @@ namespace Torrara
                     && !inActionOf(Body) && cooldownOf(Body) > 0f)
                     cooldownOf(Body) = Mathf.MoveTowards(cooldownOf(Body), 0f, Time.deltaTime);
 
-                var cam0 = MonoSingleton<CameraController>.Instance;
+                var cam = MonoSingleton<CameraController>.Instance;
                 // The camera is switched on when it is off and he can be steered.
-                if (cam0 != null && !cam0.activated && CanAct()) cam0.activated = true;
+                if (cam != null && !cam.activated && CanAct()) cam.activated = true;
 
                 var mo = MonoSingleton<OptionsManager>.Instance;
                 if (mo == null || !mo.paused)
@@ -1263,7 +1263,7 @@ namespace Torrara
             enemyTargets.Clear();
             targetEnemyId = 0;
             CopyHitting = false; blasts.Clear();
-            try { var nmR = MonoSingleton<NewMovement>.Instance; if (nmR != null && v1Away) nmR.antiHp = 0f; }
+            try { var nm = MonoSingleton<NewMovement>.Instance; if (nm != null && v1Away) nm.antiHp = 0f; }
             catch { }
             ShowBody();
             controlledSince = -1f;
@@ -1329,7 +1329,7 @@ namespace Torrara
             float original = originalHpOf(Body);
             // With no originalHp, the Enemy component's current health stands in, or 10 without
             // one.
-            if (original <= 0f) { var self0 = Body.GetComponent<Enemy>(); original = self0 != null ? self0.health : 10f; }
+            if (original <= 0f) { var enemy = Body.GetComponent<Enemy>(); original = enemy != null ? enemy.health : 10f; }
             // Damage is clamped to 0..100. 40 damage against 1000 full health takes 40/100 · 1000
             // · 0.25 = 100.
             float fraction = Mathf.Clamp(damage, 0, 100) / 100f * original * 0.25f;
@@ -1516,7 +1516,7 @@ namespace Torrara
             foreach (var r in Body.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 if (r.bones != null) foreach (var b in r.bones) if (b != null) bones.Add(b);
 
-            var heads = new Dictionary<int, (Transform t, int depth)>();
+            var hands = new Dictionary<int, (Transform t, int depth)>();
             foreach (var b in bones)
             {
                 var n = b.name.ToLowerInvariant();
@@ -1530,9 +1530,9 @@ namespace Torrara
                 int side = Body.transform.InverseTransformPoint(b.position).x >= 0f ? 1 : -1;
                 int depth = 0;
                 for (var t = b; t != null && t != Body.transform; t = t.parent) depth++;
-                if (!heads.TryGetValue(side, out var cur) || depth < cur.depth) heads[side] = (b, depth);
+                if (!hands.TryGetValue(side, out var cur) || depth < cur.depth) hands[side] = (b, depth);
             }
-            foreach (var kv in heads)
+            foreach (var kv in hands)
             {
                 var hand = kv.Value.t;
                 Transform fore = null;
@@ -1572,10 +1572,10 @@ namespace Torrara
         // eased in and out.
         private static void HandsUp(Vector3 eye, Quaternion look)
         {
-            float sz = Body != null && !inActionOf(Body) && activatedOf(Body) ? 1f : 0f;
+            float goalWeight = Body != null && !inActionOf(Body) && activatedOf(Body) ? 1f : 0f;
             // The hands go up at 4 a second, a quarter second to full, and drop at 12, about a
             // twelfth.
-            armWeight = Mathf.MoveTowards(armWeight, sz, Time.deltaTime * (sz > armWeight ? 4f : 12f));
+            armWeight = Mathf.MoveTowards(armWeight, goalWeight, Time.deltaTime * (goalWeight > armWeight ? 4f : 12f));
             if (armWeight <= 0.001f) return;
             var fwd = look * Vector3.forward; var aside = look * Vector3.right; var down = look * Vector3.up;
             foreach (var a in Arms())

@@ -959,10 +959,10 @@ namespace Torrara
                 // a point behind the camera has z ≤ 0 and would project mirrored, so the mark is
                 // hidden.
                 if (sp.z <= 0) { reticle.gameObject.SetActive(false); return; }
-                var safe = (RectTransform)canvas.transform;
+                var canvasRect = (RectTransform)canvas.transform;
                 // screen pixels are scaled to canvas units, since the canvas size can differ from
                 // the screen's.
-                float x = sp.x / Screen.width * safe.rect.width, y = sp.y / Screen.height * safe.rect.height;
+                float x = sp.x / Screen.width * canvasRect.rect.width, y = sp.y / Screen.height * canvasRect.rect.height;
                 reticle.anchorMin = reticle.anchorMax = Vector2.zero;
                 reticle.anchoredPosition = new Vector2(x, y);
                 reticle.gameObject.SetActive(true);

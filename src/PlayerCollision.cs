@@ -58,10 +58,10 @@ namespace Torrara
             if (into > 0) nm.rb.velocity = v + dir * into;
             // A 0.5 overlap at 60 fps gives 0.5 × 0.5 × 0.25 = 0.0625 per frame, and never more
             // than 0.5.
-            var up = Mathf.Min(push.magnitude * .5f * Mathf.Min(1f, 15f * Time.deltaTime), .5f); // half the overlap, eased per frame: never a leap
+            var shove = Mathf.Min(push.magnitude * .5f * Mathf.Min(1f, 15f * Time.deltaTime), .5f); // half the overlap, eased per frame: never a leap
             // The shove stops 0.05 short of anything in the way.
-            if (nm.rb.SweepTest(dir, out var wall, up + .05f, QueryTriggerInteraction.Ignore)) up = Mathf.Max(0, wall.distance - .05f);
-            if (up > .0001f) { nm.rb.position += dir * up; nm.transform.position += dir * up; }
+            if (nm.rb.SweepTest(dir, out var wall, shove + .05f, QueryTriggerInteraction.Ignore)) shove = Mathf.Max(0, wall.distance - .05f);
+            if (shove > .0001f) { nm.rb.position += dir * shove; nm.transform.position += dir * shove; }
         }
     }
 }
