@@ -814,7 +814,7 @@ namespace Torrara
             float yaw = mp.transform.eulerAngles.y;
             int target = TargetId; uint enemy = targetEnemyId;
             // This uses the same layout as Do's attack message, carrying a chain or cut code.
-            KillNet.Send(56, KillNet.ToRoom, w =>
+            KillNet.Send(MinosMode.AttackMessage, KillNet.ToRoom, w =>
             {
                 w.Write(code);
                 w.Write(Time.unscaledTime);
@@ -925,7 +925,7 @@ namespace Torrara
             if (code == AttCombo && lastAttackOf(mp) == MPAttack.Boxing) sent = AttBoxing;
             if (code == AttTeleportGround || code == AttTeleportAir) teleportedAt = Time.unscaledTime;
             int target = TargetId; uint enemy = targetEnemyId;
-            KillNet.Send(56, KillNet.ToRoom, w => {
+            KillNet.Send(MinosMode.AttackMessage, KillNet.ToRoom, w => {
                 w.Write((byte)sent);
                 w.Write(Time.unscaledTime);
                 w.Write(p.x); w.Write(p.y); w.Write(p.z);
@@ -1040,7 +1040,7 @@ namespace Torrara
             // The Enemy component's health comes first, then the identifier's.
             float health = enemyC != null ? enemyC.health : (eid != null ? eid.health : 0f);
             int target = TargetId;
-            KillNet.Send(55, KillNet.ToRoom, w =>
+            KillNet.Send(MinosMode.StateMessage, KillNet.ToRoom, w =>
             {
                 w.Write(now);
                 w.Write(pos.x); w.Write(pos.y); w.Write(pos.z);
@@ -1448,7 +1448,7 @@ namespace Torrara
                     HandsUp(t.position, rot);
                     // All but his arms folded away; where that cannot be done, the head is
                     // shrunk instead.
-                    if (!Collapse()) { head.localScale = Vector3.one * 0.001f; headHidden = true; }
+                    if (!Collapse()) { head.localScale = Vector3.one * Shrunk; headHidden = true; }
                 }
                 else
                 {
@@ -1463,7 +1463,7 @@ namespace Torrara
             ShowHead();
             ShowBody();
             LiveBounds(false);
-            var aim = focus + Vector3.up * 1.5f;
+            var aim = focus + Vector3.up * CameraRaise;
             var desired = aim - forward * CameraDistance;
             var d = desired - aim;
             // A 0.4-radius sphere is cast from the aim point out towards the camera spot. A hit
@@ -1668,7 +1668,7 @@ namespace Torrara
         private static void Shrink(Transform b, float parentFactor, bool inArm)
         {
             inArm |= armRoots.Contains(b);
-            float factor = inArm ? 1f : 0.001f;
+            float factor = inArm ? 1f : Shrunk;
             // A bone is only recorded when it is changed. A bone with factor 1 under a parent with
             // factor 1 stays off the undo list.
             if (factor != 1f || parentFactor != 1f)
