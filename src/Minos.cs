@@ -109,8 +109,7 @@ namespace Torrara
             // Another MinosPrime can sit under the arena root far from it; only x is compared,
             // with a 2000-unit margin around the centre.
             if (minos == null || arenaRoom == null || Mathf.Abs(minos.transform.position.x - MinosArena.Center.x) < 2000f) return;
-            var mps = arenaRoom.GetComponentsInChildren<MinosPrime>(true);
-            foreach (var mp in mps)
+            foreach (var mp in arenaRoom.GetComponentsInChildren<MinosPrime>(true))
             {
                 if (mp == null) continue;
                 if (Mathf.Abs(mp.transform.position.x - MinosArena.Center.x) < 2000f)
