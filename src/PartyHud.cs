@@ -562,12 +562,12 @@ namespace Torrara
 			// A timed line wins over the wait note.
 			string shown = Time.unscaledTime < bannerUntil ? bannerLine : (WaitingFor > 0 ? "<size=24>WAITING FOR " + WaitingFor + " TO FINISH " + Party.LevelName(waitScene).ToUpperInvariant() + "</size>" : "");
 			// The wait note only shows on the level that was finished
-			bool atHome = shown.Length > 0 && (Time.unscaledTime < bannerUntil || SceneHelper.CurrentScene == waitScene);
-			if (banner.gameObject.activeSelf != atHome)
+			bool showBanner = shown.Length > 0 && (Time.unscaledTime < bannerUntil || SceneHelper.CurrentScene == waitScene);
+			if (banner.gameObject.activeSelf != showBanner)
 			{
-				banner.gameObject.SetActive(atHome);
+				banner.gameObject.SetActive(showBanner);
 			}
-			if (atHome)
+			if (showBanner)
 			{
 				bannerText.text = shown;
 				// After finishing it sits small at the bottom, centered at the top everywhere else

@@ -283,8 +283,8 @@ namespace Torrara
             // added twice.
             if (left.Find("Torrara Party") != null) return true;
             // CREDITS, where there is one, else OPTIONS: the new row goes below it
-            var mine = left.Find("Credits");
-            var last = (RectTransform)(mine != null ? mine : opts);
+            var credits = left.Find("Credits");
+            var last = (RectTransform)(credits != null ? credits : opts);
 
             // one button's pitch (PLAY above OPTIONS, 75 if that's odd); everything below the row moves down by it
             float pitch = cont.GetComponent<RectTransform>().anchoredPosition.y - opts.GetComponent<RectTransform>().anchoredPosition.y;
@@ -880,9 +880,9 @@ namespace Torrara
                 : "<color=#777777><i>TYPE HERE...</i></color>");
             if (nameField != null)
             {
-                string gptTitle = "<color=#777777><i>" + Typing.Escape(ServerList.Title) + "</i></color>";
+                string defaultTitle = "<color=#777777><i>" + Typing.Escape(ServerList.Title) + "</i></color>";
                 nameField.Set(Typing.Owner == nameOwner ? Typing.ShownIn(nameField.Text, "", "TYPE A NAME")
-                    : string.IsNullOrWhiteSpace(Plugin.PartyTitle.Value) ? gptTitle : Typing.Escape(Plugin.PartyTitle.Value.Trim()));
+                    : string.IsNullOrWhiteSpace(Plugin.PartyTitle.Value) ? defaultTitle : Typing.Escape(Plugin.PartyTitle.Value.Trim()));
             }
             if (maxField != null) maxField.Set(Typing.Owner == maxOwner
                 ? Typing.ShownIn(maxField.Text, "", "2-10") : ServerList.MaxPlayers.ToString());
@@ -897,18 +897,18 @@ namespace Torrara
                 boot.maxVisibleCharacters = Mathf.Max(0, (int)((Time.unscaledTime - viewShownAt - 0.3f) * 90f));
                 // The cursor flips every half second.
                 bool cursor = (int)(Time.unscaledTime * 2f) % 2 == 0;
-                string better = BootLines();
+                string bootText = BootLines();
                 // Re-measured only when the text changes, with the `_` included so the blink
                 // doesn't move the text.
-                if (better != bootShown)
+                if (bootText != bootShown)
                 {
-                    bootShown = better;
+                    bootShown = bootText;
                     // sized to the text, so it stays centred under the logo
                     var t = boot.rectTransform;
-                    float w = boot.GetPreferredValues(better + "_", 2000f, 400f).x;
+                    float w = boot.GetPreferredValues(bootText + "_", 2000f, 400f).x;
                     t.sizeDelta = new Vector2(Mathf.Ceil(w) + 4f, t.sizeDelta.y);
                 }
-                boot.text = better + (cursor ? "_" : " ");
+                boot.text = bootText + (cursor ? "_" : " ");
             }
             // The voice bars beside each name: moving while that player talks.
             foreach (var r in rows)
@@ -993,7 +993,7 @@ namespace Torrara
         static void RefreshConnect(bool known)
         {
             // REJOIN has a party only when LastParty finds one.
-            bool restart = ServerList.LastParty(out _, out string lastName);
+            bool canRejoin = ServerList.LastParty(out _, out string lastName);
             for (int i = 0; i < connect.Length; i++)
             {
                 connect[i].Interactable = known;
@@ -1002,8 +1002,8 @@ namespace Torrara
             }
             // REJOIN: the party last left, grayed out when there isn't one (or a join is running).
             bool joining = ServerList.JoinPending;
-            connect[3].Set(joining ? "REJOINING..." : restart ? "REJOIN: " + Typing.Escape(lastName.ToUpperInvariant()) : "REJOIN");
-            connect[3].Interactable = known && restart && !joining;
+            connect[3].Set(joining ? "REJOINING..." : canRejoin ? "REJOIN: " + Typing.Escape(lastName.ToUpperInvariant()) : "REJOIN");
+            connect[3].Interactable = known && canRejoin && !joining;
             // Last join's problem, for ten seconds after it.
             rejoinNote.text = !joining && ServerList.JoinProblem.Length > 0 && Time.unscaledTime - ServerList.JoinProblemAt < 10f
                 ? ServerList.JoinProblem : "";
@@ -1088,16 +1088,16 @@ namespace Torrara
                 : vote ? voteLabel
                 : Party.IAmHost ? "SELECT LEVEL" : "HOST PICKS THE LEVEL";
             Control(2, label, Party.IAmHost || vote, red: mp);
-            bool alone = false;
+            bool othersInLevel = false;
             foreach (var m in Party.Members)
             {
-                var info2 = Profiles.Of(m.Id);
+                var profile = Profiles.Of(m.Id);
                 // Another member who is fresh, not in the lobby and in a level lets the host play
                 // alone too.
-                if (m.Id != Room.MyId && info2.Fresh && info2.State != 0 && Party.IsLevel(info2.Scene)) alone = true;
+                if (m.Id != Room.MyId && profile.Fresh && profile.State != 0 && Party.IsLevel(profile.Scene)) othersInLevel = true;
             }
             // Players always get PLAY ALONE; the host only while others are in a level.
-            bool showAlone = alone || !Party.IAmHost;   // PLAY ALONE for players, or for the host while others are in a level
+            bool showAlone = othersInLevel || !Party.IAmHost;   // PLAY ALONE for players, or for the host while others are in a level
             if (playAlone.gameObject.activeSelf != showAlone) playAlone.gameObject.SetActive(showAlone);
             Control(3, Party.OwnWorld
                 ? (showServers ? "SHOW SQUAD" : "BROWSE PARTIES")
@@ -1247,11 +1247,11 @@ namespace Torrara
             for (int i = 0; i < r.Bars.Length; i++)
                 r.Bars[i].rectTransform.anchoredPosition = new Vector2(103f + nameWidth + 18f + i * 7f, -32f);
             bool wake = PartyWake.Active;
-            bool sets = wake && PartyWake.Ready(id);
-            r.Status.text = (wake ? (sets ? "<color=#FFFFFF>. . . OK</color>" : "WAIT FOR WAKE") : StatusLine(p, me))
+            bool ready = wake && PartyWake.Ready(id);
+            r.Status.text = (wake ? (ready ? "<color=#FFFFFF>. . . OK</color>" : "WAIT FOR WAKE") : StatusLine(p, me))
                 + MinosMode.RowTag(id) + LevelVote.RowTag(id);
             var glowWas = r.Glow.color;
-            Color wanted = sets ? new Color(0.4f, 0.18f, 0.125f, 1f) : new Color(0.4f, 0.18f, 0.125f, 0f);
+            Color wanted = ready ? new Color(0.4f, 0.18f, 0.125f, 1f) : new Color(0.4f, 0.18f, 0.125f, 0f);
             // Half the way each refresh: a glow turning on reaches alpha 0.5, 0.75, 0.875 over
             // successive refreshes.
             r.Glow.color = Color.Lerp(glowWas, wanted, 0.5f);

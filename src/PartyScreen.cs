@@ -122,7 +122,7 @@ static class PartyScreen
         // example, 3 members give 112 px, and 5 members would give 180 but are capped to 170.
         membersScroll = GUILayout.BeginScrollView(membersScroll, GUILayout.Height(Mathf.Min(170f, 34f * Mathf.Max(Party.Members.Count, 1) + 10f)));
         if (Party.Members.Count == 0) GUILayout.Label("Just you.", label);
-        var iAmBoss = Party.IAmHost;
+        var iAmHost = Party.IAmHost;
         foreach (var mem in Party.Members)
         {
             var me = mem.Id == Room.MyId;
@@ -135,7 +135,7 @@ static class PartyScreen
             // This width ends 190 px before the row's right edge, so the name text stops short of
             // the "Make host" button at xMax - 180.
             GUI.Label(new Rect(rr.x + rr.width * 0.36f + 110f, rr.y + 5f, rr.width * 0.64f - 300f, 22f), where, small);
-            if (iAmBoss && !me)
+            if (iAmHost && !me)
             {
                 if (GUI.Button(new Rect(rr.xMax - 180f, rr.y + 3f, 96f, 24f), "Make host")) Party.MakeHost(mem);
                 // The world host is never offered a Kick button.
@@ -145,7 +145,7 @@ static class PartyScreen
         GUILayout.EndScrollView();
         GUILayout.Space(8f);
 
-        if (iAmBoss) Levels();
+        if (iAmHost) Levels();
         else
         {
             GUILayout.Label("The party host picks the levels and runs the enemies.", label);
