@@ -318,32 +318,32 @@ namespace Torrara
 			else if (dead)
 			{
 				// Watching after dying
-				if ((p.Flags & 32) != 0)
+				if ((p.Flags & Profiles.FlagSpectating) != 0)
 				{
 					c.Skull.gameObject.SetActive(true);
 					c.Skull.sprite = Ui.Eye;
 					c.Skull.color = new Color(1f, 0.63f, 0.19f);
 					// The leading spaces leave room for the icon drawn at the start of the line.
-					status = (p.Flags & 128) != 0 ? "      <color=#FFA030>WATCHING</color>" : "      <color=#FFA030>SPECTATING</color>";
+					status = (p.Flags & Profiles.FlagWatching) != 0 ? "      <color=#FFA030>WATCHING</color>" : "      <color=#FFA030>SPECTATING</color>";
 				}
 				else
 				{
 					status = "<color=#FF9A2E>DEAD</color>";
 				}
 			}
-			else if ((p.Flags & 6) != 0)
+			else if ((p.Flags & (Profiles.FlagBlueSkull | Profiles.FlagRedSkull)) != 0)
 			{
-				bool blue = (p.Flags & 2) != 0;
+				bool blue = (p.Flags & Profiles.FlagBlueSkull) != 0;
 				c.Skull.gameObject.SetActive(true);
 				c.Skull.sprite = Ui.Skull;
-				c.Skull.color = blue ? new Color(0.25f, 0.55f, 1f) : new Color(1f, 0.25f, Slant);
+				c.Skull.color = blue ? new Color(0.25f, 0.55f, 1f) : new Color(1f, 0.25f, 0.2f);
 				status = blue ? "      <color=#4D8CFF>BLUE SKULL</color>" : "      <color=#FF4033>RED SKULL</color>";
 			}
-			else if ((p.Flags & 1) != 0)
+			else if ((p.Flags & Profiles.FlagCheckpoint) != 0)
 			{
 				status = "CHECKPOINT";
 			}
-			else if ((p.Flags & 16) != 0)
+			else if ((p.Flags & Profiles.FlagPaused) != 0)
 			{
 				status = "<color=#AAAAAA>PAUSED</color>";
 			}

@@ -1067,13 +1067,13 @@ namespace Torrara
             // -- CONTROL's states ---------
             Control(0, Party.OwnWorld ? "INVITE FRIENDS" : "INVITE (OWNER ONLY)", Party.OwnWorld);
             bool mp = MinosMode.Selected;
-            bool versus = !mp && PartyRules.Mode == 1;
+            bool versus = !mp && PartyRules.Mode == PartyRules.ModeVersus;
             string modeLabel = !mp ? (versus ? "GAME MODE: VERSUS" : "GAME MODE: NORMAL")
-                : !Party.IAmHost && MinosMode.PickMode == 2 ? (MinosMode.Volunteering ? "VOLUNTEERED AS MINOS" : "VOLUNTEER AS MINOS")
+                : !Party.IAmHost && MinosMode.PickMode == MinosMode.PickVolunteer ? (MinosMode.Volunteering ? "VOLUNTEERED AS MINOS" : "VOLUNTEER AS MINOS")
                 : "GAME MODE: MINOS PRIME";
             // The mode button works for the host, and for a player only while Minos Prime picks by
             // volunteer.
-            Control(1, modeLabel, Party.IAmHost || (mp && MinosMode.PickMode == 2), red: mp || versus);
+            Control(1, modeLabel, Party.IAmHost || (mp && MinosMode.PickMode == MinosMode.PickVolunteer), red: mp || versus);
             bool vote = PartyRules.Vote && !mp;
             string label;
             string voteLabel = "";
@@ -1094,7 +1094,7 @@ namespace Torrara
                 var profile = Profiles.Of(m.Id);
                 // Another member who is fresh, not in the lobby and in a level lets the host play
                 // alone too.
-                if (m.Id != Room.MyId && profile.Fresh && profile.State != 0 && Party.IsLevel(profile.Scene)) othersInLevel = true;
+                if (m.Id != Room.MyId && profile.Fresh && profile.State != Profiles.StateMenu && Party.IsLevel(profile.Scene)) othersInLevel = true;
             }
             // Players always get PLAY ALONE; the host only while others are in a level.
             bool showAlone = othersInLevel || !Party.IAmHost;   // PLAY ALONE for players, or for the host while others are in a level
@@ -1260,9 +1260,9 @@ namespace Torrara
             r.Ping.color = p.Ping < 80 ? Ui.Green : p.Ping < 160 ? Ui.Yellow : Ui.Red;
             if (r.Watch != null)
             {
-                // SPECTATE only for a fresh player in a level who isn't in the 128 state that
+                // SPECTATE only for a fresh player in a level without the watching flag, which
                 // StatusLine shows as WATCHING.
-                bool can = p.Fresh && p.State != 0 && (p.Flags & 128) == 0 && Party.IsLevel(p.Scene);
+                bool can = p.Fresh && p.State != Profiles.StateMenu && (p.Flags & Profiles.FlagWatching) == 0 && Party.IsLevel(p.Scene);
                 if (r.Watch.gameObject.activeSelf != can) r.Watch.gameObject.SetActive(can);
             }
         }
@@ -1274,12 +1274,12 @@ namespace Torrara
             string level = Typing.Escape(Party.LevelName(i.Scene).ToUpperInvariant());
             switch (i.State)
             {
-                case 0: return "<color=#BDBDBD>IN LOBBY</color>";
-                case 2:
-                    if ((i.Flags & 128) == 0)
-                        return "<color=#E05040>DEAD</color>" + ((i.Flags & 32) != 0 ? " · <color=#FFA030>SPECTATING</color>" : "") + " · " + level;
+                case Profiles.StateMenu: return "<color=#BDBDBD>IN LOBBY</color>";
+                case Profiles.StateDead:
+                    if ((i.Flags & Profiles.FlagWatching) == 0)
+                        return "<color=#E05040>DEAD</color>" + ((i.Flags & Profiles.FlagSpectating) != 0 ? " · <color=#FFA030>SPECTATING</color>" : "") + " · " + level;
                     return "<color=#FFA030>WATCHING</color> · " + level;
-                case 3:
+                case Profiles.StateDone:
                     return "<color=#FFD02E>FINISHED</color> · " + level + (string.IsNullOrEmpty(i.Rank) ? "" : " · " + Typing.Escape(i.Rank));
                 default:
                     // Any other state is in a level; a negative HP shows as 0.
@@ -1303,7 +1303,7 @@ namespace Torrara
         {
             if (!Party.IAmHost)
             {
-                if (MinosMode.Selected && MinosMode.PickMode == 2) { MinosMode.ToggleVolunteer(); refreshAt = 0; }
+                if (MinosMode.Selected && MinosMode.PickMode == MinosMode.PickVolunteer) { MinosMode.ToggleVolunteer(); refreshAt = 0; }
                 return;
             }
             // The mode button closes the mode popup when it is already open.
@@ -1317,12 +1317,12 @@ namespace Torrara
             popupFor = ModePopup;
             Ui.Clear(popup);
             bool mp = MinosMode.Selected;
-            bool versus = !mp && PartyRules.Mode == 1;
+            bool versus = !mp && PartyRules.Mode == PartyRules.ModeVersus;
             var rows = new List<(string label, Action act, float h, bool hot)>();
-            rows.Add(("NORMAL\n<size=13><color=#9A9A9A>ULTRAKILL'S LEVELS, TOGETHER</color></size>", () => { MinosMode.SetSelected(false); PartyRules.SetMode(0); }, 60, !mp && !versus));
-            rows.Add(("VERSUS\n<size=13><color=#9A9A9A>EACH ON THEIR OWN (CYBER GRIND: LAST ONE STANDING)</color></size>", () => { MinosMode.SetSelected(false); PartyRules.SetMode(1); }, 60, versus));
+            rows.Add(("NORMAL\n<size=13><color=#9A9A9A>ULTRAKILL'S LEVELS, TOGETHER</color></size>", () => { MinosMode.SetSelected(false); PartyRules.SetMode(PartyRules.ModeCoop); }, 60, !mp && !versus));
+            rows.Add(("VERSUS\n<size=13><color=#9A9A9A>EACH ON THEIR OWN (CYBER GRIND: LAST ONE STANDING)</color></size>", () => { MinosMode.SetSelected(false); PartyRules.SetMode(PartyRules.ModeVersus); }, 60, versus));
             rows.Add(("MINOS PRIME\n<size=13><color=#9A9A9A>ONE OF YOU IS MINOS PRIME, THE REST ARE V1, IN HIS ARENA</color></size>",
-                () => { PartyRules.SetMode(0); MinosMode.SetSelected(true); }, 60, mp));
+                () => { PartyRules.SetMode(PartyRules.ModeCoop); MinosMode.SetSelected(true); }, 60, mp));
             int settingsAt = rows.Count;
             if (!mp)
             {
@@ -1344,7 +1344,7 @@ namespace Torrara
 
             // In Minos Prime the volunteer row shows only for the volunteer pick, and lives only
             // for rules mode 1.
-            if (mp) { rows.Add(($"WHO'S MINOS:  {MinosMode.PickName(MinosMode.PickMode)}", MinosMode.CyclePick, 42, false)); if (MinosMode.PickMode == 2) rows.Add(((MinosMode.Volunteering ? "I VOLUNTEER:  YES" : "I VOLUNTEER:  NO"), MinosMode.ToggleVolunteer, 42, false)); rows.Add(($"RULES:  {MinosMode.RulesName(MinosMode.RulesMode)}", MinosMode.CycleRules, 42, false)); if (MinosMode.RulesMode == 1) rows.Add(($"LIVES PER V1:  {MinosMode.LivesSetting}", MinosMode.CycleLives, 42, false)); }
+            if (mp) { rows.Add(($"WHO'S MINOS:  {MinosMode.PickName(MinosMode.PickMode)}", MinosMode.CyclePick, 42, false)); if (MinosMode.PickMode == MinosMode.PickVolunteer) rows.Add(((MinosMode.Volunteering ? "I VOLUNTEER:  YES" : "I VOLUNTEER:  NO"), MinosMode.ToggleVolunteer, 42, false)); rows.Add(($"RULES:  {MinosMode.RulesName(MinosMode.RulesMode)}", MinosMode.CycleRules, 42, false)); if (MinosMode.RulesMode == MinosMode.RulesShared) rows.Add(($"LIVES PER V1:  {MinosMode.LivesSetting}", MinosMode.CycleLives, 42, false)); }
 
             float height = 12;
             // Each row adds its height plus 8; with NORMAL chosen: 12 + 3*68 + 3*50 + 22 + 4 =
@@ -1482,7 +1482,7 @@ namespace Torrara
             if (!me && member != null && Party.IAmHost && !member.WorldHost)
                 items.Add(("KICK", () => Party.KickOut(member)));
             // MAKE MINOS goes to the top, ahead of the host actions.
-            if (Party.IAmHost && MinosMode.Selected && MinosMode.PickMode == 0)
+            if (Party.IAmHost && MinosMode.Selected && MinosMode.PickMode == MinosMode.PickHost)
                 items.Insert(0, (MinosMode.HostChoice == id ? "NOT MINOS" : "MAKE MINOS", () => MinosMode.HostPick(id)));
             // The profile is taken once, and the lambda flips its Muted.
             if (!me) { var target = Profiles.Of(id); items.Add((target.Muted ? "UNMUTE" : "MUTE", () => target.Muted = !target.Muted)); }

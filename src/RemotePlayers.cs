@@ -157,7 +157,7 @@ namespace Torrara
             {
                 lastHidden = mix;
                 hideTimer = 2f;
-                KillNet.Send(200, KillNet.ToMinecraft, w =>
+                KillNet.Send(KillNet.HidePlayers, KillNet.ToMinecraft, w =>
                 {
                     // The wire format is an int count followed by that many uuids.
                     w.Write(hide.Count);
@@ -198,8 +198,8 @@ namespace Torrara
             try
             {
                 HookArm hook = MonoSingleton<HookArm>.Instance;
-                // Any state other than 0 counts as hanging.
-                hanging = hook != null && (int)hook.state != 0;
+                // Any state other than Ready counts as hanging.
+                hanging = hook != null && hook.state != HookState.Ready;
             }
             catch { }
             // Dash is only set when not sliding. The bit values are the Flag constants above, and
@@ -217,7 +217,7 @@ namespace Torrara
 
             // The field order must match HandleNow. The last two fields are an optional 5-byte
             // tail, skipped by older readers.
-            KillNet.Send(2, KillNet.ToRoom, w =>
+            KillNet.Send(KillNet.PlayerState, KillNet.ToRoom, w =>
             {
                 w.Write(feet.x); w.Write(feet.y); w.Write(feet.z);
                 w.Write(velocity.x); w.Write(velocity.y); w.Write(velocity.z);
@@ -264,16 +264,16 @@ namespace Torrara
 
         public static void Handle(int from, BinaryReader r)
         {
-            // A message NetSim.Hold keeps is not read here; Deliver reads type 2 later through the
-            // same HandleNow.
-            if (NetSim.Hold(from, 2, r)) return;
+            // A message NetSim.Hold keeps is not read here; Deliver reads the state type later
+            // through the same HandleNow.
+            if (NetSim.Hold(from, KillNet.PlayerState, r)) return;
             HandleNow(from, r);
         }
 
         internal static void Deliver(int from, byte type, BinaryReader r)
         {
-            if (type == 2) HandleNow(from, r);
-            else if (type == 3) HandleMoveNow(from, r);
+            if (type == KillNet.PlayerState) HandleNow(from, r);
+            else if (type == V1Body.Moves) HandleMoveNow(from, r);
         }
 
         private static void HandleNow(int from, BinaryReader r)
@@ -434,14 +434,14 @@ namespace Torrara
 
         private static void Play(Remote r, byte move, float value, float at)
         {
-            if (move == 3)
+            if (move == V1Body.MoveJump)
             {
                 // A heard jump within 0.25 s of one made up from the state is dropped, so it isn't
                 // played twice; the same applies to landings below.
                 if (at - r.JumpMadeUpAt < 0.25f) return;
                 r.JumpedAt = at;
             }
-            else if (move == 4)
+            else if (move == V1Body.MoveLand)
             {
                 if (at - r.LandMadeUpAt < 0.25f) return;
                 r.LandedAt = at;
@@ -462,7 +462,7 @@ namespace Torrara
             if (!ground && wasGround && !sliding && !dash && s.Velocity.y > 3f && now - r.JumpedAt > 0.25f)
             {
                 r.JumpedAt = r.JumpMadeUpAt = now;
-                r.V1.Move(3, 0f, false);
+                r.V1.Move(V1Body.MoveJump, 0f, false);
                 return;
             }
             if (ground && !wasGround && now - r.LandedAt > 0.25f)
@@ -470,7 +470,7 @@ namespace Torrara
                 r.LandedAt = r.LandMadeUpAt = now;
                 // Landing strength is the downward speed over 100, limited to 0..1. For example,
                 // falling at 50 gives 0.5.
-                r.V1.Move(4, Mathf.Clamp01(Mathf.Max(0f, -r.ShownVelocity.y) / 100f), false);
+                r.V1.Move(V1Body.MoveLand, Mathf.Clamp01(Mathf.Max(0f, -r.ShownVelocity.y) / 100f), false);
             }
         }
 
@@ -517,7 +517,7 @@ namespace Torrara
 
         public static void HandleMove(int from, BinaryReader r)
         {
-            if (NetSim.Hold(from, 3, r)) return;
+            if (NetSim.Hold(from, V1Body.Moves, r)) return;
             HandleMoveNow(from, r);
         }
 
