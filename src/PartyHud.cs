@@ -267,8 +267,7 @@ namespace Torrara
 		private static void Fill(Card c, Party.Member m)
 		{
 			Profiles.Info p = Profiles.Of(m.Id);
-			Color drip = p.Color;
-			c.Bar.color = drip;
+			c.Bar.color = p.Color;
 			c.Crown.gameObject.SetActive(m.PartyHost);
 			// The name steps right for the crown
 			((RectTransform)c.Name.transform).offsetMin = new Vector2(m.PartyHost ? 50f : 14f, ((RectTransform)c.Name.transform).offsetMin.y);

@@ -551,7 +551,7 @@ namespace Torrara
             // The popup (whichever button it's opened from): above everything here.
             popup = Ui.Rect(root, "More", 0f, 0f, 260f, 10f);
             popup.gameObject.AddComponent<UiRevealSkip>();
-            ((Component)popup).gameObject.SetActive(false);
+            popup.gameObject.SetActive(false);
 
             canvas.gameObject.SetActive(false);
         }

@@ -82,8 +82,7 @@ static class PartyScreen
         if (!shown) return;
         Styles();
 
-        var m = Mathf.Max(Party.Members.Count, 1);
-        if (GUI.Button(button, open ? "Close party" : $"Party ({m})")) open = !open;
+        if (GUI.Button(button, open ? "Close party" : $"Party ({Mathf.Max(Party.Members.Count, 1)})")) open = !open;
         if (!open) return;
 
         GUI.DrawTexture(window, back);
@@ -379,12 +378,12 @@ static class PartyStyleHud
             var gp = H / 100f;
             var lp = H / 300f;
             var letX = Mathf.RoundToInt((right + 1) * k + 5f * gp);
-            var lw = Mathf.Min(Mathf.RoundToInt(((Texture)word).width * lp), W - letX - Mathf.RoundToInt(2f * gp));
-            var lh = Mathf.RoundToInt(((Texture)word).height * lp);
+            var lw = Mathf.Min(Mathf.RoundToInt(word.width * lp), W - letX - Mathf.RoundToInt(2f * gp));
+            var lh = Mathf.RoundToInt(word.height * lp);
             var letterY = Mathf.RoundToInt(36f * gp);
             // When no scaling is needed, the word's pixels are copied directly instead of being
             // filtered.
-            var same = lw == ((Texture)word).width && lh == ((Texture)word).height;
+            var same = lw == word.width && lh == word.height;
             var wpx = same && word != null ? word.GetPixels32() : null;
             for (var j = 0; j < lh; j++)
             {
@@ -396,7 +395,7 @@ static class PartyStyleHud
                 {
                     var xx = letX + i;
                     if (xx < 0 || xx >= W) continue;
-                    var a = same ? wpx![(lh - 1 - j) * ((Texture)word).width + i].a / 255f
+                    var a = same ? wpx![(lh - 1 - j) * word.width + i].a / 255f
                                  : word.GetPixelBilinear((i + 0.5f) / lw, 1f - (j + 0.5f) / lh).a;
                     if (a <= 0f) continue;
                     var cur = px[yy * W + xx];
