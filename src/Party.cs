@@ -12,10 +12,10 @@ namespace Torrara
     [HarmonyPatch]
     internal static class Party
     {
-        public const byte PartyMessage = 101; // host -> the party, about once a second (see PartyRules.md)
+        public const byte PartyMessage = 101; // host -> the party, about once a second
         public const byte GoingMessage = 102; // host -> the party, when it starts a level
-        public const byte WorldMessage = 203; // host -> the world's members, about once a second (see PartyLink.md)
-        private const byte Kick = 4; // any member -> the party: remove a member (see PartyRules.md)
+        public const byte WorldMessage = 203; // host -> the world's members, about once a second
+        private const byte Kick = 4; // any member -> the party: remove a member
         private const byte Lead = 5; // host -> the party: make someone the party host
         private const byte Go = 6; // a member -> the party: take everyone to a level
 
@@ -165,7 +165,7 @@ namespace Torrara
             }
         }
 
-        // ---- kicking and making the party host (see PartyRules.md) ----
+        // ---- kicking and making the party host ----
 
         public static int HostId()
         {
@@ -212,7 +212,7 @@ namespace Torrara
             return new Guid(bytes);
         }
 
-        // ---- everyone to a level (see PartyRules.md) ----
+        // ---- everyone to a level ----
 
         public static void HandleGoing(int from, BinaryReader r)
         {
@@ -352,14 +352,14 @@ namespace Torrara
             if (SteamNet.InLobby) PartyMenu.OpenOnMenu = true;
         }
 
-        // ---- ways into a Minecraft world (see PartyLink.md) ----
+        // ---- ways into a Minecraft world ----
 
         public static void OpenWorld()
         {
             ServerList.CreateParty();
         }
 
-        // ---- the party Minecraft does (see PartyLink.md) ----
+        // ---- the party Minecraft does ----
 
         private const byte Action = 204; // a member -> the host-of-the-world, a button on their behalf
         private const byte ActionHost = 1;
