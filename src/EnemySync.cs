@@ -349,13 +349,13 @@ internal static class EnemySync
         if (Time.unscaledTime < quietUntil) return;
 
         woken.Clear();
-        again.Clear();
+        toKill.Clear();
         foreach (var eid in current)
         {
             if (eid == null || eid.dead || Pvp.Is(eid)) continue;
             uint id = IdOf(eid);
             if (id == 0) continue;
-            if (deadThere.Contains(id)) { again.Add(eid); continue; }
+            if (deadThere.Contains(id)) { toKill.Add(eid); continue; }
             if (states.ContainsKey(id) || deadThere.Contains(id)) continue;
             // Only while the authority is being heard from.
             if (Time.unscaledTime - heardAt >= 1f) continue;
@@ -370,7 +370,7 @@ internal static class EnemySync
         }
 
         // Dead at the authority's, alive here: killed here too.
-        foreach (var eid in again) Kill(eid);
+        foreach (var eid in toKill) Kill(eid);
 
         // Payload: an int count, then 4 bytes per id. Three ids come to 16 bytes.
         if (woken.Count > 0)
@@ -450,7 +450,7 @@ internal static class EnemySync
     private static float rescanAt = -100;
     private static float heardAt = -100;
     private static List<uint> woken = new();
-    private static List<EnemyIdentifier> again = new();
+    private static List<EnemyIdentifier> toKill = new();
     private static Dictionary<uint, Body> bodies = new();
 
     private static string scene = "";
@@ -773,12 +773,12 @@ internal static class EnemySync
         if (!Room.Shared || ReplayResets || __instance == null
             || __instance.newRooms == null || __instance.newRooms.Count == 0) return;
         int brought = 0;
-        foreach (var composed in __instance.newRooms)
+        foreach (var room in __instance.newRooms)
         {
-            if (composed == null) continue;
+            if (room == null) continue;
             // The room's inactive parents are switched on too, since a room only counts as active
             // when everything above it is.
-            for (var t = composed.transform; t != null; t = t.parent)
+            for (var t = room.transform; t != null; t = t.parent)
                 if (!t.gameObject.activeSelf) { t.gameObject.SetActive(true); brought++;}
         }
         if (brought > 0)

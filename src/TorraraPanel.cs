@@ -131,8 +131,8 @@ namespace Torrara {
             var size = src.sizeDelta;
 
             // The pause menu's own buttons tell where the next one goes.
-            float left, bottom, step;
-            PauseButtons.Step(pause, out left, out bottom, out step);
+            float pitch, bottom, x;
+            PauseButtons.Step(pause, out pitch, out bottom, out x);
             float y = bottom;   // under the last of its buttons
             GameObject button = null;
             try {
@@ -246,10 +246,10 @@ namespace Torrara {
             if (pauseButton == null) return;
             var opts = MonoSingleton<OptionsManager>.Instance;
             var pause = opts != null ? opts.pauseMenu : null;
-            float first, y, x;
+            float pitch, y, x;
             // Nothing is moved while the pause menu's own layout places its buttons, or when Step
             // can't work out a position.
-            if (pause == null || PauseButtons.LaidOut || !PauseButtons.Step(pause, out first, out y, out x)) return;
+            if (pause == null || PauseButtons.LaidOut || !PauseButtons.Step(pause, out pitch, out y, out x)) return;
             var rt = (RectTransform)pauseButton.transform;
             var at = new Vector2(x, y);
             // A squared distance of 0.01 is 0.1 units. Smaller drifts aren't written back, so the

@@ -33,16 +33,16 @@ namespace Torrara
                     // Starting from the current font's rank means only a strictly better face
                     // replaces it. With no font, best is 0, so any face ranked 1 or more is taken.
                     var best = font == null ? 0 : Rank(font.name);
-                    foreach (var get in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
+                    foreach (var asset in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
                     {
-                        if (get == null)
+                        if (asset == null)
                         {
                             continue;
                         }
-                        var rank = Rank(get.name);
+                        var rank = Rank(asset.name);
                         if (rank > best)
                         {
-                            font = get;
+                            font = asset;
                             best = rank;
                         }
                     }
@@ -98,15 +98,15 @@ namespace Torrara
                 ukLookedAt = Time.unscaledTime;
                 try
                 {
-                    foreach (var get in Resources.FindObjectsOfTypeAll<Sprite>())
+                    foreach (var sprite in Resources.FindObjectsOfTypeAll<Sprite>())
                     {
                         // Only names in UkNames are ever cached, so Uk returns null for any other
                         // name. An entry is filled only while it is missing or destroyed, so among
                         // duplicates the first one with a texture stays.
-                        if (get != null && Array.IndexOf(UkNames, get.name) >= 0
-                            && get.texture != null && (!uk.TryGetValue(get.name, out var had) || had == null))
+                        if (sprite != null && Array.IndexOf(UkNames, sprite.name) >= 0
+                            && sprite.texture != null && (!uk.TryGetValue(sprite.name, out var had) || had == null))
                         {
-                            uk[get.name] = get;
+                            uk[sprite.name] = sprite;
                         }
                     }
                 }
@@ -913,12 +913,12 @@ namespace Torrara
             var rt = Rect(parent, "Slider", x, y, w, h);
             // This invisible image takes raycasts across the whole rect, including the inset
             // margin.
-            var back1 = rt.gameObject.AddComponent<Image>();
-            back1.color = new Color(0, 0, 0, 0);
-            back1.raycastTarget = true;
+            var hitArea = rt.gameObject.AddComponent<Image>();
+            hitArea.color = new Color(0, 0, 0, 0);
+            hitArea.raycastTarget = true;
             // The track is the large outlined frame.
-            var pill = Picture(Fill(rt, "Back"), BoxLine, White);
-            Sliced(pill, 3f);
+            var track = Picture(Fill(rt, "Back"), BoxLine, White);
+            Sliced(track, 3f);
             var inset = 6f;
             var area = Fill(rt, "Area", inset);
             // A height of 0 stretches the fill and the handle over the full height of the area.

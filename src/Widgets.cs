@@ -96,10 +96,10 @@ namespace Torrara
             Back.color = Bare ? new Color(0, 0, 0, 0) : shown;
             // When On, the text uses TextOn so it stands out against the filled sprite; over the
             // outline it uses Accent.
-            Color ok = !Interactable ? new Color(0.6f, 0.6f, 0.6f, 0.7f) : On ? TextOn : Accent;
+            Color foreground = !Interactable ? new Color(0.6f, 0.6f, 0.6f, 0.7f) : On ? TextOn : Accent;
             if (Text != null)
             {
-                Text.color = ok;
+                Text.color = foreground;
             }
             if (Dots != null)
             {
@@ -107,7 +107,7 @@ namespace Torrara
                 {
                     if (d != null)
                     {
-                        d.color = ok;
+                        d.color = foreground;
                     }
                 }
             }
@@ -295,14 +295,14 @@ namespace Torrara
         private void Tint()
         {
             // Greyed while the mouse is over it.
-            Color rest = over ? new Color(0.55f, 0.55f, 0.55f) : Color.white;
+            Color tint = over ? new Color(0.55f, 0.55f, 0.55f) : Color.white;
             if (Box != null)
             {
-                Box.color = rest;
+                Box.color = tint;
             }
             if (Mark != null)
             {
-                Mark.color = rest;
+                Mark.color = tint;
             }
         }
 
