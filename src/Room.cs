@@ -62,7 +62,7 @@ namespace Torrara
                 lastFlags = flags;
                 presenceAt = UnityEngine.Time.unscaledTime;
                 string scene = SceneHelper.CurrentScene ?? "";
-                KillNet.Send(1, KillNet.ToServer, w =>
+                KillNet.Send(KillNet.Presence, KillNet.ToServer, w =>
                 {
                     w.Write(level); w.Write(flags); w.Write(scene);
                     bool mc = Plugin.WithMinecraft && (Party.McUuidMsb != 0 || Party.McUuidLsb != 0);

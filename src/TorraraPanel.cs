@@ -627,16 +627,16 @@ namespace Torrara {
             // The level name is added only when they are in a different scene from you.
             string where = i.Scene == SceneHelper.CurrentScene ? "" : " · " + Typing.Escape(Party.LevelName(i.Scene).ToUpperInvariant());
             switch (i.State) {
-                case 0:
+                case Profiles.StateMenu:
                     return "<color=#BDBDBD>IN LOBBY</color>";
-                case 2:
+                case Profiles.StateDead:
                     // In state 2, flag 128 clear reads as DEAD, with SPECTATING added when flag 32
                     // is set. Flag 128 set reads as WATCHING.
-                    if ((i.Flags & 128) == 0) {
-                        return "<color=#E05040>DEAD</color>" + ((i.Flags & 32) != 0 ? " · <color=#FFA030>SPECTATING</color>" : "") + where;
+                    if ((i.Flags & Profiles.FlagWatching) == 0) {
+                        return "<color=#E05040>DEAD</color>" + ((i.Flags & Profiles.FlagSpectating) != 0 ? " · <color=#FFA030>SPECTATING</color>" : "") + where;
                     }
                     return "<color=#FFA030>WATCHING</color>" + where;
-                case 3:
+                case Profiles.StateDone:
                     return "<color=#FFD02E>LEVEL COMPLETE</color> · " + Typing.Escape(i.Rank) + " " + PartyHud.Clock(i.Seconds) + where;
                 default:
                     // Any state not listed reads as alive. A negative Hp shows as 0.
@@ -969,7 +969,7 @@ namespace Torrara {
                     // MINOS PRIME is co-op (mode 0) with the Minos selection on top. Any other
                     // choice turns that selection off first.
                     if (v == 2) {
-                        PartyRules.SetMode(0);
+                        PartyRules.SetMode(PartyRules.ModeCoop);
                         MinosMode.SetSelected(true);
                         return;
                     }
@@ -1272,7 +1272,7 @@ namespace Torrara {
         /// <summary>
         /// int.MinValue, the same "no row" value the popup resets to.
         /// </summary>
-        private static int popupFor = -2147483648;
+        private static int popupFor = int.MinValue;
 
         // VOICE: the mic controls and who can be heard.
         private static Image micMeter;
