@@ -153,7 +153,7 @@ namespace Torrara {
                 // Assigning a new event drops the Options button's listeners, including any set up
                 // in the scene. RemoveAllListeners would leave the persistent ones.
                 clicker.onClick = new Button.ButtonClickedEvent();
-                clicker.onClick.AddListener((UnityEngine.Events.UnityAction)(() => { Ui.ClickSound(); Show(pause); }));
+                clicker.onClick.AddListener(() => { Ui.ClickSound(); Show(pause); });
                 clicker.navigation = new Navigation { mode = Navigation.Mode.None };
                 foreach (var t in button.GetComponentsInChildren<TMP_Text>(true)) { t.text = Brand.Name; t.color = KillRed; }
                 foreach (var t in button.GetComponentsInChildren<Text>(true)) { t.text = Brand.Name; t.color = KillRed; }
