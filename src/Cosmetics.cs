@@ -358,22 +358,22 @@ namespace Torrara
                     // Nothing is left once forward is made square to up, so there is no frame to
                     // build.
                     if (forward.sqrMagnitude < 0.5f) { how = "no forward for the head"; continue; }
-                    Vector3 side2 = Vector3.Cross(up, forward).normalized;
+                    Vector3 side = Vector3.Cross(up, forward).normalized;
 
-                    float top = float.MinValue, lo2 = float.MaxValue, hi2 = float.MinValue,
-                        b1 = float.MaxValue, b2 = float.MinValue;
+                    float top = float.MinValue, minAcross = float.MaxValue, maxAcross = float.MinValue,
+                        minAlong = float.MaxValue, maxAlong = float.MinValue;
                     foreach (Vector3 p in pts)
                     {
                         // The hat sits on the highest point along up, centred over the head's
                         // extent across and along.
                         top = Mathf.Max(top, Vector3.Dot(p, up));
-                        float c = Vector3.Dot(p, side2), d = Vector3.Dot(p, forward);
-                        lo2 = Mathf.Min(lo2, c); hi2 = Mathf.Max(hi2, c);
-                        b1 = Mathf.Min(b1, d); b2 = Mathf.Max(b2, d);
+                        float c = Vector3.Dot(p, side), d = Vector3.Dot(p, forward);
+                        minAcross = Mathf.Min(minAcross, c); maxAcross = Mathf.Max(maxAcross, c);
+                        minAlong = Mathf.Min(minAlong, d); maxAlong = Mathf.Max(maxAlong, d);
                     }
                     // Bone-space width, matching a hat that is parented to the bone.
-                    float w = hi2 - lo2;                                       // ear to ear, in the bone's space
-                    Vector3 center = side2 * ((lo2 + hi2) / 2f) + forward * ((b2 + b1) / 2f);
+                    float w = maxAcross - minAcross;                                       // ear to ear, in the bone's space
+                    Vector3 center = side * ((minAcross + maxAcross) / 2f) + forward * ((maxAlong + minAlong) / 2f);
                     fit = new Fit
                     {
                         Pos  = center + up * top,
@@ -381,7 +381,7 @@ namespace Torrara
                         Size = w
                     };
                     how = pts.Count + " vertices, " + (mesh.isReadable ? "read" : "read from the GPU")
-                        + ", " + w.ToString("0.###") + " wide and " + (b2 - b1).ToString("0.###") + " long in the bone's space";
+                        + ", " + w.ToString("0.###") + " wide and " + (maxAlong - minAlong).ToString("0.###") + " long in the bone's space";
                     return true;
                 }
             }

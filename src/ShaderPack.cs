@@ -167,10 +167,10 @@ internal static class ShaderPack
         if (panelWasOpen && !(levelRunning && isPaused)) Save();
         panelWasOpen = levelRunning && isPaused;
 
-        var cc = MonoSingleton.GetInstance(typeof(PostProcessV2_Handler)) as PostProcessV2_Handler;
-        var cam = cc != null ? cc.mainCam : null;
-        var main = cc != null ? cc.mainTex : null;
-        var depth = cc != null ? cc.depthBuffer : null;
+        var handler = MonoSingleton.GetInstance(typeof(PostProcessV2_Handler)) as PostProcessV2_Handler;
+        var cam = handler != null ? handler.mainCam : null;
+        var main = handler != null ? handler.mainTex : null;
+        var depth = handler != null ? handler.depthBuffer : null;
         // Load comes last, so the bundle is only touched once a level with a usable camera is
         // running.
         bool want = on && levelRunning && cam != null && main != null && depth != null && Load();
@@ -254,11 +254,11 @@ internal static class ShaderPack
         shadowCam.targetTexture = shadowMap;
         shadowCam.cullingMask = ShadowCasters;
         // Centred a little ahead of the camera, snapped to texel steps across the sun, so the edges don't swim.
-        var t2 = builtCam.transform;
+        var camTransform = builtCam.transform;
         // The map covers ShadowHalf either side of a point 0.4 of that ahead of the camera. At
         // ShadowHalf 48 that point is 19.2 units ahead, so more of the map lies where the player
         // looks.
-        var centre = t2.position + t2.forward * (t.ShadowHalf * 0.4f);
+        var centre = camTransform.position + camTransform.forward * (t.ShadowHalf * 0.4f);
         // LookRotation can't use an up vector parallel to its forward, so a sun that is almost
         // straight up or down takes Vector3.forward as up instead.
         var rot = Quaternion.LookRotation(sun.transform.forward,

@@ -317,9 +317,9 @@ namespace Torrara
                     Vector3 at = ReadVector(r);
                     Quaternion rot = ReadRotation(r);
                     Vector3 scale = ReadVector(r);
-                    int n2 = r.ReadByte();
-                    Vector2[] sizes = new Vector2[n2];
-                    for (int j = 0; j < n2; j++) sizes[j] = new Vector2(r.ReadSingle(), r.ReadSingle());
+                    int sizeCount = r.ReadByte();
+                    Vector2[] sizes = new Vector2[sizeCount];
+                    for (int j = 0; j < sizeCount; j++) sizes[j] = new Vector2(r.ReadSingle(), r.ReadSingle());
                     Boom(name, at, rot, scale, sizes);
                 }
                 else return;

@@ -542,8 +542,8 @@ internal static class Spectate
         {
             if (suppress || __instance == null || !Room.Shared) return;
             // Only a living player's checkpoint counts.
-            var asDead = MonoSingleton<NewMovement>.Instance;
-            if (asDead == null || asDead.dead) return;
+            var nm = MonoSingleton<NewMovement>.Instance;
+            if (nm == null || nm.dead) return;
             var t = __instance.transform;
             // TakeCheckpoint measures from this same 1.25 offset, so the two have to stay equal.
             var at = t.position + t.up * 1.25f;
@@ -580,14 +580,14 @@ internal static class Spectate
         if (type == LetInMessage)
         {
             // A player let this watcher in: stand up there, and take the checkpoint if one was heard.
-            var sc = r.ReadString(); var at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); var joinAt = r.ReadSingle();
+            var sc = r.ReadString(); var at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); var joinFacing = r.ReadSingle();
             if (Active && watching && sc == SceneHelper.CurrentScene)
             {
                 Plugin.Log.LogInfo($"spectate: {Profiles.NameOf(from)} let this player in");
                 PartyChat.System($"{Typing.Escape(Profiles.NameOf(from))} let you join.");
                 // Taken before Revive, like Join does.
                 var had = heardCheckpoint; var cpAt = lastCheckpoint;
-                Revive(at + Vector3.up * 0.5f, joinAt);
+                Revive(at + Vector3.up * 0.5f, joinFacing);
                 if (had) TakeCheckpoint(cpAt);
             }
             return;
