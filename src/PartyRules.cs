@@ -125,7 +125,7 @@ namespace Torrara
                 PartyChat.System(vote ? "The host opened the level vote: pick a level on the party screen." : "The host closed the level vote.");
             // The byte is compared unclamped above but stored clamped, so a mode of 5 is kept as
             // versus (1). Health values are kept within 0-2 like the host's own.
-            heardMode = Mathf.Clamp(mode, 0, ModeVersus);
+            heardMode = Mathf.Clamp(mode, ModeCoop, ModeVersus);
             heardEnemy = Mathf.Clamp(enemy, 0f, 2f);
             heardBoss = Mathf.Clamp(boss, 0f, 2f);
             heardVote = vote;

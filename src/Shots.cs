@@ -457,7 +457,7 @@ namespace Torrara
                 if (pellet)
                     f.Line = Line(new Color(1f, 0.9f, 0.55f), name.StartsWith("Nail", StringComparison.Ordinal) ? .05f : .08f);
                 else
-                    f.Line = Line(new Color(1f, 0.85f, 0.4f), MoveEvery);
+                    f.Line = Line(new Color(1f, 0.85f, 0.4f), 0.1f);
                 // Without the sprite shader there is no line either, and the shot is not tracked.
                 if (f.Line == null) return;
                 f.Go = f.Line.gameObject;

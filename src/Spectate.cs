@@ -260,7 +260,7 @@ internal static class Spectate
         {
             var p = Profiles.Of(id);
             // Alive, and in this scene.
-            if (p.Fresh && p.State == 1 && p.Scene == SceneHelper.CurrentScene
+            if (p.Fresh && p.State == Profiles.StatePlaying && p.Scene == SceneHelper.CurrentScene
                 && !MinosMode.IsMinos(id))
                 alive.Add(id);
         }
@@ -507,7 +507,7 @@ internal static class Spectate
         foreach (var id in Room.Peers)
         {
             var p = Profiles.Of(id);
-            var near = p.Fresh && p.State == 2 && (p.Flags & 64) != 0 && p.Scene == SceneHelper.CurrentScene
+            var near = p.Fresh && p.State == Profiles.StateDead && (p.Flags & Profiles.FlagRevivable) != 0 && p.Scene == SceneHelper.CurrentScene
                 && RemotePlayers.HeadOf(id, out var head) && (head - nm.transform.position).magnitude < ReviveRange + 1.6f * Coords.U;
             // Stepping out of range drops that peer's progress, so coming back starts over.
             if (!near) { reviving.Remove(id); continue; }
