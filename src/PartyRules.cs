@@ -136,7 +136,7 @@ namespace Torrara
         {
             // Zero stands for no lobby. Frame never treats zero as the same lobby, so a failed
             // lookup can't trigger a takeover.
-            try { return (ulong)(ServerList.Party?.Id.Value ?? 0); }
+            try { return ServerList.Party?.Id.Value ?? 0; }
             catch { return 0; }
         }
 
@@ -417,8 +417,7 @@ namespace Torrara
             if (Room.IAmAuthority && Time.unscaledTime - sentAt > 0.1f)
             {
                 sentAt = Time.unscaledTime;
-                var s = scene; var r = Rank; var m = meter; var c = Combo;
-                KillNet.Send(StateMessage, KillNet.ToRoom, w => { w.Write(s); w.Write((byte)r); w.Write(m); w.Write(c); });
+                KillNet.Send(StateMessage, KillNet.ToRoom, w => { w.Write(scene); w.Write((byte)Rank); w.Write(meter); w.Write(Combo); });
             }
         }
     }
@@ -504,8 +503,7 @@ namespace Torrara
             // Id 0 means a spot ping.
             var id = hitEid != null ? EnemySync.IdOf(hitEid) : 0u;
             Add(Room.MyId, at, id, hitEid);
-            var point = at;
-            if (KillNet.Connected) KillNet.Send(Message, KillNet.ToRoom, w => { w.Write(point.x); w.Write(point.y); w.Write(point.z); w.Write(id); });
+            if (KillNet.Connected) KillNet.Send(Message, KillNet.ToRoom, w => { w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(id); });
         }
 
         /// <summary>The enemy a collider belongs to, whatever it is (the game's way of getting there).</summary>
