@@ -196,17 +196,17 @@ static internal class Pvp
             t.Middle.radius = 0.05f;
             // their grab cylinder: a trigger on a layer of its own with a kinematic rigidbody and no gravity,
             // so it doesn't shove anything or get shoved
-            var groot = new GameObject("Grab") { layer = 12 };
-            groot.transform.SetParent(root.transform, false);
-            var grb = groot.AddComponent<Rigidbody>();
-            grb.isKinematic = true; grb.useGravity = false;
-            t.GrabShape = groot.AddComponent<CapsuleCollider>();
+            var grabGo = new GameObject("Grab") { layer = 12 };
+            grabGo.transform.SetParent(root.transform, false);
+            var grabRb = grabGo.AddComponent<Rigidbody>();
+            grabRb.isKinematic = true; grabRb.useGravity = false;
+            t.GrabShape = grabGo.AddComponent<CapsuleCollider>();
             t.GrabShape.isTrigger = true;
-            t.Grab = groot.transform;
-            var seen = root.AddComponent<PvpVisionTarget>();
-            seen.Eid = eid;
-            seen.Body = t.Body;
-            seen.Head = t.Head;
+            t.Grab = grabGo.transform;
+            var vision = root.AddComponent<PvpVisionTarget>();
+            vision.Eid = eid;
+            vision.Body = t.Body;
+            vision.Head = t.Head;
             // the player's own colliders never meet them
             if (nm.playerCollider != null)
             {

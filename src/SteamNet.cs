@@ -223,10 +223,10 @@ namespace Torrara
         private static P2PSend HowFor(byte type, int length)
         {
             // These short messages go out at once; everything else goes reliably.
-            bool dying = type == 2 || type == 3 || type == 10 || type == 30 || type == 55;
+            bool perishable = type == 2 || type == 3 || type == 10 || type == 30 || type == 55;
             // The length here includes the 4-byte origin when relayed. A 1100-byte type-2 frame
             // goes to the owner unreliably, then travels on reliably as 1104 bytes.
-            return dying && length <= 1100 ? P2PSend.UnreliableNoDelay : P2PSend.Reliable;
+            return perishable && length <= 1100 ? P2PSend.UnreliableNoDelay : P2PSend.Reliable;
         }
 
         public static void Send(byte[] data)
@@ -289,10 +289,10 @@ namespace Torrara
             if (IAmOwner)
             {
                 // The Steam lobby's id: a new lobby is a separate switch, so its roster is sent afresh.
-                ulong me = Local ? 1UL : ServerList.Party.Value.Id.Value;
-                if (routedFor != me)
+                ulong lobbyId = Local ? 1UL : ServerList.Party.Value.Id.Value;
+                if (routedFor != lobbyId)
                 {
-                    routedFor = me;
+                    routedFor = lobbyId;
                     Plugin.Log.LogInfo("KillNet: this player runs the party (the Steam lobby's owner)");
                     roomsChanged = true;
                 }

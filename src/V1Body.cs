@@ -215,10 +215,10 @@ internal sealed class V1Body
         anim.SetBool("Dodging", dodging);
         anim.SetBool("InAir", !ground);
         anim.SetBool("Sliding", sliding);
-        var layer = anim.layerCount > 1 ? anim.GetLayerWeight(1) : 0f;
+        var landWeight = anim.layerCount > 1 ? anim.GetLayerWeight(1) : 0f;
         // Layer 1 is the landing weight set by MoveLand. It fades at 3 per second, so a full
         // landing is gone in about a third of a second.
-        if (layer > 0) anim.SetLayerWeight(1, Mathf.MoveTowards(layer, 0, dt * 3f));
+        if (landWeight > 0) anim.SetLayerWeight(1, Mathf.MoveTowards(landWeight, 0, dt * 3f));
         if (leftArmWeight > 0)
         {
             // A punch at speed 1 sets 2, which lasts two thirds of a second. The layer is capped
@@ -256,18 +256,18 @@ internal sealed class V1Body
         var inBody = Quaternion.Inverse(Root.transform.rotation) * lookDir;
         // These are the animated poses from before the look is applied; the punch and coin blend
         // below returns to them.
-        var public_ = chest.rotation;
-        var head_ = head.rotation;
+        var chestPose = chest.rotation;
+        var headPose = head.rotation;
         if (directionLerp > 0)
         {
             //while sliding the chest turns only so far, and the left arm keeps its pose
-            var leftArm = this.leftArm.rotation;
+            var leftArmPose = this.leftArm.rotation;
             // This multiplies onto the pose the animator wrote this frame, so it has to run after
             // the animation and only once per frame.
             chest.localRotation *= inBody;
             // The chest turns at most 45 degrees towards this target in one call.
             chest.rotation = Quaternion.RotateTowards(chest.rotation, Quaternion.Inverse(model.localRotation), 45f);
-            this.leftArm.rotation = leftArm;
+            this.leftArm.rotation = leftArmPose;
         }
         else chest.localRotation *= inBody;
         head.rotation = lookDir;
@@ -279,8 +279,8 @@ internal sealed class V1Body
         //a punch or a coin toss holds the chest and head in their animated pose for a while
         if (leftArmWeight > 0)
         {
-            chest.rotation = Quaternion.Lerp(chest.rotation, public_, leftArmWeight);
-            head.rotation = Quaternion.Lerp(head.rotation, head_, leftArmWeight);
+            chest.rotation = Quaternion.Lerp(chest.rotation, chestPose, leftArmWeight);
+            head.rotation = Quaternion.Lerp(head.rotation, headPose, leftArmWeight);
         }
         motion.Run(model, Root.transform, velocity, onGround, still, chest, head, rightArm, leftArm,
             leftArmWeight <= 0.01f, anim, dt, slamming, hooked, look, sizeUp);
@@ -293,18 +293,18 @@ internal sealed class V1Body
         var now = anim.GetCurrentAnimatorStateInfo(0);
         foreach (var s in new[] { "Grounded", "Slide", "Jump", "InAir", "Dodging", "Intro", "KnockedDown", "Flailing" })
             if (now.IsName(s)) { state = s; break; }
-        var fed = "?";
+        var armState = "?";
         if (anim.layerCount > 2)
         {
             var hand = anim.GetCurrentAnimatorStateInfo(2);
             foreach (var s in new[] { "WeaponHoldSmall", "WeaponHoldBig", "WeaponShootBig", "WeaponShootSmall",
                 "WeaponChangeBig", "WeaponChangeSmall" })
-                if (hand.IsName(s)) { fed = s; break; }
+                if (hand.IsName(s)) { armState = s; break; }
         }
         return $"{state}{(anim.IsInTransition(0) ? "~" : "")} vel {anim.GetFloat("VelX"):0.00},{anim.GetFloat("VelY"):0.00} "
             + $"air {(anim.GetBool("InAir") ? 1 : 0)} slide {(anim.GetBool("Sliding") ? 1 : 0)} dodge {(anim.GetBool("Dodging") ? 1 : 0)} "
             + $"slam {(slamming ? 1 : 0)} hook {(hooked ? 1 : 0)} land {(anim.layerCount > 1 ? anim.GetLayerWeight(1) : 0f):0.00} "
-            + $"legs x{anim.speed:0.00} arm {fed} weapon {shownWeapon}{(shownAlt ? "alt" : "")}";
+            + $"legs x{anim.speed:0.00} arm {armState} weapon {shownWeapon}{(shownAlt ? "alt" : "")}";
     }
 
     /// <summary>Points a limb along the camera's direction, eased back in after a shot or a

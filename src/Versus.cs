@@ -490,9 +490,9 @@ namespace Torrara
         // Everyone else in this level who has not finished it.
         public static List<int> StillPlaying()
         {
-            var none = new List<int>();
-            foreach (var r in InLevel()) if (r.Id != Room.MyId && !r.Done) none.Add(r.Id);
-            return none;
+            var playing = new List<int>();
+            foreach (var r in InLevel()) if (r.Id != Room.MyId && !r.Done) playing.Add(r.Id);
+            return playing;
         }
 
         [HarmonyPatch(typeof(FinalRank), "LevelChange")]
@@ -506,8 +506,8 @@ namespace Torrara
                 var waiting = StillPlaying();
 
                 // Is the host in this level with us?
-                bool hostFinished = false;
-                foreach (var r in InLevel()) hostFinished |= r.Id != Room.MyId && Party.HostId() == r.Id;
+                bool hostHere = false;
+                foreach (var r in InLevel()) hostHere |= r.Id != Room.MyId && Party.HostId() == r.Id;
 
                 // Ignore a second press that comes right after the first.
                 float now = Time.unscaledTime;
@@ -526,7 +526,7 @@ namespace Torrara
 
                 // Without the host in this level, a guest moves on alone. Otherwise the guest
                 // waits for the host to take everyone on.
-                if (!hostFinished) return true;
+                if (!hostHere) return true;
 
                 VersusHud.Note(waiting.Count > 0 ? "WAITING FOR " + Names(waiting) : "THE HOST TAKES EVERYONE ON");
                 return false;

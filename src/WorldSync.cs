@@ -268,7 +268,7 @@ namespace Torrara
         // The skull with that id, or else a loose one of the same type
         static ItemIdentifier Item(uint id, int type, Punch punch)
         {
-            ItemIdentifier byEnumeration = null;
+            ItemIdentifier fallback = null;
             foreach (var found in Resources.FindObjectsOfTypeAll<ItemIdentifier>())
             {
                 if (found == null || !found.gameObject.scene.IsValid() || !found.gameObject.scene.isLoaded || (int)found.itemType != type) continue;
@@ -279,9 +279,9 @@ namespace Torrara
                 if (itemIds.TryGetValue(found, out var knownId) && knownId == id) return found;
                 // The fallback is the first skull of the type that is not ours, not an infinite
                 // source and not under any altar.
-                if (byEnumeration == null && !mine && !found.infiniteSource && found.GetComponentInParent<ItemPlaceZone>() == null) byEnumeration = found;
+                if (fallback == null && !mine && !found.infiniteSource && found.GetComponentInParent<ItemPlaceZone>() == null) fallback = found;
             }
-            return byEnumeration;
+            return fallback;
         }
 
         static void HandleItem(byte kind, uint zoneId, BinaryReader r)
@@ -295,17 +295,17 @@ namespace Torrara
             applying = true;
             try
             {
-                var zones = item.GetComponentsInParent<ItemPlaceZone>(true);
+                var itsAltars = item.GetComponentsInParent<ItemPlaceZone>(true);
                 if (kind == KindTaken)
                 {
                     // Nothing to do if the skull is on no altar here, or if it is already in our
                     // hand.
-                    if (zones.Length == 0 || (punch != null && punch.heldItem == item)) return; // ours already
+                    if (itsAltars.Length == 0 || (punch != null && punch.heldItem == item)) return; // ours already
                     // Unparented before it is hidden, so the altars it sat under count it as gone
                     // when they check again.
                     item.transform.SetParent(null, true);
                     item.gameObject.SetActive(false);
-                    foreach (var zone in zones) zone.CheckItem();
+                    foreach (var zone in itsAltars) zone.CheckItem();
                     Plugin.Log.LogInfo($"KillNet: another player took {item.name} off its altar");
                     return;
                 }
@@ -341,7 +341,7 @@ namespace Torrara
                     foreach (var c in item.GetComponentsInChildren<Collider>(true)) c.enabled = true;
                     item.SendMessage("PutDown", SendMessageOptions.DontRequireReceiver);
                     // The altars it left and the one it's on now count their skulls again.
-                    foreach (var zone in zones) if (zone != null && zone.transform != target) zone.CheckItem();
+                    foreach (var zone in itsAltars) if (zone != null && zone.transform != target) zone.CheckItem();
                     foreach (var zone in onIt) zone.CheckItem();
                 }
                 Plugin.Log.LogInfo($"KillNet: another player put {item.name} on {altar.name}: here too");
@@ -405,23 +405,23 @@ namespace Torrara
             // null and the event is dropped.
             if (Time.unscaledTime - rescanAt < 5f) return null;
             rescanAt = Time.unscaledTime;
-            foreach (var all in Resources.FindObjectsOfTypeAll<Glass>())
+            foreach (var found in Resources.FindObjectsOfTypeAll<Glass>())
             {
                 // When two objects give the same path id, the one found later replaces the earlier
                 // one.
-                if (all != null && all.gameObject.scene.IsValid() && all.gameObject.scene.isLoaded) things[EnemySync.PathId(all.transform)] = all;
+                if (found != null && found.gameObject.scene.IsValid() && found.gameObject.scene.isLoaded) things[EnemySync.PathId(found.transform)] = found;
             }
-            foreach (var all in Resources.FindObjectsOfTypeAll<Breakable>())
+            foreach (var found in Resources.FindObjectsOfTypeAll<Breakable>())
             {
-                if (all != null && all.gameObject.scene.IsValid() && all.gameObject.scene.isLoaded) things[EnemySync.PathId(all.transform)] = all;
+                if (found != null && found.gameObject.scene.IsValid() && found.gameObject.scene.isLoaded) things[EnemySync.PathId(found.transform)] = found;
             }
-            foreach (var all in Resources.FindObjectsOfTypeAll<HookPoint>())
+            foreach (var found in Resources.FindObjectsOfTypeAll<HookPoint>())
             {
-                if (all != null && all.gameObject.scene.IsValid() && all.gameObject.scene.isLoaded) things[EnemySync.PathId(all.transform)] = all;
+                if (found != null && found.gameObject.scene.IsValid() && found.gameObject.scene.isLoaded) things[EnemySync.PathId(found.transform)] = found;
             }
-            foreach (var all in Resources.FindObjectsOfTypeAll<Elevator>())
+            foreach (var found in Resources.FindObjectsOfTypeAll<Elevator>())
             {
-                if (all != null && all.gameObject.scene.IsValid() && all.gameObject.scene.isLoaded) things[EnemySync.PathId(all.transform)] = all;
+                if (found != null && found.gameObject.scene.IsValid() && found.gameObject.scene.isLoaded) things[EnemySync.PathId(found.transform)] = found;
             }
             return things.TryGetValue(id, out thing) ? thing : null;
         }
