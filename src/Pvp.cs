@@ -105,7 +105,7 @@ static internal class Pvp
         places.Add(feet);
         float u = Coords.U;
         // a standing ULTRAKILL body is 2.3u tall, 1.8u otherwise
-        float height = (ultrakill ? 2.3f : 1.8f) * u;
+        float height = (ultrakill ? V1Body.TallBlocks : 1.8f) * u;
         float r = (ultrakill ? 0.5f : 0.35f) * u;
         if (sliding) height *= 0.5f;   // ...half that when they slide
         // the head is a sphere on top, the body a shorter cylinder under it where most hits land
@@ -385,7 +385,7 @@ static internal class Pvp
         Plugin.Log.LogInfo($"PvP: player {from} parried {n} of this player's shots ({still} still flying here, {back:0} damage back)");
         // a parry with nothing flying back is skipped. A punch facing the parrier within 0.45 s
         // returns it as chain 2, and otherwise it lands.
-        if (nm != null && !nm.dead && Room.Pvp && back > 0f && Parrying(eyes, 0.45f))
+        if (nm != null && !nm.dead && Room.Pvp && back > 0f && Parrying(eyes, UltraParry.Window))
             ParryBack(nm, from, back, dir, 2);
         else if (nm != null && !nm.dead && Room.Pvp && back > 0f)
             Take(nm, back, 0, dir, $"player {from}'s parry", from);   // nobody parrying: the thrown back lands
@@ -469,7 +469,7 @@ static internal class Pvp
             // a parry coming back at us: parried again it goes on back, otherwise it lands
             int depth = r.BaseStream.Position < r.BaseStream.Length ? r.ReadByte() : 1;
             if (depth >= 2) UltraParry.Boom(at, depth, false);
-            if (Parrying(at, 0.45f)) ParryBack(nm, from, hp, shove, depth + 1);
+            if (Parrying(at, UltraParry.Window)) ParryBack(nm, from, hp, shove, depth + 1);
             else Take(nm, hp, 0, shove, depth >= 2 ? $"player {from}'s parry of a parry" : "parried", 0);
             return;
         }

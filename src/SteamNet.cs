@@ -223,7 +223,7 @@ namespace Torrara
         private static P2PSend HowFor(byte type, int length)
         {
             // These short messages go out at once; everything else goes reliably.
-            bool perishable = type == 2 || type == 3 || type == 10 || type == 30 || type == 55;
+            bool perishable = type == KillNet.PlayerState || type == V1Body.Moves || type == EnemySync.Snapshot || type == Voice.VoiceMessage || type == MinosMode.StateMessage;
             // The length here includes the 4-byte origin when relayed. A 1100-byte type-2 frame
             // goes to the owner unreliably, then travels on reliably as 1104 bytes.
             return perishable && length <= 1100 ? P2PSend.UnreliableNoDelay : P2PSend.Reliable;
@@ -354,7 +354,7 @@ namespace Torrara
             int type = d[0], scope = d[1];
             switch (scope)
             {
-                case 0:
+                case KillNet.ToRoom:
                     // Their own room only.
                     if (m.Room < 0) return;
                     foreach (Member r in members.Values)
@@ -363,15 +363,15 @@ namespace Torrara
                         SendTo(r, m.Id, d);
                     }
                     break;
-                case 4:
+                case KillNet.ToEveryone:
                     foreach (Member r in members.Values) if (!ReferenceEquals(r, m)) SendTo(r, m.Id, d);
                     break;
-                case 1:
+                case KillNet.ToAuthority:
                     Member a = Authority(m.Room);
                     // If the sender is the authority itself, the frame goes nowhere.
                     if (a != null && !ReferenceEquals(a, m)) SendTo(a, m.Id, d);
                     break;
-                case 2:
+                case KillNet.ToPlayer:
                     if (d.Length >= 6)
                     {
                         // The target id sits right after type and scope, at bytes 2..5.
@@ -381,7 +381,7 @@ namespace Torrara
                     }
                     break;
                 // Scopes above 4 are dropped.
-                case 3: Server(m, type, d); break;
+                case KillNet.ToServer: Server(m, type, d); break;
             }
         }
 
@@ -392,7 +392,7 @@ namespace Torrara
             {
                 try
                 {
-                    if (type == 1 && d.Length >= 7)
+                    if (type == Presence && d.Length >= 7)
                     {
                         uint low = r.ReadUInt32();
                         byte f = r.ReadByte();
@@ -409,14 +409,14 @@ namespace Torrara
                         if (r.BaseStream.Position < r.BaseStream.Length && r.ReadByte() == 1)
                         { m.UuidMsb = r.ReadInt64(); m.UuidLsb = r.ReadInt64(); }
                     }
-                    else if ((type == 4 || type == 5) && d.Length >= 6 && m.Steam.Value == Me)
+                    else if ((type == Kick || type == Lead) && d.Length >= 6 && m.Steam.Value == Me)
                     {
                         int target = r.ReadInt32();
                         Member t = null;
                         foreach (Member x in members.Values) if (x.Id == target) t = x;
                         // No member with that id, or the owner naming itself: nothing happens.
                         if (t == null || ReferenceEquals(t, m)) return;
-                        if (type == 5)
+                        if (type == Lead)
                         {
                             // On LAN the owner is fixed at id 1, so there is no hand-off.
                             if (Local) return;
@@ -438,10 +438,10 @@ namespace Torrara
                             roomsChanged = true;
                         }
                     }
-                    else if (type == 6 && d.Length > 2 && m.Steam.Value == Me)
+                    else if (type == Go && d.Length > 2 && m.Steam.Value == Me)
                     {
-                        // Emoji go to everyone but the one who said it.
-                        byte[] same = (byte[])d.Clone(); same[0] = 102; same[1] = 0;
+                        // A Go goes to everyone but the one who sent it, as GoingMessage.
+                        byte[] same = (byte[])d.Clone(); same[0] = Party.GoingMessage; same[1] = 0;
                         foreach (Member x in members.Values) if (!ReferenceEquals(x, m)) SendTo(x, m.Id, same);
                     }
                 }
@@ -487,7 +487,7 @@ namespace Torrara
                 {
                     // Type 100, scope 0, the recipient's id, then the authority's id or 0 for
                     // none.
-                    w.Write((byte)100); w.Write((byte)0); w.Write(to.Id); w.Write(auth != null ? auth.Id : 0);
+                    w.Write(KillNet.Room); w.Write((byte)0); w.Write(to.Id); w.Write(auth != null ? auth.Id : 0);
                     w.Write(sees.Count);
                     foreach (Member x in sees) { w.Write(x.Id); WriteUuid(w, x); }
                     w.Write((byte)(Plugin.PvP.Value ? 1 : 0));
@@ -515,7 +515,7 @@ namespace Torrara
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter w = new BinaryWriter(ms))
             {
-                w.Write((byte)101); w.Write((byte)0); w.Write(who.Count);
+                w.Write(Party.PartyMessage); w.Write((byte)0); w.Write(who.Count);
                 foreach (Member x in who)
                 {
                     w.Write(x.Id); WriteUuid(w, x);

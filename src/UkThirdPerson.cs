@@ -106,7 +106,7 @@ namespace Torrara
                     ownFor = pa;
                     ownGuns = new VariantGuns(ws, alt);
                 }
-                byte slot = 255;
+                byte slot = RemotePlayers.WeaponNone;
                 bool alternate = false;
                 // The highest active slot wins, and an active alternate weapon overrides a normal
                 // one in the same slot. 255 means nothing is held.

@@ -274,7 +274,7 @@ internal sealed class V1Body
         if (aimerWeight < 1) aimerWeight = Mathf.MoveTowards(aimerWeight, 1f, dt * 5f * aimerSpeed);
         // Small weapons (-1, 0, 1) aim the whole arm; big ones, as with BigWeapon below, aim only
         // the gun.
-        if (shownWeapon < 2) Aim(rightArm, lookDir);
+        if (shownWeapon < RemotePlayers.WeaponNailgun) Aim(rightArm, lookDir);
         Aim(rightArm.GetChild(0), lookDir); //the arm's child: its gun
         //a punch or a coin toss holds the chest and head in their animated pose for a while
         if (leftArmWeight > 0)
@@ -340,7 +340,7 @@ internal sealed class V1Body
             if (weapons[i] != null) weapons[i].SetActive(i == w && !alt);
             if (i < altWeapons.Length && altWeapons[i] != null) altWeapons[i].SetActive(i == w && alt);
         }
-        anim.SetBool("BigWeapon", w >= 2); //her controller's arm pose for which weapon she's holding
+        anim.SetBool("BigWeapon", w >= RemotePlayers.WeaponNailgun); //her controller's arm pose for which weapon she's holding
         if (changed)
         {
             anim.SetTrigger("ChangeWeapon");
@@ -506,7 +506,7 @@ internal sealed class V1Body
         aimerWeight = 0;
         aimerSpeed = speed;
         //a heavier gun throws her back that bit more
-        motion.Kick(shownWeapon >= 3 ? 12f : shownWeapon == 1 ? 9f : 5f, 0f);
+        motion.Kick(shownWeapon >= RemotePlayers.WeaponRailcannon ? 12f : shownWeapon == RemotePlayers.WeaponShotgun ? 9f : 5f, 0f);
     }
 
     /// <summary>A new level: look for the player's body again.</summary>

@@ -297,7 +297,7 @@ namespace Torrara
         {
             // An empty key hides every model and restores the plain renderers before the models
             // are destroyed.
-            Show(255, false, -1);
+            Show(RemotePlayers.WeaponNone, false, -1);
             foreach (GameObject model in models.Values)
             {
                 if (model != null)
@@ -318,19 +318,19 @@ namespace Torrara
             AssetReference[][] variants;
             switch (weapon)
             {
-                case 0:
+                case RemotePlayers.WeaponRevolver:
                     variants = new AssetReference[][] { setter.revolverPierce, setter.revolverRicochet, setter.revolverTwirl };
                     break;
-                case 1:
+                case RemotePlayers.WeaponShotgun:
                     variants = new AssetReference[][] { setter.shotgunGrenade, setter.shotgunPump, setter.shotgunRed };
                     break;
-                case 2:
+                case RemotePlayers.WeaponNailgun:
                     variants = new AssetReference[][] { setter.nailMagnet, setter.nailOverheat, setter.nailRed };
                     break;
-                case 3:
+                case RemotePlayers.WeaponRailcannon:
                     variants = new AssetReference[][] { setter.railCannon, setter.railHarpoon, setter.railMalicious };
                     break;
-                case 4:
+                case RemotePlayers.WeaponRocket:
                     variants = new AssetReference[][] { setter.rocketBlue, setter.rocketGreen, setter.rocketRed };
                     break;
                 default:

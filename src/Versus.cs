@@ -175,7 +175,7 @@ namespace Torrara
         // ------------------------------------------------------------------
         // Finished.
 
-        public static bool GhostType(byte type) => type == 2 || type == 3 || type == 44;   // drone, red, wicked
+        public static bool GhostType(byte type) => type == KillNet.PlayerState || type == V1Body.Moves || type == RemotePlayers.HeldMessage;   // state, moves, held item
 
         public static bool Finished
         {
@@ -184,8 +184,8 @@ namespace Torrara
                 if (!On) return false;
                 // In the Grind you are finished when out or when declared the winner. In a race
                 // you are finished at state 3.
-                return Grind ? (Profiles.Mine.State == 2 || grindWinner == Room.MyId)
-                             : Profiles.Mine.State == 3;
+                return Grind ? (Profiles.Mine.State == Profiles.StateDead || grindWinner == Room.MyId)
+                             : Profiles.Mine.State == Profiles.StateDone;
             }
         }
 
@@ -560,7 +560,7 @@ namespace Torrara
                 Score.Stats s = Score.Of(id);
 
                 // State 2 is treated as out, 1 as still playing. Anything else counts as neither.
-                if (p.State == 2)
+                if (p.State == Profiles.StateDead)
                 {
                     // told makes each player's elimination count and be announced once.
                     if (told.Add(id)) { outs.Add((id, s.Wave, p.Seconds));
@@ -568,7 +568,7 @@ namespace Torrara
                         PartyChat.System(who + " out, on wave " + s.Wave + ".");
                         Plugin.Log.LogInfo("versus: " + Profiles.NameOf(id) + " is out on wave " + s.Wave); }
                 }
-                else if (p.State == 1) alive.Add(id);
+                else if (p.State == Profiles.StatePlaying) alive.Add(id);
             }
 
             // Count before deciding, so a room of one never wins itself.
