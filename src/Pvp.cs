@@ -109,7 +109,7 @@ static internal class Pvp
         float r = (ultrakill ? 0.5f : 0.35f) * u;
         if (sliding) height *= 0.5f;   // ...half that when they slide
         // the head is a sphere on top, the body a shorter cylinder under it where most hits land
-        float head = Mathf.Min(ParryWindow * u, height * 0.2f);
+        float head = Mathf.Min(0.3f * u, height * 0.2f);
         t.BodyShape.radius = r;
         //the cylinder is kept short of the head so a hit on their head is a head shot, not a body shot
         t.BodyShape.height = Mathf.Max(height - head * 1.2f, r * 2f);
@@ -365,8 +365,8 @@ static internal class Pvp
         if (name.StartsWith("NailAlt", System.StringComparison.Ordinal)) return 12f;
         if (name.StartsWith("Nail", System.StringComparison.Ordinal)) return 3f;       // the rest of the nails
         if (name.IndexOf("Projectile", System.StringComparison.OrdinalIgnoreCase) >= 0) return 4f;
-        // a shot by any other name costs ToV1, 10.
-        return ToV1;
+        // a shot by any other name costs 10.
+        return 10f;
     }
 
     // someone punched shots of this player's out of the air: the named ones stop flying, and what they sent back
@@ -435,7 +435,7 @@ static internal class Pvp
                 var at = kv.Value.At;
                 // the push's length depends on the kind: 28 for a blast, 14 for melee, 10 for a
                 // railcannon round, 3 otherwise.
-                float push = kind == KindBlast ? 28f : kind == KindMelee ? 14f : kind == KindRail ? ToV1 : 3f;   // away from the hit, with what it hit with
+                float push = kind == KindBlast ? 28f : kind == KindMelee ? 14f : kind == KindRail ? 10f : 3f;   // away from the hit, with what it hit with
                 var shove = kv.Value.Push.sqrMagnitude > 1e-6f ? kv.Value.Push.normalized * push : Vector3.zero;
                 KillNet.Send(HitMessage, KillNet.ToPlayer, w =>   // to the player who was hit
                 {
@@ -584,10 +584,10 @@ static internal class Pvp
         var bs = MonoSingleton.GetInstance(typeof(BloodsplatterManager)) as BloodsplatterManager;
         if (bs == null) return;
         // 30 or more makes three splashes, 12 to 29 two, less one; 10 and up use limb gore.
-        int count = amount >= ToV1 * 3f ? 3 : amount >= 12f ? 2 : 1;
+        int count = amount >= 30f ? 3 : amount >= 12f ? 2 : 1;
         for (int i = 0; i < count; i++)
         {
-            var go = bs.GetGore(amount >= ToV1 ? GoreType.Limb : GoreType.Small, false, false, false, eid, false);
+            var go = bs.GetGore(amount >= 10f ? GoreType.Limb : GoreType.Small, false, false, false, eid, false);
             if (go == null) continue;
             // each splash lands within 0.4 of the spot.
             go.transform.position = at + Random.insideUnitSphere * 0.4f;
