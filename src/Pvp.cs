@@ -278,7 +278,7 @@ static internal class Pvp
             case "railcannon": kind = KindRail; dmg = RailHit; break;
             case "revolver": case "coin": case "lightningbolt": kind = KindBeam; dmg = Mathf.Min(dmg, HitCap); break;
             case "punch": case "heavypunch": case "hammer": case "hammerzone": case "drillpunch": case "chainsaw": case "ground slam":
-                kind = fromExplosion ? KindBlast : (byte)KindMelee; dmg = Mathf.Min(dmg, fromExplosion ? BlastCap : HitCap); break;
+                kind = fromExplosion ? KindBlast : KindMelee; dmg = Mathf.Min(dmg, fromExplosion ? BlastCap : HitCap); break;
             default:
                 kind = fromExplosion ? KindBlast : KindShot;
                 dmg = Mathf.Min(dmg, fromExplosion ? BlastCap : HitCap);
@@ -298,7 +298,7 @@ static internal class Pvp
         hit.Push += force.sqrMagnitude > 1e-6f ? force.normalized * dmg : Vector3.zero;
         // the number shown is scaled by the room's setting. The damage sent is not, since the hit
         // player scales it on arrival.
-        DamageNumbers.Add(eid, point != Vector3.zero ? point : target != null ? target.transform.position : ((Component)eid).transform.position, dmg * Room.PvpDamage, head, false);
+        DamageNumbers.Add(eid, point != Vector3.zero ? point : target != null ? target.transform.position : eid.transform.position, dmg * Room.PvpDamage, head, false);
         try { EnemySync.Bleed(eid, target, multiplier, head ? crit : 0f, fromExplosion); } catch { }   // the wound is the sighting
         if (loggedHits.Add(hitter + (fromExplosion ? "!" : "")))
             Plugin.Log.LogInfo($"PvP: hit player {player} ({hitter}{(fromExplosion ? ", a blast" : "")}, {dmg:0} damage)");
@@ -574,8 +574,7 @@ static internal class Pvp
             return;
         }
         at = t.Body.position;   // their target's body beats the recorded spot
-        EnemyIdentifier eid = t.Eid;
-        try { Spill(at, amount, eid); } catch (System.Exception e) { Plugin.Log.LogWarning($"PvP: couldn't spill player {from}'s blood ({e.Message})"); }
+        try { Spill(at, amount, t.Eid); } catch (System.Exception e) { Plugin.Log.LogWarning($"PvP: couldn't spill player {from}'s blood ({e.Message})"); }
     }
 
     // someone else's blood, replayed on this machine: a few splashes out of the bloodsplatter pool

@@ -63,7 +63,7 @@ namespace Torrara
             {
                 if (Local) return 1UL;
                 // 0 when there is no party or the lobby can't be read.
-                try { return ServerList.Party.HasValue ? (ulong)ServerList.Party.Value.Owner.Id.Value : 0UL; }
+                try { return ServerList.Party.HasValue ? ServerList.Party.Value.Owner.Id.Value : 0UL; }
                 catch { return 0UL; }
             }
         }

@@ -292,8 +292,7 @@ namespace Torrara
             Vector3 forward = look * Vector3.forward;
             Vector3 away = mode == 2 ? forward : -forward;
             Vector3 raised = pivot + Vector3.up * Raise;
-            float distance = Distance;
-            Vector3 wanted = raised + away * distance;
+            Vector3 wanted = raised + away * Distance;
             Vector3 ray = wanted - pivot;
             // Casts from the unraised pivot to the wanted spot, about 5.85 units away (√(5.833² +
             // 0.5²)). The camera stops 0.1 short of the hit, and never behind the pivot.
