@@ -16,7 +16,7 @@ namespace Torrara
         /// One light as captured: Color is already multiplied by intensity. For a directional light
         /// Pos holds the direction towards the light, not a place, and Range is 0.
         /// </summary>
-        private struct L
+        private struct LightData
         {
             public Vector3 Pos, Dir, Color;
             public float SpotCos, SpotScale, Range;
@@ -34,7 +34,7 @@ namespace Torrara
         /// Near hands out indices into lights, so those indices hold only until the next Snapshot
         /// rebuilds the list.
         /// </summary>
-        private static readonly List<L> lights = new List<L>();
+        private static readonly List<LightData> lights = new List<LightData>();
         private static readonly List<Light> source = new List<Light>();
         private static readonly List<Collider> outdoorZones = new List<Collider>();
         private static Vector3 ambient;
@@ -133,7 +133,7 @@ namespace Torrara
                 // Version.
                 if (light == null || !light.isActiveAndEnabled) { hash = hash * 31 + 1; continue; }
                 var t = light.transform;
-                var l = new L
+                var l = new LightData
                 {
                     Directional = light.type == LightType.Directional,
                     // Intensity carried over as the light burns.
@@ -364,11 +364,11 @@ namespace Torrara
         {
             // Floor keeps every block at least 8% lit, even where the level has no light.
             var l = Vector3.Max(Soften(ukLight), new Vector3(Floor, Floor, Floor));
-            float r = blockLight;
+            float block = blockLight;
             // Block light and level light add before the cap. With level light 0.5 and block light
             // 0, a channel of 128 comes out at 0.25.
-            float o = Mathf.Min(l.x + r, Cap) * shade, g = Mathf.Min(l.y + r, Cap) * shade, b = Mathf.Min(l.z + r, Cap) * shade;
-            return new Color(((c) & 255) / 255f * o, ((c >> 8) & 255) / 255f * g, ((c >> 16) & 255) / 255f * b, tintAlpha >= 0f ? tintAlpha : ((float)(c >> 24)) / 255f);
+            float r = Mathf.Min(l.x + block, Cap) * shade, g = Mathf.Min(l.y + block, Cap) * shade, b = Mathf.Min(l.z + block, Cap) * shade;
+            return new Color(((c) & 255) / 255f * r, ((c >> 8) & 255) / 255f * g, ((c >> 16) & 255) / 255f * b, tintAlpha >= 0f ? tintAlpha : ((float)(c >> 24)) / 255f);
         }
     }
 }

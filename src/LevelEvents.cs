@@ -315,9 +315,9 @@ internal static class LevelEvents
         if (alone)
         {
             // Not shared: the game skips as usual, and while recording the skip is still sent.
-            var alone_input = MonoSingleton<InputManager>.Instance;
-            if (Replay.Recording && alone_input != null && alone_input.InputSource != null
-                && alone_input.InputSource.Pause.WasPerformedThisFrame)
+            var aloneInput = MonoSingleton<InputManager>.Instance;
+            if (Replay.Recording && aloneInput != null && aloneInput.InputSource != null
+                && aloneInput.InputSource.Pause.WasPerformedThisFrame)
             {
                 uint aloneId = EnemySync.PathId(__instance.transform);
                 Send(w => { w.Write(KindSkipVote); w.Write(aloneId); });

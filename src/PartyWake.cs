@@ -297,7 +297,7 @@ namespace Torrara
             // Endless and uk_construct get fixed labels, other scenes drop "Level "; "Level 4-2"
             // gives "4-2". A matching mission below overrides both.
             string num = scene == "Endless" ? "CG" : scene == "uk_construct" ? "SB" : scene.Replace("Level ", "");
-            string nm = scene == "Endless" ? "THE CYBER GRIND" : scene == "uk_construct" ? "SANDBOX" : "";
+            string title = scene == "Endless" ? "THE CYBER GRIND" : scene == "uk_construct" ? "SANDBOX" : "";
             Sprite thumb = null;
             try
             {
@@ -305,14 +305,14 @@ namespace Torrara
                 {
                     if (GetMissionName.GetSceneName(mission) != scene) continue;
                     num = GetMissionName.GetMissionNumberOnly(mission);
-                    nm = GetMissionName.GetMissionNameOnly(mission);
+                    title = GetMissionName.GetMissionNameOnly(mission);
                     thumb = Thumbnail(mission);
                     break;
                 }
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("wake: couldn't name " + scene + " (" + e.Message + ")"); }
             number.text = num;
-            levelName.text = (nm ?? "").ToUpperInvariant();
+            levelName.text = (title ?? "").ToUpperInvariant();
             picture.sprite = thumb;
             picture.color = thumb != null ? Color.white : new Color(0.08f, 0.08f, 0.08f);
 

@@ -27,8 +27,8 @@ namespace Torrara
         public static bool LaidOut { get { return laidOut; } }
         public static void Joinable(bool can)
         {
-            Button join_b = join != null ? join.GetComponent<Button>() : null;
-            if (join_b != null && join_b.interactable != can) join_b.interactable = can;
+            Button button = join != null ? join.GetComponent<Button>() : null;
+            if (button != null && button.interactable != can) button.interactable = can;
         }
 
         // Only does anything when the layout has to change.
@@ -141,15 +141,15 @@ namespace Torrara
                 SetTop(e.Key, t, h1);
             }
 
-            var A = (RectTransform)opts;
+            var O = (RectTransform)opts;
             var J = (RectTransform)join.transform;
             var S = (RectTransform)stop.transform;
             // JOIN, OPTIONS and STOP SPECTATING take the second to fourth spots
-            J.anchoredPosition = new Vector2(A.anchoredPosition.x, 0f);
-            S.anchoredPosition = new Vector2(A.anchoredPosition.x, 0f);
+            J.anchoredPosition = new Vector2(O.anchoredPosition.x, 0f);
+            S.anchoredPosition = new Vector2(O.anchoredPosition.x, 0f);
             // h1 is used because the box is already shorter.
             SetTop(J, want[1], h1);
-            SetTop(A, want[2], h1);
+            SetTop(O, want[2], h1);
             SetTop(S, want[3], h1);
 
             join.SetActive(true);
@@ -257,13 +257,13 @@ namespace Torrara
             if (quit == null || opts == null) return false;
             RectTransform q = (RectTransform)quit, o = (RectTransform)opts;
             var menu = (RectTransform)pause.transform;
-            Vector2 qs = o.sizeDelta;
+            Vector2 size = o.sizeDelta;
             // distance between OPTIONS and QUIT MISSION
             step    = Mathf.Abs(o.anchoredPosition.y - q.anchoredPosition.y);
             // For a height of 40, the fallback step is 48.
-            if (step < 10f || step > 200f) step = qs.y * 1.2f;   // something odd; ~×1.2 the height
+            if (step < 10f || step > 200f) step = size.y * 1.2f;   // something odd; ~×1.2 the height
             float panelTop = menu.rect.yMin - menu.rect.center.y;
-            top = Mathf.Min(q.anchoredPosition.y - step*1.15f, panelTop - qs.y*0.5f - step*0.45f);
+            top = Mathf.Min(q.anchoredPosition.y - step*1.15f, panelTop - size.y*0.5f - step*0.45f);
             x   = o.anchoredPosition.x;
             return true;
         }

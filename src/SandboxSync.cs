@@ -293,7 +293,7 @@ namespace Torrara
                 if (s == null) continue;
                 if (s is EnemySpawnableInstance e) it.Alive = e.eid != null && !e.eid.dead;
                 var t = s.transform;
-                bool frozen = s.frozen != it.Frozen;
+                bool freezeChanged = s.frozen != it.Frozen;
                 // Thresholds: 2 cm of position (0.0004 squared), half a degree, or 0.01 of scale.
                 bool moved = (t.position - it.Pos).sqrMagnitude > 0.0004f || Quaternion.Angle(t.rotation, it.Rot) > 0.5f
                            || (t.localScale - it.Scale).sqrMagnitude > 0.0001f;
@@ -303,12 +303,12 @@ namespace Torrara
                 if (!mine && Time.unscaledTime < it.QuietUntil)
                 {
                     // we put it there; just remember, and don't greet it back
-                    if (moved || frozen) Remember(it);
+                    if (moved || freezeChanged) Remember(it);
                     if (data) it.Data = DataOf(s, it.Kind);
                 }
                 else
                 {
-                    bool send = frozen; // freezing changes how the game treats an instance: never held back
+                    bool send = freezeChanged; // freezing changes how the game treats an instance: never held back
                     if (moved && !send)
                     {
                         // A held piece is always offered, except an enemy held by the authority. A
@@ -320,7 +320,7 @@ namespace Torrara
                     }
                     // Freezing goes out at once. Moves are throttled to one every 0.1 s while held
                     // and 0.2 s otherwise.
-                    if (send && (frozen || Time.unscaledTime - it.SentAt > (mine ? 0.1f : 0.2f)))
+                    if (send && (freezeChanged || Time.unscaledTime - it.SentAt > (mine ? 0.1f : 0.2f)))
                     { it.SentAt = Time.unscaledTime; Remember(it); SendMoved(it); }
                     else if (moved && it.Kind == KindEnemy) Remember(it);
                     if (data && (dataNext + n) % rr == 0)

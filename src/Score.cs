@@ -369,8 +369,8 @@ internal static class Score
                 Ui.Text(r, c, 24f, Color.white, TextAlignmentOptions.Left, ColX[3], 0f, 90f, RowH);
 
                 // Uses the game's own rank sprite when one exists, otherwise a red letter.
-                Sprite now = Score.RankSprite(l.S.Best);
-                if (now != null) Ui.Image(r, now, Color.white, ColX[4] - 2f, 3f, 40f, 40f).preserveAspect = true;
+                Sprite sprite = Score.RankSprite(l.S.Best);
+                if (sprite != null) Ui.Image(r, sprite, Color.white, ColX[4] - 2f, 3f, 40f, 40f).preserveAspect = true;
                 else Ui.Text(r, Score.RankLetter(l.S.Best), 24f, Ui.Red, TextAlignmentOptions.Left, ColX[4], 0f, 80f, RowH);
                 y += RowH;
             }

@@ -167,13 +167,13 @@ namespace Torrara
 
         public static string LookKey(Profiles.Info who)
         {
-            return who == null ? "" : K(who.Body) + "|" + K(who.Lights) + "|" + K(who.Wings);
+            return who == null ? "" : ColorKey(who.Body) + "|" + ColorKey(who.Lights) + "|" + ColorKey(who.Wings);
         }
         /// <summary>
         /// A zero alpha means "unset" and gives "-". Otherwise only RGB goes into the key, so
         /// Color32(255, 0, 0, 255) gives "FF0000".
         /// </summary>
-        private static string K(Color32 c) { return c.a == 0 ? "-" : ColorUtility.ToHtmlStringRGB(c); }
+        private static string ColorKey(Color32 c) { return c.a == 0 ? "-" : ColorUtility.ToHtmlStringRGB(c); }
 
         public static bool Plain(Profiles.Info who) { return who == null || (who.Body.a == 0 && who.Lights.a == 0 && who.Wings.a == 0); }
 
@@ -225,10 +225,10 @@ namespace Torrara
             void Worn(Profiles.Info who)             // both its look and its lights keep their bundles
             {
                 looks.Add(LookKey(who));
-                paints.Add(K(who.Body) + "|" + K(who.Lights));
+                paints.Add(ColorKey(who.Body) + "|" + ColorKey(who.Lights));
                 // Wing materials are recoloured with no lights colour, so their textures are keyed
                 // "body|-" and must survive even when the wearer has lights.
-                paints.Add(K(who.Body) + "|-");
+                paints.Add(ColorKey(who.Body) + "|-");
             }
             Worn(also);
             Worn(ownLook);
@@ -321,7 +321,7 @@ namespace Torrara
         // Recoloured once per colour and shared.
         private static Texture2D RecolourTexture(Texture tex, Color32 body, Color32 lights)
         {
-            string key = tex.GetInstanceID() + "|" + K(body) + "|" + K(lights);
+            string key = tex.GetInstanceID() + "|" + ColorKey(body) + "|" + ColorKey(lights);
             if (retextured.TryGetValue(key, out var done) && done != null) return done;
             // Each side is capped at 1024 and Blit rescales. For example, a 2048x512 texture
             // becomes 1024x512.

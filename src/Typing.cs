@@ -16,7 +16,7 @@ namespace Torrara
         public static bool Active => Owner != null;
 
         private static int max;
-        private static Action<string> sent;
+        private static Action<string> onSend;
         private static bool hooked;
         private static int startFrame;
         private static readonly StringBuilder typed = new StringBuilder();
@@ -34,7 +34,7 @@ namespace Torrara
         {
             Owner = owner;
             max = maxLength;
-            sent = send;
+            onSend = send;
             Text = start ?? "";
             typed.Clear();
             startFrame = Time.frameCount;
@@ -51,7 +51,7 @@ namespace Torrara
         {
             EndedFrame = Time.frameCount;                   // ahead of the null checks below: an exception
             Owner = null;                                   // anywhere in here (sent callbacks reach into
-            sent = null;                                    // the console) must not leave typing believed
+            onSend = null;                                  // the console) must not leave typing believed
             Text = "";                                      // open and the input locks stuck.
             GameInput(false);
             Keyboard device = Keyboard.current;
@@ -160,10 +160,10 @@ namespace Torrara
             {
                 // The callback and text are copied before End clears them and called after, so the
                 // callback sees typing closed and may Begin again.
-                Action<string> than = sent;
+                Action<string> callback = onSend;
                 string text = Text;
                 End();
-                than?.Invoke(text);
+                callback?.Invoke(text);
             }
             else if (kb.escapeKey.wasPressedThisFrame)
             {

@@ -26,7 +26,7 @@ internal sealed class V1Motion
         var grounded = nm.gc != null && nm.gc.onGround;
         // Sliding or boosting is passed as still, which zeroes the speed weight and the ground
         // pitch lean.
-        var running = nm.sliding || (nm.boost && !nm.sliding);
+        var still = nm.sliding || (nm.boost && !nm.sliding);
         var slamming = nm.gc != null && nm.gc.heavyFall && !grounded;
         var hookActive = false;
         // Any failure reading the hook leaves hookActive false, so the arm simply does not reach.
@@ -34,7 +34,7 @@ internal sealed class V1Motion
         var look = nm.cc != null ? nm.cc.transform.forward : nm.transform.forward;
         // anim is null here, so Legs never runs from this path.
         mine.Run(pa.transform, nm.transform, nm.rb.velocity, grounded,
-            still: running, chest: ChestOf(pa), head: HeadOf(pa),
+            still: still, chest: ChestOf(pa), head: HeadOf(pa),
             rightArm: RightArmOf(pa), leftArm: LeftArmOf(pa), leftFree: LeftArmWeightOf(pa) <= 0.01f,
             anim: null, slam: slamming, hooked: hookActive, look: look);
     }
@@ -163,7 +163,7 @@ internal sealed class V1Motion
     {
         found = body;
         leftFoot = rightFoot = null;
-        var best = 0;
+        var bestLeft = 0;
         var bestRight = 0;
         var seen = new StringBuilder();
         foreach (var t in body.GetComponentsInChildren<Transform>(true))
@@ -178,7 +178,7 @@ internal sealed class V1Motion
             var side = Side(n);
             // Each side keeps its highest rank, and ties keep the first found. Bones with no side
             // marker are logged but never chosen.
-            if (side < 0 && rank > best) { best = rank; leftFoot = t; }
+            if (side < 0 && rank > bestLeft) { bestLeft = rank; leftFoot = t; }
             else if (side > 0 && rank > bestRight) { bestRight = rank; rightFoot = t; }
         }
         if (this == mine) Plugin.Log.LogInfo($"third person: V1's body moves above the legs too (feet: {(leftFoot != null ? leftFoot.name : "?")}, {(rightFoot != null ? rightFoot.name : "?")}; legs:{seen})");

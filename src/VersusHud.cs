@@ -197,9 +197,9 @@ internal static class VersusHud
         bool grind = Versus.Grind;
         bool whole = Versus.WholeLayer && !grind;
         bool byScore = Versus.ByScore;
-        List<Versus.Run> rank = grind ? Versus.InLevel() : Versus.Standings();
+        List<Versus.Run> runs = grind ? Versus.InLevel() : Versus.Standings();
         // Runs with no place (zero or less) sort as 99, so they fall below every placed run.
-        if (grind) rank.Sort((a, b) =>
+        if (grind) runs.Sort((a, b) =>
         {
             int pa = Versus.PlaceOf(a.Id), pb = Versus.PlaceOf(b.Id);
             return (pa <= 0 ? 99 : pa).CompareTo(pb <= 0 ? 99 : pb);
@@ -215,7 +215,7 @@ internal static class VersusHud
 
         // Only rebuild when what's displayed has changed.
         var key = new System.Text.StringBuilder();
-        foreach (var r in rank)
+        foreach (var r in runs)
         {
             // Style is bucketed by tens and time by tenths, so the card rebuilds at most on those
             // steps. For example, 12.34 s keys as 123 and 12.37 s as 123, so no rebuild.
@@ -230,12 +230,12 @@ internal static class VersusHud
                               : (byScore ? "SCORE" : "TIME") + "  ·  " + (whole ? "WHOLE LAYER" : "EACH LEVEL");
 
         int mine = 0;
-        for (int i = 0; i < rank.Count; i++)
-            if (rank[i].Id == Room.MyId) mine = grind ? Versus.PlaceOf(Room.MyId) : i + 1;
+        for (int i = 0; i < runs.Count; i++)
+            if (runs[i].Id == Room.MyId) mine = grind ? Versus.PlaceOf(Room.MyId) : i + 1;
 
         var me = Versus.Mine;
         var waiting = new List<int>();
-        foreach (var r in rank)
+        foreach (var r in runs)
             if (r.Id != Room.MyId && !(grind ? Profiles.Of(r.Id).State == 2 : whole ? r.LayerDone : r.Done)) waiting.Add(r.Id);
 
         string unit = Versus.LayerName(me.Layer);
@@ -286,9 +286,9 @@ internal static class VersusHud
         // All rows are destroyed and recreated, so each row's contents come only from this pass.
         Ui.Clear(rows);
         float y = 0f;
-        for (int i = 0; i < rank.Count; i++)
+        for (int i = 0; i < runs.Count; i++)
         {
-            Versus.Run r = rank[i];
+            Versus.Run r = runs[i];
             bool mineRow = r.Id == Room.MyId;
             // In grind the winner counts as finished even though their state never reaches 2.
             bool rdone = grind ? Profiles.Of(r.Id).State == 2 || r.Id == grindWinner
@@ -306,16 +306,16 @@ internal static class VersusHud
             string rn = mineRow ? Profiles.Mine.SteamName : Profiles.NameOf(r.Id);
             Ui.Text(row, Typing.Escape(rn), 24f, Color.white, TextAlignmentOptions.MidlineLeft, 110f, 0f, 300f, RowH);
 
-            string rank_, style, time; Color rc = Color.white;
+            string rank, style, time; Color rc = Color.white;
             if (grind)
             {
-                rank_ = Score.Of(r.Id).Wave.ToString();
+                rank = Score.Of(r.Id).Wave.ToString();
                 style = Score.Of(r.Id).Style.ToString("N0");
                 time = PartyHud.Clock(mineRow ? Profiles.Mine.Seconds : Profiles.Of(r.Id).Seconds);
             }
             else if (whole)
             {
-                rank_ = r.Levels.ToString();
+                rank = r.Levels.ToString();
                 // While the current level isn't done, its running style and time are added to the
                 // layer totals.
                 style = (r.LayerStyle + (r.Done ? 0 : r.Style)).ToString("N0");
@@ -323,12 +323,12 @@ internal static class VersusHud
             }
             else
             {
-                rank_ = r.Done ? r.Rank : "-";
+                rank = r.Done ? r.Rank : "-";
                 rc = r.Done ? Versus.RankColor(r.Rank) : Ui.Grey;
                 style = r.Style.ToString("N0");
                 time = PartyHud.Clock(r.Seconds);
             }
-            Ui.Text(row, rank_, 24f, rc, TextAlignmentOptions.MidlineLeft, ColX, 0f, 150f, RowH);
+            Ui.Text(row, rank, 24f, rc, TextAlignmentOptions.MidlineLeft, ColX, 0f, 150f, RowH);
             Ui.Text(row, style, 24f, Ui.Yellow, TextAlignmentOptions.MidlineLeft, ColX + ColStep, 0f, 150f, RowH);
             Ui.Text(row, time, 24f, rdone ? Color.white : Ui.Grey, TextAlignmentOptions.MidlineLeft, ColX + 2 * ColStep, 0f, 200f, RowH);
             y += RowH;
