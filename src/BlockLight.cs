@@ -49,7 +49,7 @@ namespace Torrara
         public static int Version { get; private set; }
 
         /// <summary>
-        /// Call every frame. The work runs at most every Around (0.25) seconds of unscaled time, so
+        /// Call every frame. The work runs at most every 0.25 seconds of unscaled time, so
         /// it keeps going while the game is paused or slowed.
         /// </summary>
         public static void Frame()
@@ -67,7 +67,7 @@ namespace Torrara
                 Collect();
             }
             if (Time.unscaledTime < checkAt) return;
-            checkAt = Time.unscaledTime + Around;
+            checkAt = Time.unscaledTime + 0.25f;
             // Look again every 2 seconds while no lights were found, or at once if the first light
             // has been destroyed. Only source[0] is checked for that.
             if (source.Count == 0 && Time.unscaledTime >= collectAt || source.Count > 0 && source[0] == null)
@@ -294,7 +294,7 @@ namespace Torrara
             Near(camera, 1f, where: (Place(camera)), scratch);
             var l = Soften(Omni(camera, scratch));
             // Brightness is clamped to at least 0.12 so the hand is never fully dark.
-            float bright = Mathf.Clamp(Desaturate * l.x + 0.59f * l.y + 0.11f * l.z, 0.12f, 1f);
+            float bright = Mathf.Clamp(0.30f * l.x + 0.59f * l.y + 0.11f * l.z, 0.12f, 1f);
             // Mapped to 0–15 and put in the high four bits. Brightness 1 gives 60/4 = 15, and the
             // 0.12 floor gives 7.2/1.36, which rounds to 5.
             return Mathf.Clamp(Mathf.RoundToInt(60f * bright / (1f + 3f * bright)), 0, 15) << 4;
@@ -347,7 +347,7 @@ namespace Torrara
         private static Vector3 Soften(Vector3 l)
         {
             const float Shoulder = 0.45f;
-            float b = Desaturate * l.x + 0.59f * l.y + 0.11f * l.z;
+            float b = 0.30f * l.x + 0.59f * l.y + 0.11f * l.z;
             // Pulled 30% of the way towards grey of the same brightness.
             l = Vector3.Lerp(l, new Vector3(b, b, b), Desaturate);
             float peak = Mathf.Max(l.x, Mathf.Max(l.y, l.z));

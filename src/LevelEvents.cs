@@ -473,9 +473,9 @@ internal static class LevelEvents
         foreach (var c in g.GetComponents<MonoBehaviour>())
             if (c != null && c.GetType().Name.EndsWith("Intro", StringComparison.Ordinal)) return true;
         var enemies = g.GetComponentsInChildren<EnemyIdentifier>(true);
-        if (enemies.Length > 4) return false; // too many enemies for a boss's own arena
-        foreach (var e in enemies) if (e != null && e.isBoss && Depth(e.transform, g.transform) <= 3) return true;
-        foreach (var h in g.GetComponentsInChildren<BossHealthBar>(true)) if (h != null && Depth(h.transform, g.transform) <= 3) return true;
+        if (enemies.Length > BossCompany) return false; // too many enemies for a boss's own arena
+        foreach (var e in enemies) if (e != null && e.isBoss && Depth(e.transform, g.transform) <= BossDepth) return true;
+        foreach (var h in g.GetComponentsInChildren<BossHealthBar>(true)) if (h != null && Depth(h.transform, g.transform) <= BossDepth) return true;
         return false;
     }
 
@@ -492,8 +492,7 @@ internal static class LevelEvents
         uint id = r.ReadUInt32();
         var at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         var nm = MonoSingleton<NewMovement>.Instance; // this client's player
-        // 2500 is 50 squared, matching BossNear.
-        if (nm == null || (nm.transform.position - at).sqrMagnitude > 2500f) return;
+        if (nm == null || (nm.transform.position - at).sqrMagnitude > BossNear * BossNear) return;
         var oa = Find<ObjectActivator>(id);
         // An activator already fired, or one not active in the hierarchy, is left alone.
         if (oa == null || oa.activated || !oa.gameObject.activeInHierarchy) return;

@@ -198,7 +198,7 @@ internal static class Score
 
         public static void Frame(bool inLevel)
         {
-            bool final = Profiles.Mine.State == 3 || Versus.Finished;
+            bool final = Profiles.Mine.State == Profiles.StateDone || Versus.Finished;
             bool showKey = inLevel && InputKeys.Held(Plugin.ScoreboardKey.Value)
                 && !Typing.Active && !PartyMenu.Open && !TorraraPanel.Open;
             // Without the key, the board still shows once the run is final, but only when the
@@ -341,7 +341,7 @@ internal static class Score
 
                 string who = Typing.Escape(me ? Profiles.Mine.SteamName : Profiles.NameOf(l.Id));
                 string place = versus && l.Place > 0 ? "<color=#FFD02E>" + Score.Ordinal(l.Place) + "</color>  " : "";
-                string gone = versus & endless && l.P.State == 2 ? " <color=#E05040>OUT</color>" : "";
+                string gone = versus & endless && l.P.State == Profiles.StateDead ? " <color=#E05040>OUT</color>" : "";
                 Ui.Text(r, place + who + gone, 24f, Color.white, TextAlignmentOptions.Left, 34f, 0f, ColX[0] - 44f, RowH);
 
                 Versus.Run vr = Versus.Of(l.Id);

@@ -122,7 +122,7 @@ internal sealed class V1Motion
         {
             var carry = ground ? 0f : -25f;
             leftArm.rotation = Quaternion.AngleAxis(swing + carry + bob * 2f, basis.right) * leftArm.rotation;
-            hookArm = Mathf.Lerp(hookArm, hooked ? 1f : 0f, 1f - Mathf.Exp(-dt * 12f));
+            hookArm = Mathf.Lerp(hookArm, hooked ? 1f : 0f, 1f - Mathf.Exp(-dt * RemoteTuning.HookArmEase));
             // A near-zero look vector is skipped because LookRotation needs a direction.
             if (hookArm > 0.01f && look.sqrMagnitude > 0.01f)
             {
@@ -143,16 +143,15 @@ internal sealed class V1Motion
 
     /// <summary>
     /// Example: speed 30 with legScale 1 gives 2, clamped to 1.8. Below run 0.2 the clip plays at
-    /// 1. The literals 15, 0.6, 1.8 and 10 match RemoteTuning's RunClipSpeed, LegSpeedMin,
-    /// LegSpeedMax and LegSpeedEase.
+    /// 1.
     /// </summary>
     private void Legs(Animator anim, float speed, float run, float dt, float legScale)
     {
         // Cadence follows pace: at walking speed the clip plays at its tuned rate, and it
         // speeds up in proportion once the speed passes the run clip's own.
-        var target = run < 0.2f ? 1f : Mathf.Clamp((Mathf.Max(1f, speed / 15f)) / Mathf.Max(legScale, 0.1f), 0.6f, 1.8f);
+        var target = run < 0.2f ? 1f : Mathf.Clamp((Mathf.Max(1f, speed / RemoteTuning.RunClipSpeed)) / Mathf.Max(legScale, 0.1f), RemoteTuning.LegSpeedMin, RemoteTuning.LegSpeedMax);
         // Eased, so the cycle is not mistimed mid-stride when the pace changes.
-        legSpeed = Mathf.Lerp(legSpeed, target, 1f - Mathf.Exp(-dt * 10f));
+        legSpeed = Mathf.Lerp(legSpeed, target, 1f - Mathf.Exp(-dt * RemoteTuning.LegSpeedEase));
         anim.speed = legSpeed;
     }
 

@@ -92,7 +92,7 @@ internal static class VersusHud
         if (!Versus.On) return false;
         // In grind the card goes up once a winner is known, or once our own profile state is 2,
         // even before anyone has won.
-        if (Versus.Grind) return grindWinner != 0 || Profiles.Mine.State == 2;
+        if (Versus.Grind) return grindWinner != 0 || Profiles.Mine.State == Profiles.StateDead;
         return Versus.WholeLayer ? Versus.Mine.LayerDone : Versus.Mine.Done;
     }
 
@@ -236,7 +236,7 @@ internal static class VersusHud
         var me = Versus.Mine;
         var waiting = new List<int>();
         foreach (var r in runs)
-            if (r.Id != Room.MyId && !(grind ? Profiles.Of(r.Id).State == 2 : whole ? r.LayerDone : r.Done)) waiting.Add(r.Id);
+            if (r.Id != Room.MyId && !(grind ? Profiles.Of(r.Id).State == Profiles.StateDead : whole ? r.LayerDone : r.Done)) waiting.Add(r.Id);
 
         string unit = Versus.LayerName(me.Layer);
 
@@ -290,8 +290,8 @@ internal static class VersusHud
         {
             Versus.Run r = runs[i];
             bool mineRow = r.Id == Room.MyId;
-            // In grind the winner counts as finished even though their state never reaches 2.
-            bool rdone = grind ? Profiles.Of(r.Id).State == 2 || r.Id == grindWinner
+            // In grind the winner counts as finished even though their state never reaches StateDead.
+            bool rdone = grind ? Profiles.Of(r.Id).State == Profiles.StateDead || r.Id == grindWinner
                        : whole ? r.LayerDone : r.Done;
             // Outside grind a place is the list position, but only once that run is done.
             // Unfinished rows get 0 and show "...".

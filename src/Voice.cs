@@ -258,7 +258,7 @@ internal static class Voice
                 muffled = water != null && water.inWater;
             }
             catch { }
-            muffled |= near && (Profiles.Of(id).Flags & 8) != 0;
+            muffled |= near && (Profiles.Of(id).Flags & Profiles.FlagUnderwater) != 0;
         }
         // At 60000 Hz per second, a full swing from 22000 to 700 takes about 0.36 s, so muffling
         // eases in rather than snapping.
