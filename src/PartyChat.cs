@@ -43,8 +43,7 @@ namespace Torrara
             // resets the timer.
             if (Time.unscaledTime - lastSaidAt < 0.3f) return; // a key held down doesn't become a flood
             lastSaidAt = Time.unscaledTime;
-            string say = text;
-            KillNet.Send(ChatMessage, KillNet.ToEveryone, delegate (BinaryWriter w) { w.Write(say); }, 0);
+            KillNet.Send(ChatMessage, KillNet.ToEveryone, delegate (BinaryWriter w) { w.Write(text); }, 0);
             int myId = Room.MyId;
             // Before a room id exists, my name is built from my own profile instead of the room's.
             Add((myId != 0 ? Profiles.Colored(myId) : "<color=#" + Ui.Hex(Profiles.Mine.Color) + ">" + Typing.Escape(Profiles.Mine.SteamName) + "</color>") + ": " + Typing.Escape(text), Kind.Chat);

@@ -81,8 +81,7 @@ namespace Torrara
             foreach (Transform c in pause.transform)
                 if (c.gameObject.activeSelf && c.GetComponent<Button>() != null && !c.name.StartsWith("Torrara", StringComparison.Ordinal))
                     real.Add((RectTransform)c);
-            Rect r0 = box.rect;
-            float h0 = r0.height;
+            float h0 = box.rect.height;
             // Top values grow downward as negative numbers, so sorting them descending puts the
             // top button first.
             real.Sort((a, b) => Top(b, h0).CompareTo(Top(a, h0)));   // highest first

@@ -25,7 +25,7 @@ internal static class Score
         public float At = -100f;
     }
 
-    public const byte Message = (byte)62;
+    public const byte Message = 62;
 
     private static readonly string[] Letters = { "D", "C", "B", "A", "S", "SS", "SSS", "U" };
     public static readonly Stats Mine = new();
