@@ -98,6 +98,16 @@ namespace Torrara.Tests
             Started.Frames(2);
         }
 
+        /// <summary>In Level 1-1 after that many frames, the pause menu's panel of the plugin opened on its REPLAY tab.</summary>
+        private static void ReplayTab(int frames)
+        {
+            Started.Load("Level 1-1");
+            Started.Frames(frames);
+            Hands.Press(Key.Escape);
+            Hands.Click(Brand.Name);
+            Hands.Click("REPLAY");
+        }
+
         /// <summary>The library's search box, showing what it shows, set to other words.</summary>
         private static void Search(string shown, string words)
         {
@@ -113,11 +123,7 @@ namespace Torrara.Tests
             _ = Started.Plugin;
             try
             {
-                Started.Load("Level 1-1");
-                Started.Frames(60);
-                Hands.Press(Key.Escape);
-                Hands.Click(Brand.Name);
-                Hands.Click("REPLAY");
+                ReplayTab(60);
                 Hands.Click("MARK THIS MOMENT");
                 Hands.Click("SAVE NOW");
                 Started.Frames(20);
@@ -141,11 +147,7 @@ namespace Torrara.Tests
             _ = Started.Plugin;
             try
             {
-                Started.Load("Level 1-1");
-                Started.Frames(345);
-                Hands.Press(Key.Escape);
-                Hands.Click(Brand.Name);
-                Hands.Click("REPLAY");
+                ReplayTab(345);
                 Hands.Click("MARK THIS MOMENT");
                 Hands.Click("X");
                 Hands.Click("RESUME");
@@ -379,10 +381,7 @@ namespace Torrara.Tests
             var shown = new StringWriter();
             try
             {
-                Started.Load("Level 1-1");
-                Hands.Press(Key.Escape);
-                Hands.Click(Brand.Name);
-                Hands.Click("REPLAY");
+                ReplayTab(0);
                 Console.SetOut(shown);
                 Hands.Click("FOLDER");
                 Assert.Contains("OpenURL file:///" + Replay.Folder.Replace('\\', '/'), shown.ToString());
